@@ -1,0 +1,13 @@
+using UnityEngine;
+
+public class DebugDisable : MonoBehaviour
+{
+    void OnDisable()
+    {
+    }
+
+    void OnEnable()
+    {
+        Debug.Log("Enable", gameObject);
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace NorviVan
+{
+    [Serializable]
+    public class HiddenEffects : MapEventData
+    {
+        
+    }
+}

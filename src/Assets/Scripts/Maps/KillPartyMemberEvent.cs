@@ -1,0 +1,18 @@
+using System;
+using System.ComponentModel;
+using System.Xml.Serialization;
+using Reward;
+
+namespace NorviVan
+{
+    [Serializable]
+    [XmlType("KillPartyMember")]
+    public class KillPartyMemberEvent : MapEventData
+    {
+        [XmlAttribute]
+        [DefaultValue(RewardTarget.Default)]
+        public RewardTarget target= RewardTarget.Default;
+
+        public override bool RepeatOnResume => false;
+    }
+}

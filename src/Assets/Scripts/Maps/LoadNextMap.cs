@@ -1,0 +1,15 @@
+using System;
+using System.ComponentModel;
+using System.Xml.Serialization;
+using static NorviVan.SessionEventSystem;
+
+namespace NorviVan
+{
+    [Serializable]
+    public class LoadNextMap : MapEventData
+    {
+        [XmlAttribute]
+        [DefaultValue(-1)]
+        public int exitNumber = -1;
+    }
+}

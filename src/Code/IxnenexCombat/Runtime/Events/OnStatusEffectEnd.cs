@@ -1,0 +1,7 @@
+namespace NorviVan
+{
+    public class OnStatusEffectEnd : OnStatusEffectBase<StatusEffectEndEvent>
+    {
+
+    }
+}

@@ -1,0 +1,12 @@
+namespace NorviVan
+{
+    public class StatusEffectRemoveEvent : StatusEffectEvent
+    {
+
+    }
+
+    public class OnStatusEffectRemove : OnStatusEffectBase<StatusEffectRemoveEvent>
+    {
+
+    }
+}

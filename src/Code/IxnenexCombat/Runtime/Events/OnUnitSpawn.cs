@@ -1,0 +1,12 @@
+namespace NorviVan
+{
+    public class CombatUnitSpawnEvent : UnitEvent
+    {
+
+    }
+
+    public class OnUnitSpawn : UnitEventBinder<CombatUnitSpawnEvent>
+    {
+
+    }
+}

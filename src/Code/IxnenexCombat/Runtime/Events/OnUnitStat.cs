@@ -1,0 +1,14 @@
+namespace NorviVan
+{
+    public class UnitStatChangedEvent : UnitEvent
+    {
+        public string statName;
+        public int change;
+    }
+
+    public class OnUnitStatChanged : UnitEventBinder<UnitStatChangedEvent>
+    {
+
+    }
+
+}

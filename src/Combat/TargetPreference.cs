@@ -1,0 +1,13 @@
+namespace NorviVan {
+    public enum TargetPreference {
+        Default,
+        Random,
+        MinHealth,
+        MaxHealth,
+        MinHealthP,
+        MinScore,
+        MaxScore,
+    }
+
+
+}

@@ -1,0 +1,5 @@
+namespace NorviVan {
+    public interface EventRegistration {
+        void Unregister(ObserverEngine events);
+    }
+}

@@ -1,0 +1,5 @@
+namespace NorviVan {
+    public struct TickEvent {
+        public long tick;
+    }
+}

@@ -1,0 +1,10 @@
+using NorviVan;
+using UnityEngine;
+
+namespace NorviVan
+{
+class RunFinishedEvent
+{
+    public NorviVan.UI.JournalScroller.GameOverResult result;
+}
+}

@@ -1,0 +1,11 @@
+using NorviVan;
+using DG.Tweening;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace NorviVan
+{
+public class EventBackground : MonoBehaviour
+{
+}
+}

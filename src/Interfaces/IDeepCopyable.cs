@@ -1,0 +1,7 @@
+using System;
+
+namespace NorviVan {
+    public interface IDeepCopyable<T> : ICloneable {
+        T DeepCopy();
+    }
+}

@@ -1,0 +1,5 @@
+namespace NorviVan {
+    public interface IMergablePluginObject : PluginObject, IObjectWithId {
+        void Merge(object other);
+    }
+}

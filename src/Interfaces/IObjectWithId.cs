@@ -1,0 +1,7 @@
+using UnityEngine;
+
+namespace NorviVan {
+    public interface IObjectWithId {
+        string ID { get; }
+    }
+}

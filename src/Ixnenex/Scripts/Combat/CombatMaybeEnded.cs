@@ -1,0 +1,10 @@
+namespace NorviVan
+{
+    public class CombatMaybeEnded {
+        public bool canceled;
+
+        public void Cancel() {
+            canceled = true;
+        }
+    }
+}

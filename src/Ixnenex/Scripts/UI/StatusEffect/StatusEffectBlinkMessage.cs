@@ -1,0 +1,7 @@
+namespace NorviVan
+{
+    public class StatusEffectBlinkMessage
+    {
+        public StatusEffect effect;
+    }
+}

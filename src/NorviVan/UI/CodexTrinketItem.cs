@@ -1,0 +1,53 @@
+using NorviVan.UI;
+using Expression;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using UnityEngine.EventSystems;
+using NorviVan.Memorabilia.Proto;
+
+namespace NorviVan.UI
+{
+    public class CodexTrinketItem : DataItemDisplayBase<CodexTrinketItem.TrinketData>, ISelectHandler
+    {
+        public TMP_Text text;
+        public Image icon;
+
+        public GameObject newIndicator;
+        
+        public ArtifactsVisualConfig visualConfig;
+
+        
+        public override void SetData(object data)
+        {
+            base.SetData(data);
+            if (Data == null)
+                return;
+            
+            if (Data.state.encountered)
+            {
+                text.text = Data.effect.Name;
+                icon.enabled = true;
+                icon.sprite = SceneSingleton<ResourceManager>.instance.GetSprite(Data.effect.bigIcon);
+                
+                newIndicator.SetActive(!Data.state.read);
+            }
+            else{
+                text.text = "???";
+                icon.enabled = false;
+                newIndicator.SetActive(false);
+            }
+        }
+        public void OnSelect(BaseEventData eventData)
+        {
+            newIndicator.SetActive(false);
+        }
+
+        public class TrinketData
+        {
+            public CombatData.Artifact trinket;
+            public StatusEffectConfig effect;
+            public CodexItemState state;
+        }
+    }
+}

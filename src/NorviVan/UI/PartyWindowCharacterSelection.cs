@@ -1,0 +1,9 @@
+using UnityEngine.UI;
+
+namespace NorviVan.UI
+{
+    public class PartyWindowCharacterSelectionButton : PortraitWithHealth
+    {
+        public Image shade;
+    }
+}

@@ -1,0 +1,7 @@
+namespace NorviVan {
+    public enum OverrideAmount {
+        None,
+        Replace,
+        Modify
+    }
+}

@@ -1,0 +1,6 @@
+namespace NorviVan.UI{
+    public class AbilityPreviewStop
+    {
+        
+    }
+}

@@ -1,0 +1,5 @@
+namespace NorviVan.UI {
+    internal struct HoverInteractionsEnabled {
+        public bool enabled;
+    }
+}

@@ -1,0 +1,5 @@
+namespace NorviVan.UI {
+    public struct AbilityPreview {
+        public AbilityInvocation previewCall;
+    }
+}

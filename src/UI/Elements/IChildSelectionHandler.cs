@@ -1,0 +1,7 @@
+using UnityEngine.EventSystems;
+
+namespace NorviVan.UI {
+    public interface IChildSelectionHandler : IEventSystemHandler {
+        void OnSelectedChildChanged(ChildSelectionEvent ev);
+    }
+}

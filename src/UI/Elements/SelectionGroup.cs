@@ -1,0 +1,7 @@
+using UnityEngine.UI;
+
+namespace NorviVan.UI {
+    public interface ISelectionGroup {
+        Selectable GetGroupTarget();
+    }
+}

@@ -1,0 +1,10 @@
+using UnityEngine;
+
+namespace NorviVan.UI
+{
+    [RequireComponent(typeof(RectTransform))]
+    public class TooltipSizeOverride : MonoBehaviour
+    {
+        public RectTransform actualSize;
+    }
+}
