@@ -1,7 +1,6 @@
 using System.Linq;
 using NorviVan;
 using NorviVan.UI;
-using NorviVan.Units;
 using UnityEngine;
 
 #nullable enable

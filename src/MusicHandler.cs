@@ -1,7 +1,7 @@
 using DG.Tweening;
 using UnityEngine;
 using UnityEngine.Audio;
-using Util;
+using static Util;
 
 // Provides the functionality of playing all the sounds in the gameplay and menus
 public class MusicHandler : MonoBehaviour

@@ -1,14 +1,14 @@
+using NorviVan.Data;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using DG.Tweening;
-using Expression;
+using static NorviVan.Expression;
 using NaughtyAttributes;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using static CombatUI.CombatStatusEffects;
 
 namespace NorviVan.UI
 {

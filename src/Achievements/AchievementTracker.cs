@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using NorviVan.Memorabilia;
-using NorviVan.UI.AbilityUpgradeWindow;
+using static NorviVan.UI.AbilityUpgradeWindow;
 using UnityEngine.SceneManagement;
 
 namespace NorviVan.Achievements

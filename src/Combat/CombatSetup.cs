@@ -218,7 +218,7 @@ namespace NorviVan
                 bool active = false;
                 foreach (var u in combat.units)
                 {
-                    if (u.side != CombatRunner.PLAYER_SIDE)
+                    if (u.side != combat.PLAYER_SIDE)
                         continue;
                     if (u?.config?.id != character.combatID)
                         continue;
@@ -228,7 +228,7 @@ namespace NorviVan
                 }
                 foreach (var u in combat.removedUnits)
                 {
-                    if (u.side != CombatRunner.PLAYER_SIDE)
+                    if (u.side != combat.PLAYER_SIDE)
                         continue;
                     if (u?.config?.id != character.combatID)
                         continue;
@@ -287,7 +287,7 @@ namespace NorviVan
         {
             if (unit?.config == null)
                 return;
-            if (unit.side != CombatRunner.PLAYER_SIDE)
+            if (unit.side != 0)
                 return;
             string id = unit.config.id;
             if (!participants.TryGetValue(id, out var stats))

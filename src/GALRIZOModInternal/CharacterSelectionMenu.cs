@@ -1,3 +1,4 @@
+using NorviVan.Data;
 using System.Collections.Generic;
 using System.Linq;
 using System;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using NorviVan;
-using NorviVan.UI.Map;
 using DG.Tweening;
 using Rewired;
 using TMPro;

@@ -1,4 +1,3 @@
-using NorviVan.Events.MapEvents;
 using NorviVan.MapGraph;
 
 namespace NorviVan {

@@ -3,7 +3,6 @@ using System.IO;
 using System.Xml;
 using System.Xml.Serialization;
 using UnityEngine;
-using static NorviVan.GenerationDB;
 
 namespace NorviVan
 {

@@ -5,7 +5,6 @@ using System.Text;
 using System.Linq;
 using System.Xml.Serialization;
 using UnityEngine;
-using static NorviVan.GenerationDB;
 using UnityEngine.SceneManagement;
 using System.IO.Compression;
 

@@ -1,3 +1,4 @@
+using NorviVan.MapGraph;
 using System;
 using System.Collections.Generic;
 using System.Linq;

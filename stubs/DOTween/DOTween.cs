@@ -320,8 +320,12 @@ namespace DG.Tweening
 		public Ease easeType = Ease.OutQuad;
 		public bool autoPlay = true, autoKill;
 		public Tween tween;
+		public Vector3 endValueV3;
 		float progress;
 		Tween Make() => tween = DOTween.To(() => progress, v => progress = v, 1, duration).SetDelay(delay).SetEase(easeType).SetAutoKill(false).SetTarget(this);
+		public void CreateTween(bool regenerateIfExists = false, bool andPlay = true) { if (tween == null || regenerateIfExists) { tween?.Kill(); Make(); } if (!andPlay) tween.Pause(); }
+		public void RecreateTween() => CreateTween(true, false);
+		public void RecreateTweenAndPlay() => CreateTween(true, true);
 		public void DOPlay() => (tween ?? Make()).Play();
 		public void DORestart() => (tween ?? Make()).Restart();
 		public void DOPause() => tween?.Pause();

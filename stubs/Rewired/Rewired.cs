@@ -11,13 +11,13 @@ namespace Rewired
 	public enum InputActionType { Axis, Button }
 	public enum ControllerElementType { Axis, Button, CompoundElement }
 
-	public class InputCategory { public int id; public string name, descriptiveName; }
+	public class InputCategory { public int id; public string name, descriptiveName; public bool userAssignable = true; }
 	public class InputMapCategory : InputCategory { }
 	public class InputActionCategory : InputCategory { }
 	public class InputAction
 	{
 		public int id; public string name, descriptiveName, positiveDescriptiveName, negativeDescriptiveName;
-		public InputActionType type; public int categoryId;
+		public InputActionType type; public int categoryId; public bool userAssignable = true;
 	}
 
 	public class Controller
@@ -39,6 +39,8 @@ namespace Rewired
 		public bool GetButtonDown(int b) => false;
 		public bool GetButtonUp(int b) => false;
 		public float GetAxisById(int id) => 0;
+		public int axisCount => 2;
+		public bool GetAnyButtonDown() => false;
 	}
 	public interface IControllerTemplate { }
 	public interface IGamepadTemplate : IControllerTemplate { void GetElementTargets(ControllerElementTarget target, IList<ControllerTemplateElementTarget> results); }

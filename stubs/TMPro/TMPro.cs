@@ -167,6 +167,7 @@ namespace TMPro
 		public int caretPosition { get; set; }
 		public bool isFocused { get; private set; }
 		public TMP_Text textComponent { get; set; }
+		public Graphic placeholder { get; set; }
 		public void SetTextWithoutNotify(string v) => content = v ?? "";
 		public void ActivateInputField() => isFocused = true;
 		public void DeactivateInputField() { isFocused = false; onEndEdit.Invoke(content); }

@@ -146,8 +146,8 @@ namespace UnityEngine.EventSystems
 		public virtual bool IsPointerOverGameObject(int pointerId) => false;
 	}
 	public class StandaloneInputModule : BaseInputModule { }
-	public abstract class BaseRaycaster : UIBehaviour { }
-	public class PhysicsRaycaster : BaseRaycaster { }
+	public abstract class BaseRaycaster : UIBehaviour { public abstract void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList); }
+	public class PhysicsRaycaster : BaseRaycaster { public override void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList) { } }
 	public class Physics2DRaycaster : PhysicsRaycaster { public int eventMask { get; set; } = -1; }
 
 	public class EventSystem : UIBehaviour

@@ -21,6 +21,7 @@ namespace UnityEngine.UI
 		public RectTransform rectTransform => transform as RectTransform;
 		public Canvas canvas => GetComponentInParent<Canvas>();
 		public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>();
+		public virtual bool Raycast(Vector2 sp, Camera eventCamera) => isActiveAndEnabled && raycastTarget;
 		public virtual void SetAllDirty() { }
 		public virtual void SetVerticesDirty() { }
 		public virtual void SetMaterialDirty() { }
@@ -155,7 +156,7 @@ namespace UnityEngine.UI
 			if (next != null && next.IsActive()) { eventData.selectedObject = next.gameObject; }
 		}
 
-		Selectable FindSelectable(Vector3 dir)
+		public Selectable FindSelectable(Vector3 dir)
 		{
 			Selectable best = null; var bestScore = float.NegativeInfinity;
 			var pos = transform.position;
@@ -340,7 +341,7 @@ namespace UnityEngine.UI
 		public Vector2 referenceResolution { get; set; } = new Vector2(800, 600);
 		public float matchWidthOrHeight { get; set; }
 	}
-	public class GraphicRaycaster : BaseRaycaster { }
+	public class GraphicRaycaster : BaseRaycaster { public override void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList) { } }
 	public static class LayoutRebuilder
 	{
 		public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }

@@ -91,6 +91,7 @@ namespace UnityEngine
 	{
 		public static Display main { get; } = new Display();
 		public static Display[] displays { get; } = { main };
+		public bool active => true;
 		public int systemWidth => Screen.width;
 		public int systemHeight => Screen.height;
 		public int renderingWidth => Screen.width;
@@ -184,7 +185,9 @@ namespace UnityEngine
 	{
 		public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; }
 		public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth) { }
-		public bool Create() => true;
+		bool created;
+		public bool Create() => created = true;
+		public bool IsCreated() => created;
 		public void Release() { }
 	}
 	public class Sprite : Object
@@ -193,6 +196,8 @@ namespace UnityEngine
 		public Rect rect { get; set; }
 		public Rect textureRect => rect;
 		public Vector2 pivot { get; set; }
+		public Vector2 textureRectOffset { get; set; }
+		public Vector2[] vertices => new[] { -pivot / pixelsPerUnit, (rect.size - pivot) / pixelsPerUnit, new Vector2(-pivot.x, rect.height - pivot.y) / pixelsPerUnit, new Vector2(rect.width - pivot.x, -pivot.y) / pixelsPerUnit };
 		public float pixelsPerUnit { get; set; } = 100;
 		public Bounds bounds => new Bounds(Vector3.zero, new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit));
 		public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100) => new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
@@ -320,6 +325,7 @@ namespace UnityEngine
 		public Vector3 ViewportToWorldPoint(Vector3 p) => ScreenToWorldPoint(new Vector3(p.x * pixelRect.width, p.y * pixelRect.height, p.z));
 		public Vector3 ScreenToViewportPoint(Vector3 p) => new Vector3(p.x / pixelRect.width, p.y / pixelRect.height, p.z);
 		public void Render() { }
+		public void ResetAspect() { }
 	}
 
 	public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
@@ -391,6 +397,9 @@ namespace UnityEngine
 		public bool loop { get; set; }
 		public bool mute { get; set; }
 		public bool playOnAwake { get; set; }
+		public float spatialBlend { get; set; }
+		public float minDistance { get; set; } = 1;
+		public float maxDistance { get; set; } = 500;
 		public float time { get; set; }
 		public bool isPlaying { get; private set; }
 		public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
@@ -410,6 +419,8 @@ namespace UnityEngine
 		public bool isEmitting => isPlaying;
 		public MainModule main => new MainModule(this);
 		public EmissionModule emission => new EmissionModule();
+		public TextureSheetAnimationModule textureSheetAnimation => new TextureSheetAnimationModule();
+		public struct TextureSheetAnimationModule { public void SetSprite(int index, Sprite sprite) { } }
 		public void Play() => isPlaying = true;
 		public void Play(bool withChildren) => isPlaying = true;
 		public void Stop() => isPlaying = false;
@@ -425,8 +436,10 @@ namespace UnityEngine
 			public MinMaxGradient startColor { get => ps.color; set => ps.color = value.color; }
 			public float duration { get => ps.duration; set => ps.duration = value; }
 			public float simulationSpeed { get; set; }
+			public MinMaxCurve startSize { get; set; }
 		}
 		public struct EmissionModule { public bool enabled { get; set; } }
+		public struct MinMaxCurve { public float constant; public MinMaxCurve(float c) { constant = c; } public static implicit operator MinMaxCurve(float c) => new MinMaxCurve(c); }
 		public struct MinMaxGradient
 		{
 			public Color color;
@@ -495,9 +508,9 @@ namespace UnityEngine
 	public struct Keyframe { public float time, value; public Keyframe(float time, float value) { this.time = time; this.value = value; } }
 
 	// Attributes the scripts carry for the editor; they mean nothing at run time.
-	[AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
+	public sealed class SerializeField : Attribute { }
 	[AttributeUsage(AttributeTargets.Field)] public sealed class SerializeReference : Attribute { }
-	[AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
+	public sealed class HideInInspector : Attribute { }
 	[AttributeUsage(AttributeTargets.Field)] public sealed class HeaderAttribute : Attribute { public HeaderAttribute(string header) { } }
 	[AttributeUsage(AttributeTargets.Field)] public sealed class TooltipAttribute : Attribute { public TooltipAttribute(string tooltip) { } }
 	[AttributeUsage(AttributeTargets.Field)] public sealed class SpaceAttribute : Attribute { public SpaceAttribute() { } public SpaceAttribute(float height) { } }

@@ -18,6 +18,7 @@ namespace UnityEngine
 		public float sqrMagnitude => x * x + y * y;
 		public Vector2 normalized { get { var m = magnitude; return m > 1e-5f ? this / m : zero; } }
 		public void Normalize() => this = normalized;
+		public void Scale(Vector2 s) { x *= s.x; y *= s.y; }
 		public void Set(float nx, float ny) { x = nx; y = ny; }
 		public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
 		public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
@@ -73,6 +74,7 @@ namespace UnityEngine
 		public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) => a + (b - a) * t;
 		public static Vector3 MoveTowards(Vector3 a, Vector3 b, float d) { var v = b - a; var m = v.magnitude; return m <= d || m == 0 ? b : a + v / m * d; }
 		public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
+		public void Scale(Vector3 s) { x *= s.x; y *= s.y; z *= s.z; }
 		public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
 		public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
 		public static Vector3 ClampMagnitude(Vector3 v, float max) => v.magnitude > max ? v.normalized * max : v;
@@ -118,6 +120,7 @@ namespace UnityEngine
 		public static Vector2Int operator +(Vector2Int a, Vector2Int b) => new Vector2Int(a.x + b.x, a.y + b.y);
 		public static Vector2Int operator -(Vector2Int a, Vector2Int b) => new Vector2Int(a.x - b.x, a.y - b.y);
 		public static Vector2Int operator *(Vector2Int a, int d) => new Vector2Int(a.x * d, a.y * d);
+		public static Vector2Int operator *(int d, Vector2Int a) => new Vector2Int(a.x * d, a.y * d);
 		public static bool operator ==(Vector2Int a, Vector2Int b) => a.x == b.x && a.y == b.y;
 		public static bool operator !=(Vector2Int a, Vector2Int b) => !(a == b);
 		public static implicit operator Vector2(Vector2Int v) => new Vector2(v.x, v.y);
@@ -307,6 +310,7 @@ namespace UnityEngine
 		public Vector3 max => center + extents;
 		public void Encapsulate(Vector3 p) { var mn = Vector3.Min(min, p); var mx = Vector3.Max(max, p); center = (mn + mx) / 2; extents = (mx - mn) / 2; }
 		public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
+		public void SetMinMax(Vector3 min, Vector3 max) { extents = (max - min) / 2; center = min + extents; }
 		public bool Contains(Vector3 p) => p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
 	}
 

@@ -125,7 +125,7 @@ namespace UnityEngine.U2D
 		public Sprite GetSprite(string name) => sprites.Find(s => s.name == name);
 		public int spriteCount => sprites.Count;
 	}
-	public class SpriteShapeRenderer : Renderer { public Color color { get; set; } = Color.white; }
+	public class SpriteShapeRenderer : Renderer { public Color color { get; set; } = Color.white; public void SetLocalAABB(Bounds b) => bounds = b; }
 	public class SpriteShapeController : Behaviour { public Spline spline { get; } = new Spline(); }
 	public class Spline
 	{
@@ -135,6 +135,9 @@ namespace UnityEngine.U2D
 		public void InsertPointAt(int i, Vector3 p) => points.Insert(i, p);
 		public Vector3 GetPosition(int i) => points[i];
 		public void SetPosition(int i, Vector3 p) => points[i] = p;
+		public void SetSpriteIndex(int i, int sprite) { }
+		public void SetLeftTangent(int i, Vector3 t) { }
+		public void SetRightTangent(int i, Vector3 t) { }
 	}
 }
 

@@ -1,3 +1,5 @@
+using NorviVan.Data;
+using NorviVan.MapGraph;
 using System.Collections.Generic;
 using NorviVan.Achievements;
 using NorviVan.Conversations;

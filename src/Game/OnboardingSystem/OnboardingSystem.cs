@@ -291,7 +291,7 @@ namespace NorviVan
             var slot = Profile.GetSaveSlot();
             if (singleCombatLimit <= 0 && slot.lastCombatStats.Count >= 3 
                 && e.call.user.side == ui.runner.ENEMY_SIDE
-                && e.call.ability.type == AbilityType.attack
+                && e.call.ability.type == CombatAbility.Type.Attack
                 && ! e.call.ability.tags.Contains("Helper")
                 && TryUnlockAndShow(State.ENTRY_DAMAGE_ESTIMATES))
             {

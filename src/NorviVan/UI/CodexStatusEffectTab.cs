@@ -1,10 +1,9 @@
 using System.Collections.Generic;
 using Crosstales;
-using Expression;
+using static NorviVan.Expression;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using NorviVan.Memorabilia.Proto;
 
 namespace NorviVan.UI
 {

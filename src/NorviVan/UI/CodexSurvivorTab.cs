@@ -1,13 +1,11 @@
 using System.Collections.Generic;
 using System.Linq;
 using Crosstales;
-using Expression;
-using GameDiscovery.Rewards;
+using static NorviVan.Expression;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Localization;
-using NorviVan.Memorabilia.Proto;
 
 
 namespace NorviVan.UI

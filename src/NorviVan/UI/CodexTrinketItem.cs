@@ -1,10 +1,9 @@
 using NorviVan.UI;
-using Expression;
+using static NorviVan.Expression;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;
-using NorviVan.Memorabilia.Proto;
 
 namespace NorviVan.UI
 {

@@ -1,4 +1,3 @@
-using NorviVan.Localization;
 using DG.Tweening;
 using UnityEngine;
 using UnityEngine.EventSystems;

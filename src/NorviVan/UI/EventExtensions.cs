@@ -12,7 +12,7 @@ namespace NorviVan.UI
             return Cursor.visible && eventData.IsPointerMoving();
         }
 
-        public static PointerEventData MakeSimulatedPointerEvent(EventSystem sys)
+        public static PointerEventData MakeSimulatedPointerEvent(this EventSystem sys)
         {
             PointerEventData eventData = new PointerEventData(sys);
             eventData.delta = new Vector2(float.NaN, float.PositiveInfinity);

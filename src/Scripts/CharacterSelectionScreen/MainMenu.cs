@@ -1,3 +1,4 @@
+using NorviVan.Data;
 using System.Collections;
 using NorviVan.Achievements;
 using UnityEngine;

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using static NorviVan.PlatformInterface;
 
 namespace NorviVan
 {

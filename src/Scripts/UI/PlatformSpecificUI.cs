@@ -1,5 +1,3 @@
-using GameHandlers;
-using GameObjectUtils;
 using TMPro;
 using UnityEngine;
 

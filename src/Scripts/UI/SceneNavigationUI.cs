@@ -230,7 +230,7 @@ namespace NorviVan.UI
 
         bool ValidTarget(NavReceiverItem potentialTarget)
         {
-            for (var obj = potentialTarget.obj; obj != null; obj = obj.parent)
+            for (var obj = potentialTarget.obj; obj != null; obj = obj.parent as RectTransform)
             {
                 var canvasGroup = obj.GetComponent<CanvasGroup>();
                 if (canvasGroup != null)

@@ -1,5 +1,4 @@
 using DG.Tweening;
-using GameHandlers;
 using UnityEngine;
 
 namespace NorviVan.UI

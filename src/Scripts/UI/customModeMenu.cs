@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 using NorviVan.UI;
-using EffectExpression;
 using UnityEngine.Localization;
 
 namespace NorviVan.UI

@@ -3,7 +3,6 @@ using NorviVan.UI;
 using UnityEngine.UI;
 using UnityEngine.Localization;
 using TMPro;
-using EffectExpression;
 using UnityEngine.EventSystems;
 
 namespace NorviVan.UI

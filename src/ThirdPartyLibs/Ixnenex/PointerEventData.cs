@@ -1,4 +1,3 @@
-using Ixnenex;
 
 
 using UnityEngine;

@@ -1,5 +1,5 @@
 using NorviVan;
-using NorviVan.Expression;
+using static NorviVan.Expression;
 using static NorviVan.ConversationEngine;
 
 public static class ConversationFormatter

@@ -464,7 +464,7 @@ public static class Util
         return target.StartCoroutine(WaitAndRun(DelayFrames(count), action));
     }
 
-    public static Color MakeTransparent(Color baseColor)
+    public static Color MakeTransparent(this Color baseColor)
     {
         return new Color(baseColor.r, baseColor.g, baseColor.b, 0);
     }

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using NorviVan.ShaderScripts;
 using UnityEngine;
 
 namespace NorviVan.Achievements {

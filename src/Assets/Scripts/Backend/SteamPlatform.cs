@@ -1,4 +1,5 @@
 using UnityEngine;
+using static NorviVan.PlatformInterface;
 using NorviVan.Achievements;
 using Steamworks;
 using System.Collections.Generic;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Expression;
+using static NorviVan.Expression;
 using NorviVan.Conversations;
 
 namespace NorviVan

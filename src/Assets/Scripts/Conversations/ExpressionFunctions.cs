@@ -1,5 +1,5 @@
 using UnityEngine;
-using Expression;
+using static NorviVan.Expression;
 using System.Collections.Generic;
 
 namespace NorviVan
@@ -144,7 +144,7 @@ namespace NorviVan
 			List = List.FindAll( ( T x ) =>
 			{
 				localContext.SetVar( "x", x );
-				return new Expression.Expression( condition ).EvalBool( localContext );
+				return new Expression( condition ).EvalBool( localContext );
 			} );
 
 			localContext.RemoveVar( "x" );
@@ -168,7 +168,7 @@ namespace NorviVan
 				{
 					localContext.SetVar( "x", x );
 					localContext.SetVar( "y", sortedList[i] );
-					if( new Expression.Expression( condition ).EvalBool( localContext ) )
+					if( new Expression( condition ).EvalBool( localContext ) )
 					{
 						sortedList.Insert( i, x );
 						added = true;
@@ -209,7 +209,7 @@ namespace NorviVan
 						localContext.SetVar( "x", x );
 						localContext.SetVar( "y", b );
 
-						if ( !( new Expression.Expression( condition ).EvalBool( localContext ) ) )
+						if ( !( new Expression( condition ).EvalBool( localContext ) ) )
 						{
 							isBest = false;
 							break;
@@ -225,7 +225,7 @@ namespace NorviVan
 						localContext.SetVar( "x", x );
 						localContext.SetVar( "y", y );
 
-						if ( !( new Expression.Expression( condition ).EvalBool( localContext ) ) )
+						if ( !( new Expression( condition ).EvalBool( localContext ) ) )
 						{
 							isBest = false;
 							break;
@@ -277,7 +277,7 @@ namespace NorviVan
 			foreach( var x in List )
 			{
 				localContext.SetVar( "x", x );
-				if( !( new Expression.Expression( condition ).EvalBool( localContext ) ) )
+				if( !( new Expression( condition ).EvalBool( localContext ) ) )
 					EvaluationResult = false;
 			}
 
@@ -291,7 +291,7 @@ namespace NorviVan
 			var localContext = ResolveContext( context );
 
 			localContext.SetVar( "x", Selected );
-			EvaluationResult = new Expression.Expression( condition ).EvalBool( localContext );
+			EvaluationResult = new Expression( condition ).EvalBool( localContext );
 
 			localContext.RemoveVar( "x" );
 

@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using System.Xml.Serialization;
-using NorviVan.ShaderScripts;
 using NorviVan.UI;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,4 +1,4 @@
-using Expression;
+using static NorviVan.Expression;
 using UnityEngine;
 
 namespace NorviVan

@@ -1,4 +1,5 @@
-using Expression;
+using System.Collections.Generic;
+using static NorviVan.Expression;
 
 namespace NorviVan
 {

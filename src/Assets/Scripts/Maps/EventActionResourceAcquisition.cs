@@ -3,10 +3,9 @@ using System.ComponentModel;
 using System.Xml.Serialization;
 using System.Linq;
 using System.Collections.Generic;
-using Reward;
+using static NorviVan.Reward;
 using UnityEngine;
 using UnityEngine.Localization.Tables;
-using static Reward.RewardUtils;
 
 namespace NorviVan
 {
@@ -27,7 +26,7 @@ namespace NorviVan
         public bool silent = false;
 
         [XmlElement("reward")]
-        public Reward.Reward[] awardResources = new Reward.Reward[0];
+        public Reward[] awardResources = new Reward[0];
 
         [DefaultValue(ResourceAcquisition.RewardMode.All)]
         public RewardMode rewardMode = RewardMode.All;

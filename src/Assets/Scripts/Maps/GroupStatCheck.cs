@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Xml.Serialization;
-using Reward;
+using static NorviVan.Reward;
 using UnityEngine;
 
 namespace NorviVan

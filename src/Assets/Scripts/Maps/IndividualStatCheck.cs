@@ -4,7 +4,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Xml.Serialization;
 using Debug = UnityEngine.Debug;
-using Reward;
+using static NorviVan.Reward;
 using UnityEngine;
 
 namespace NorviVan

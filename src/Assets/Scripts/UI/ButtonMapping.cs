@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Ixnenex;
 using Rewired;
 using Rewired.UI.ControlMapper;
 using TMPro;

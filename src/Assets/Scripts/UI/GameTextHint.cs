@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Ixnenex;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -8,7 +7,7 @@ using UnityEngine.Localization;
 using UnityEngine.Localization.Components;
 using UnityEngine.Localization.Settings;
 using UnityEngine.UI;
-using static ExtraNavigationSystem;
+using static NorviVan.UI.ExtraNavigationSystem;
 
 namespace NorviVan.UI
 {

@@ -1,4 +1,4 @@
-using Ixnenex;
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace NorviVan.UI

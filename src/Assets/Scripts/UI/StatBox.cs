@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Ixnenex;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -1,7 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Xml.Serialization;
-using Reward;
+using static NorviVan.Reward;
 using UnityEngine.Localization.Tables;
 
 namespace NorviVan

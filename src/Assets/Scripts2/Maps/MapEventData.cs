@@ -1,8 +1,9 @@
+using NorviVan.MapGraph;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Xml.Serialization;
-using Reward;
+using static NorviVan.Reward;
 
 namespace NorviVan
 {

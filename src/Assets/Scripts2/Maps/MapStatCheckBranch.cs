@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Xml.Serialization;
-using Reward;
+using static NorviVan.Reward;
 using UnityEngine;
 
 namespace NorviVan

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using NorviVan.Events;
 using System.Security.Cryptography;
 using UnityEngine;
 using UnityEngine.Localization.Settings;
@@ -9,7 +8,7 @@ using NorviVan.Memorabilia;
 using NorviVan.UI;
 using UnityEngine.Localization.Tables;
 using UnityEngine.Pool;
-using static CombatData;
+using static NorviVan.CombatData;
 using TMPro;
 using DG.Tweening;
 

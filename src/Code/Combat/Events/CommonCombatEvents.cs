@@ -3,6 +3,10 @@ using UnityEngine;
 
 namespace NorviVan
 {
+    public struct CombatStartEvent { }
+
+    public struct CombatSystemChanged { }
+
     public class OnCombatStart : CommonEventCallbackBinder<CombatStartEvent> { }
 
     public class UnitEvent

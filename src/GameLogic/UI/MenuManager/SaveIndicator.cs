@@ -1,6 +1,5 @@
 using UnityEngine;
 
-using WIP;
 
 namespace NorviVan.UI
 {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Xml.Serialization;
 using NorviVan;
-using Expression;
+using static NorviVan.Expression;
 using UnityEngine;
 
 namespace NorviVan

@@ -1,7 +1,7 @@
 using System;
 using System.Xml.Serialization;
 using NorviVan;
-using Expression;
+using static NorviVan.Expression;
 
 namespace NorviVan
 {

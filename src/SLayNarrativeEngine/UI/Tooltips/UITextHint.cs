@@ -1,5 +1,3 @@
-using Ixnenex;
-using Ixnenex.UI;
 
 using NorviVan;
 using NorviVan.UI;

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
-using Util = NorviVan.Util;
 
 namespace NorviVan
 {
@@ -1392,7 +1391,7 @@ namespace NorviVan
 
         public Expression.EvalContext ExpressionContext(AbilityInvocation call, CombatUnit currentTarget, Expression amount, bool readOnly)
         {
-            var evalContext = new Expression.EvalContext(null, null);
+            var evalContext = new Expression.EvalContext((Dictionary<string, object>)null, null);
             evalContext.SetVar("combat", this);
             evalContext.SetVar("call", call);
             // if 'call' references ability without amount, we shouldn't change it

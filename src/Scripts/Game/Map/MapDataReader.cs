@@ -2,7 +2,7 @@ using System.Xml.Serialization;
 using System.Xml;
 using NorviVan;
 using System.IO;
-using NorviVan.Expression;
+using static NorviVan.Expression;
 using System;
 using System.Collections.Generic;
 using NorviVan.Conversations;

@@ -1,5 +1,5 @@
 using NorviVan.UI;
-using Expression;
+using static NorviVan.Expression;
 using System;
 using System.Collections.Generic;
 using TMPro;

@@ -1,6 +1,7 @@
+using NorviVan.UI;
 using Cinemachine;
 using DG.Tweening;
-using Expression;
+using static NorviVan.Expression;
 using Febucci.UI;
 using System.Collections;
 using System.Collections.Generic;
@@ -710,7 +711,7 @@ namespace NorviVan
 
                 if (action.call.user?.side == unit.side) continue;
 
-                if (action.call.ability.type == AbilityType.Attack)
+                if (action.call.ability.type == CombatAbility.Type.Attack)
                 {
                     attackPreviewItems.Add(MakePreviewItem(action.call, unit));
                 }

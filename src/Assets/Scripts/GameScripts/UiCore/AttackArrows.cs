@@ -1,3 +1,4 @@
+using NorviVan.UI;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

@@ -1,4 +1,3 @@
-using NorviVan.Map.Components;
 using NorviVan.UI;
 using Rewired;
 using Rewired.UI.ControlMapper;

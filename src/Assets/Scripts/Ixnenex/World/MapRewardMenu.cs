@@ -7,11 +7,9 @@ using UnityEngine;
 using UnityEngine.Localization;
 using UnityEngine.UI;
 
-using NorviVan.Map.Components;
 using NorviVan.UI;
 using NorviVan.Memorabilia;
 
-using Util = NorviVan.Util;
 
 namespace NorviVan
 {

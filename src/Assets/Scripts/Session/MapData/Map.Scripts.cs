@@ -1,9 +1,9 @@
 using System;
 using System.Linq;
-using Expression;
+using System.Collections.Generic;
+using static NorviVan.Expression;
 using UnityEngine;
 using Random = UnityEngine.Random;
-using Text = Expression.Text;
 using NorviVan.Conversations;
 
 namespace NorviVan

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using NorviVan;
 using UnityEngine;
-using Expression;
+using static NorviVan.Expression;
 
 namespace NorviVan
 {

@@ -1,3 +1,4 @@
+using NorviVan.MapGraph;
 using NorviVan.UI;
 using DG.Tweening;
 using System;
