@@ -74,7 +74,7 @@ namespace DG.Tweening
 		}
 	}
 
-	public abstract class Tweener : Tween { }
+	public abstract class Tweener : Tween { internal abstract void SetFromCurrent(); }
 
 	public sealed class TweenerCore<T> : Tweener
 	{
@@ -101,7 +101,7 @@ namespace DG.Tweening
 			fromSet = true;
 			setter(startValue);
 		}
-		internal void SetFromCurrent()
+		internal override void SetFromCurrent()
 		{
 			var current = getter();
 			startValue = relative && add != null ? add(current, endValue) : endValue;
@@ -213,8 +213,8 @@ namespace DG.Tweening
 		public static T OnUpdate<T>(this T t, TweenCallback action) where T : Tween { t.onUpdate = action; return t; }
 		public static T OnStart<T>(this T t, TweenCallback action) where T : Tween { t.onStart = action; return t; }
 		public static T OnStepComplete<T>(this T t, TweenCallback action) where T : Tween { t.onStepComplete = action; return t; }
-		public static TweenerCore<T> From<T>(this TweenerCore<T> t) { t.SetFromCurrent(); return t; }
-		public static TweenerCore<T> From<T>(this TweenerCore<T> t, bool isRelative) { t.relative = isRelative; t.SetFromCurrent(); return t; }
+		public static T From<T>(this T t) where T : Tweener { t.SetFromCurrent(); return t; }
+		public static T From<T>(this T t, bool isRelative) where T : Tweener { t.relative = isRelative; t.SetFromCurrent(); return t; }
 		public static TweenerCore<T> From<T>(this TweenerCore<T> t, T fromValue, bool setImmediately = true, bool isRelative = false) { t.SetFrom(fromValue, isRelative); return t; }
 		public static TweenerCore<Color> From(this TweenerCore<Color> t, float fromAlpha, bool setImmediately = true, bool isRelative = false)
 		{
@@ -257,11 +257,13 @@ namespace DG.Tweening
 		public static bool IsComplete(this Tween t) => t != null && t.isComplete;
 		public static float Duration(this Tween t, bool includeLoops = true) => includeLoops ? t.FullDuration : t.duration;
 		public static YieldInstruction WaitForCompletion(this Tween t) => new WaitUntilDone(t);
-		sealed class WaitUntilDone : CustomYieldInstruction
+		sealed class WaitUntilDone : YieldInstruction, System.Collections.IEnumerator
 		{
 			readonly Tween tween;
 			public WaitUntilDone(Tween t) => tween = t;
-			public override bool keepWaiting => tween != null && !tween.killed && !tween.isComplete;
+			public object Current => null;
+			public bool MoveNext() => tween != null && !tween.killed && !tween.isComplete;
+			public void Reset() { }
 		}
 	}
 

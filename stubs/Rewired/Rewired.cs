@@ -48,7 +48,7 @@ namespace Rewired
 	public struct ControllerElementTarget { public ActionElementMap map; public ControllerElementTarget(ActionElementMap map) { this.map = map; } }
 	public struct ControllerTemplateElementTarget { public ControllerTemplateElement element { get; set; } public bool hasTarget => element != null; }
 
-	public class ControllerMap { public Controller controller; public Player player; public int categoryId; public bool enabled = true; }
+	public class ControllerMap { public Controller controller; public Player player; public int categoryId; public bool enabled = true; public ControllerType controllerType => controller.type; }
 	public class ActionElementMap
 	{
 		public int id, actionId, elementIdentifierId;
@@ -79,6 +79,10 @@ namespace Rewired
 		public void SetAxis(int action, float value) => axes[action] = value;
 		void Sync() { if (frame != Time.frameCount) { frame = Time.frameCount; down.Clear(); up.Clear(); } }
 
+		static int Id(string name) => ReInput.mapping.GetAction(name)?.id ?? -1;
+		public bool GetButton(string action) => GetButton(Id(action));
+		public bool GetButtonDown(string action) => GetButtonDown(Id(action));
+		public float GetAxis(string action) => GetAxis(Id(action));
 		public bool GetButton(int action) => held.Contains(action);
 		public bool GetButtonDown(int action) { Sync(); return down.Contains(action); }
 		public bool GetButtonUp(int action) { Sync(); return up.Contains(action); }
@@ -108,6 +112,7 @@ namespace Rewired
 			public Keyboard Keyboard => ReInput.controllers.Keyboard;
 			public int joystickCount => joysticks.Count;
 			public IList<Joystick> Joysticks => joysticks;
+			public bool ContainsController(Controller c) => c is Joystick j ? joysticks.Contains(j) : c != null;
 			public void AddController(Controller c, bool removeFromOtherPlayers) { if (c is Joystick j && !joysticks.Contains(j)) joysticks.Add(j); }
 			public Controller GetLastActiveController() => Keyboard;
 			public Controller GetController(ControllerType type, int id) => type == ControllerType.Mouse ? Mouse : type == ControllerType.Keyboard ? Keyboard : joysticks.Find(j => j.id == id);
@@ -199,6 +204,6 @@ namespace Rewired.UI.ControlMapper
 		public event Action ScreenOpenedEvent;
 		public bool isOpen { get; private set; }
 		public void Open() { isOpen = true; ScreenOpenedEvent?.Invoke(); }
-		public void Close(bool save) { isOpen = false; ScreenClosedEvent?.Invoke(); }
+		public void Close(bool immediate) { isOpen = false; ScreenClosedEvent?.Invoke(); }
 	}
 }

@@ -8,7 +8,7 @@ using System.Reflection;
 namespace UnityEngine
 {
 	public class YieldInstruction { }
-	public class CustomYieldInstruction : YieldInstruction, IEnumerator
+	public abstract class CustomYieldInstruction : IEnumerator
 	{
 		public virtual bool keepWaiting => false;
 		public object Current => null;
@@ -20,9 +20,19 @@ namespace UnityEngine
 	public sealed class WaitForFixedUpdate : YieldInstruction { }
 	public sealed class WaitForSecondsRealtime : CustomYieldInstruction
 	{
-		readonly double until;
-		public WaitForSecondsRealtime(float time) => until = Time.unscaledTime + time;
-		public override bool keepWaiting => Time.unscaledTime < until;
+		float until = -1;
+		public float waitTime { get; set; }
+		public WaitForSecondsRealtime(float time) => waitTime = time;
+		public override bool keepWaiting
+		{
+			get
+			{
+				if (until < 0) until = Time.unscaledTime + waitTime;
+				if (Time.unscaledTime < until) return true;
+				until = -1;
+				return false;
+			}
+		}
 	}
 	public sealed class WaitUntil : CustomYieldInstruction
 	{
