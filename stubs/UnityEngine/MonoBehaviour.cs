@@ -55,6 +55,7 @@ namespace UnityEngine
 		internal float waitUntilTime = -1;
 		internal Coroutine waitingFor;
 		internal AsyncOperation waitingOp;
+		internal int lastFrame = -1;
 
 		// Advances the coroutine by one step; false once it has finished.
 		internal bool Step()
@@ -96,7 +97,7 @@ namespace UnityEngine
 
 		public Coroutine StartCoroutine(IEnumerator routine)
 		{
-			var c = new Coroutine { owner = this };
+			var c = new Coroutine { owner = this, lastFrame = Time.frameCount };
 			c.stack.Push(routine);
 			if (c.Step()) coroutines.Add(c);
 			return c;
@@ -133,7 +134,11 @@ namespace UnityEngine
 			Message(phase);
 			if (phase == "Update")
 				foreach (var c in coroutines.ToArray())
-					if (!destroyed && isActiveAndEnabled && !c.Step()) coroutines.Remove(c);
+				{
+					if (destroyed || !isActiveAndEnabled || c.lastFrame == Time.frameCount) continue;
+					c.lastFrame = Time.frameCount;
+					if (!c.Step()) coroutines.Remove(c);
+				}
 		}
 	}
 

@@ -1,0 +1,74 @@
+// The start: what the Unity player does for this game, and no more. It points the persistent data path at the folder given,
+// serves content/ as the text assets Unity would have imported (through the game's own ResourceList and ResourceManager),
+// loads the first scene, lets the game's persistent objects come up through their own accessors, runs the game's console
+// on standard input with the frame loop, and quits through Application.Quit at end of input.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using CommandTerminal;
+using NorviVan;
+using UnityEngine;
+using UnityEngine.Localization.Settings;
+using UnityEngine.SceneManagement;
+
+static class Program
+{
+	static int Main(string[] args)
+	{
+		if (args.Length < 1)
+		{
+			Console.Error.WriteLine("usage: Player <data folder>");
+			return 2;
+		}
+		Directory.CreateDirectory(args[0]);
+		Application.persistentDataPath = Path.GetFullPath(args[0]);
+		Debug.sink = (type, text) => Console.WriteLine((type == LogType.Log ? "" : type + ": ") + text);
+		Terminal.Buffer.Logged += item => Console.WriteLine(item.type == TerminalLogType.Input ? "> " + item.message : item.message);
+
+		ServeContent(Path.Combine(AppContext.BaseDirectory, "content"));
+		SceneManager.LoadScene("MainMenu");
+		// The persistent objects of the first scene, created as the game creates them on first use.
+		SaveProcessor.instance.name = nameof(SaveProcessor);
+		Profile.getInstance();
+		Console.WriteLine($"Content: {GameData.instance.combatData.units.items.Count} units, {GameData.instance.combatData.abilities.items.Count} abilities");
+		FrameLoop.Step();
+
+		Terminal.Shell.RegisterCommands();
+		string line;
+		while ((line = Console.ReadLine()) != null)
+		{
+			if (line.Trim().Length == 0) continue;
+			Terminal.Run(line);
+			FrameLoop.RunUntil(() => false, 10);
+		}
+		Application.Quit();
+		FrameLoop.RunUntil(() => Application.hasQuit, 60 * 60);
+		return Application.hasQuit ? 0 : 1;
+	}
+
+	/// <summary>Serves every file under content/ as a text asset whose id is its path without the extension, kept across scene loads.</summary>
+	static void ServeContent(string root)
+	{
+		var folders = new List<ResourceList.AssetFolder<TextAsset>>();
+		foreach (var dir in Directory.GetFiles(root, "*", SearchOption.AllDirectories).GroupBy(Path.GetDirectoryName))
+		{
+			var folder = Path.GetRelativePath(root, dir.Key).Replace('\\', '/');
+			var assets = dir.Select(f => new TextAsset(File.ReadAllText(f)) { name = Path.GetFileNameWithoutExtension(f) }).ToArray();
+			folders.Add(new ResourceList.AssetFolder<TextAsset> { folder = folder, data = assets });
+		}
+		var list = ScriptableObject.CreateInstance<ResourceList>();
+		list.textAssets = folders.ToArray();
+		list.audioClips = new ResourceList.AssetFolder<AudioClip>[0];
+		list.prefabs = new ResourceList.AssetFolder<GameObject>[0];
+		list.sprites = new ResourceList.AssetFolderSprite[0];
+
+		var go = new GameObject("Resources");
+		go.AddComponent<ResourceManager>().fixedSources = new ScriptableResourceSource[] { list };
+		UnityEngine.Object.DontDestroyOnLoad(go);
+
+		var strings = Path.Combine(root, "Localization", "Strings.xml");
+		if (File.Exists(strings))
+			LocalizationSettings.StringDatabase.GetTable(LocalizationSettings.StringDatabase.DefaultTable).LoadXml(File.ReadAllText(strings));
+	}
+}
