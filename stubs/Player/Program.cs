@@ -12,7 +12,7 @@ using UnityEngine;
 using UnityEngine.Localization.Settings;
 using UnityEngine.SceneManagement;
 
-static class Program
+public static class Program
 {
 	static int Main(string[] args)
 	{
@@ -21,20 +21,9 @@ static class Program
 			Console.Error.WriteLine("usage: Player <data folder>");
 			return 2;
 		}
-		Directory.CreateDirectory(args[0]);
-		Application.persistentDataPath = Path.GetFullPath(args[0]);
 		Debug.sink = (type, text) => Console.WriteLine((type == LogType.Log ? "" : type + ": ") + text);
 		Terminal.Buffer.Logged += item => Console.WriteLine(item.type == TerminalLogType.Input ? "> " + item.message : item.message);
-
-		ServeContent(Path.Combine(AppContext.BaseDirectory, "content"));
-		SceneManager.LoadScene("MainMenu");
-		// The persistent objects of the first scene, created as the game creates them on first use.
-		SaveProcessor.instance.name = nameof(SaveProcessor);
-		Profile.getInstance();
-		Console.WriteLine($"Content: {GameData.instance.combatData.units.items.Count} units, {GameData.instance.combatData.abilities.items.Count} abilities");
-		FrameLoop.Step();
-
-		Terminal.Shell.RegisterCommands();
+		Start(args[0]);
 		string line;
 		while ((line = Console.ReadLine()) != null)
 		{
@@ -42,9 +31,29 @@ static class Program
 			Terminal.Run(line);
 			FrameLoop.RunUntil(() => false, 10);
 		}
+		return Quit() ? 0 : 1;
+	}
+
+	/// <summary>Starts the game on a data folder: content served, first scene loaded, persistent objects up, console ready.</summary>
+	public static void Start(string dataFolder)
+	{
+		Directory.CreateDirectory(dataFolder);
+		Application.persistentDataPath = Path.GetFullPath(dataFolder);
+		ServeContent(Path.Combine(AppContext.BaseDirectory, "content"));
+		SceneManager.LoadScene("MainMenu");
+		// The persistent objects of the first scene, created as the game creates them on first use.
+		SaveProcessor.instance.name = nameof(SaveProcessor);
+		Profile.getInstance();
+		Debug.Log($"Content: {GameData.instance.combatData.units.items.Count} units, {GameData.instance.combatData.abilities.items.Count} abilities");
+		FrameLoop.Step();
+		Terminal.Shell.RegisterCommands();
+	}
+
+	/// <summary>Quits through Application.Quit and runs frames until the game's quit handling lets it go.</summary>
+	public static bool Quit()
+	{
 		Application.Quit();
-		FrameLoop.RunUntil(() => Application.hasQuit, 60 * 60);
-		return Application.hasQuit ? 0 : 1;
+		return FrameLoop.RunUntil(() => Application.hasQuit, 60 * 60);
 	}
 
 	/// <summary>Serves every file under content/ as a text asset whose id is its path without the extension, kept across scene loads.</summary>
