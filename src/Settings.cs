@@ -81,6 +81,14 @@ public class Settings : MusicHandler.MusicInterface, IIxnenexSerializable
 		writer.Write(allEffectsGroup);
 	}
 
+	public void WriteWithVersion(BinaryWriter writer)
+	{
+		writer.Write(ProfileData.CURRENT_SAVE_FILE_VERSION);
+		Write(writer);
+	}
+
+	public void ReadWithWithVersion(BinaryReader reader) => Read(reader, reader.ReadInt32());
+
 	public void Read(BinaryReader reader, int version)
 	{
 		// Input mode

@@ -8,9 +8,11 @@ using System.IO;
 namespace NorviVan
 {
 	//Merging method for PluginObject
-	class PluginObjectExtra
+	static class PluginObjectExtra
 	{
-		static internal T[] MergeCollection<T>(T[] existing, T[] additional, string name, Dictionary<string, T> mapping = null) where T : PluginObject
+		static internal void AddSource(this PluginObject obj, PluginObjSourceItem s) => obj.AddSource(s);
+
+		static internal T[] MergeCollection<T>(this T[] existing, T[] additional, string name, Dictionary<string, T> mapping = null) where T : PluginObject
 		{
 			if (additional == null)
 				return existing;

@@ -193,6 +193,12 @@ namespace NorviVan
             writer.WriteSerializableArray(lastCombatStats.ToArray(), false);
         }
 
+        public void WriteWithVersion(BinaryWriter writer)
+        {
+            writer.Write(ProfileData.CURRENT_SAVE_FILE_VERSION);
+            Write(writer);
+        }
+
         public SaveDescription MakeSaveDescription()
         {
             SaveDescription des;

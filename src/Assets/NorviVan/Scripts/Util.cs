@@ -316,6 +316,17 @@ public static class Util
             : list[UnityEngine.Random.Range(0, list.Count)];
     }
 
+    public static T GetRandom<T>(this IReadOnlyList<T> list)
+    {
+        return RandomElement(list, default);
+    }
+
+    // Copy of the array with each element cloned; null stays null.
+    public static T[] CloneArrayConent<T>(T[] array) where T : ICloneable
+    {
+        return array == null ? null : Array.ConvertAll(array, item => (T)item?.Clone());
+    }
+
     [Conditional("UNITY_EDITOR")]
     public static void DebugLog(string str)
     {

@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace NorviVan
 {
-	public class CampaignRules : PluginObjectDefault, IMergablePluginObject
+	public class CampaignRules : PluginObjectDefault, IMergablePluginObject, IIxnenexSerializable
 	{
 		public string baseCampaign;
 

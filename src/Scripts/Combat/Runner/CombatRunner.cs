@@ -153,6 +153,19 @@ namespace NorviVan
             abilityHandlers.Add(name, handler);
         }
 
+        // Methods of o marked with TAttr (static ones if o is a Type), under the attribute's name or else the method's.
+        IEnumerable<(string name, THandler handler)> GetHandlers<THandler, TAttr>(object o) where THandler : Delegate where TAttr : CallbackAttributeBase
+        {
+            var type = o as Type ?? o.GetType();
+            var flags = System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | (o is Type ? System.Reflection.BindingFlags.Static : System.Reflection.BindingFlags.Instance);
+            foreach (var m in type.GetMethods(flags))
+            {
+                var attr = (TAttr)Attribute.GetCustomAttribute(m, typeof(TAttr));
+                if (attr != null)
+                    yield return (string.IsNullOrEmpty(attr.name) ? m.Name : attr.name, (THandler)(o is Type ? m.CreateDelegate(typeof(THandler)) : m.CreateDelegate(typeof(THandler), o)));
+            }
+        }
+
         public void AddAbilityHandlers(object o)
         {
             foreach (var (name, handler) in this.GetHandlers<AbilityHandler, AbilityHandlerAttribute>(o))
