@@ -2055,7 +2055,7 @@ namespace NorviVan
             }
         }
 
-        public bool EvalBool(Expression.EvalContext data, bool errorValue, bool enableWarnings = false)
+        public bool EvalBool(Expression.EvalContext data, bool errorValue = false, bool enableWarnings = false)
         {
             try
             {

@@ -475,15 +475,15 @@ namespace NorviVan.UI
 
 					if (common != null)
 					{
-						if (visual.endType == StatusEffectTimelineVisuals.EndType.Forever && common.reduce == StatusEffectConfig.ReduceType.Tick && common.removeOn0)
+						if (visual.endType == StatusEffectTimelineVisuals.EndType.Auto && common.reduce == StatusEffectConfig.ReduceType.Tick && common.removeOn0)
 						{
 							//simple linear case
 							stopTick = combat.CurrentTick + effect.Amount;
 
-							if (visual.position == StatusEffectTimelineVisuals.Position.Automatic)
+							if (visual.position == StatusEffectTimelineVisuals.Position.Auto)
 								pos = StatusEffectTimelineVisuals.Position.OnAmountEnd;
 						}
-						else if (visual.endType == StatusEffectTimelineVisuals.EndType.Forever && common.reduce == StatusEffectConfig.ReduceType.Custom && common.removeOn0)
+						else if (visual.endType == StatusEffectTimelineVisuals.EndType.Auto && common.reduce == StatusEffectConfig.ReduceType.Custom && common.removeOn0)
 						{
 							//very crude approximation for infinite but looped periodic effects
 							if (onTIck != null)
@@ -521,7 +521,7 @@ namespace NorviVan.UI
 
 									stopTick = combat.CurrentTick + effect.Amount * onTickInterval - offsetFromSynced;
 									
-									if (pos == StatusEffectTimelineVisuals.Position.Automatic)
+									if (pos == StatusEffectTimelineVisuals.Position.Auto)
 										pos = StatusEffectTimelineVisuals.Position.OnAmountEnd;
 								}
 							}
@@ -529,7 +529,7 @@ namespace NorviVan.UI
 					}
 
 					//We have a simple linear reducing effect, show it as a single point
-					if (pos == StatusEffectTimelineVisuals.Position.Automatic && stopTick > 0)
+					if (pos == StatusEffectTimelineVisuals.Position.Auto && stopTick > 0)
 					{
 						pos = StatusEffectTimelineVisuals.Position.OnAmountEnd;
 					}
@@ -542,7 +542,7 @@ namespace NorviVan.UI
 						output.Add(mark);
 					}
 
-					if (pos == StatusEffectTimelineVisuals.Position.Automatic && onTIck != null)
+					if (pos == StatusEffectTimelineVisuals.Position.Auto && onTIck != null)
 					{
 						pos = StatusEffectTimelineVisuals.Position.OnTick;
 					}

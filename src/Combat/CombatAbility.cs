@@ -174,7 +174,7 @@ public class CombatAbility : PluginObjectDefault {
         }
     }
     public void ApplyDefaults() {
-        if (this.targets == AllowedTargets.None) {
+        if (this.targets == AllowedTargets.Default) {
             if (TargetEnemyDefault(this.type)) {
                 this.targets = AllowedTargets.Enemy;
             } else if (TargetFriendylDefault(this.type)) {

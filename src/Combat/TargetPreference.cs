@@ -7,6 +7,7 @@ namespace NorviVan {
         MinHealthP,
         MinScore,
         MaxScore,
+        Enemy,
     }
 
 

@@ -13,7 +13,9 @@ namespace NorviVan {
         TargetDown = TargetRelBase | 1 << 3,
         TargetVertical = TargetUp | TargetDown,
         TargetHorizontal = TargetAndBehind | TargetFront,
-        Target4Sides = TargetVertical | TargetHorizontal
+        Target4Sides = TargetVertical | TargetHorizontal,
+        Self = 1 << 6,
+        Auto = 1 << 7
     }
 
 

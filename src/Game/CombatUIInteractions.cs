@@ -108,6 +108,7 @@ namespace NorviVan.UI
             AbilitySelction = 1 << 1,
             SelectTargetReq = 1 << 2,
             AbilityDescription = 1 << 3,
+            CommandReference = 1 << 4,
         }
 
         Vector2Int gridSelectionPosition;
@@ -1093,7 +1094,7 @@ namespace NorviVan.UI
             }
         }
 
-        public bool SummonTeamMember(bool manual, Action<bool> onDone = null)
+        public bool SummonTeamMember(bool manual = true, Action<bool> onDone = null)
         {
             UiCombatRun run = uiRunner.runner;
 
@@ -1160,7 +1161,7 @@ namespace NorviVan.UI
         void OnCombatEnded(object o, CombatEndedEvent ev)
         {
 
-            MusicHandler.currentHandler.FadeOutMusic(duration: 0.25f);
+            MusicHandler.currentHandler.FadeOutMusic(fadeOutTime: 0.25f);
 
             if (ev.result.type == NorviVan.CombatRunner.CombatResultType.Win)
             {

@@ -252,7 +252,7 @@ namespace NorviVan
                     move.ability = runner.data.AbilityById.GetValueOrDefault(c.action);
 
                     TargetPreference pref = TargetPreference.Random;
-                    if (c.preferredTarget != TargetPreference.None)
+                    if (c.preferredTarget != TargetPreference.Default)
                     {
                         pref = c.preferredTarget;
                     }
@@ -362,7 +362,7 @@ namespace NorviVan
                 loopFailResult.ability = runner.data.AbilityById.GetValueOrDefault(choiceByAi.action);
 
                 TargetPreference pref = TargetPreference.Random;
-                if(choiceByAi.preferredTarget != TargetPreference.None)
+                if(choiceByAi.preferredTarget != TargetPreference.Default)
                 {
                     pref = choiceByAi.preferredTarget;
                 }
@@ -407,7 +407,7 @@ namespace NorviVan
             public int nextState = -1;
 
             [XmlAttribute]
-            public TargetPreference preferredTarget = TargetPreference.None;
+            public TargetPreference preferredTarget = TargetPreference.Default;
 
             [XmlIgnore]
             public Expression preferredTargetScore;

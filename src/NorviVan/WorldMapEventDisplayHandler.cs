@@ -267,7 +267,7 @@ namespace NorviVan
                         const bool logDependencies = true;
 
                         if (subEvent.condition != null &&
-                            !subEvent.condition.EvalBool(evalContext, throwErrors: false, logDependencies))
+                            !subEvent.condition.EvalBool(evalContext, errorValue: false, logDependencies))
                         {
                             eventStackItem.progress++;
                         }
@@ -764,7 +764,7 @@ namespace NorviVan
             {
                 bool logDependencies = true;
                 var evalContext = SessionRuntime.instance.ExpressionContext;
-                if (!refEvent.condition.EvalBool(evalContext, throwErrors: false, logDependencies))
+                if (!refEvent.condition.EvalBool(evalContext, errorValue: false, logDependencies))
                 {
                     FinishNodeInteraction(session, mapData, mapNode);
                     return;

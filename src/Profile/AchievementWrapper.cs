@@ -44,7 +44,7 @@ namespace NorviVan.Achievements
             if (conf.max>0)
             {
                 var before = prog.count;
-                if (conf.change == AchievementConfig.ChangeForAchievement.IncrementValue)
+                if (conf.change == ChangeType.Add)
                 {
                     prog.count = Math.Clamp(prog.count +count, 0, conf.max);
                 }

@@ -122,7 +122,7 @@ namespace NorviVan {
 			if (config == null) {
 				return new CombatAnimationHandle((EffectAnimationBase)null);
 			}
-			var result = new CombatAnimationHandle(fromProjectile: true);
+			var result = new CombatAnimationHandle(manual: true);
 			GameObject projectile = null;
 
 			if (config.sprite != null) {
@@ -140,7 +140,7 @@ namespace NorviVan {
 
 			var sequence = DOTween.Sequence();
 			switch (config.trajectory) {
-				case ProjectileIO.Trajectory.Linear: {
+				case ProjectileIO.Trajectory.Line: {
 					sequence.Join(projectile.transform.DOMove(targetPos, config.time).SetEase(Ease.Linear));
 					break;
 				}

@@ -548,7 +548,7 @@ public abstract class CommonEventCallbackBinder<T> : CombatEventCallbacks {
                 
 
 
-                runner.StartCombatCoroutine(runner.RunEffects(this.effects, call, amountx, call.currentTarget, context).GetEnumerator(), caster: current);
+                runner.StartCombatCoroutine(runner.RunEffects(this.effects, call, amountx, call.currentTarget, context).GetEnumerator(), unit: current);
             }, this.priority);
         unregisterOutput.Add(new ListenerHolder<T>(handler));
     }

@@ -142,7 +142,7 @@ namespace NorviVan
             RefreshAbilityCodex();
         }
 
-        public void SetGlobalArtifactAmount(StatusEffectConfig config, long amount, bool emitEvents)
+        public void SetGlobalArtifactAmount(StatusEffectConfig config, long amount, bool emitEvents = true)
         { 
             var result = SetGlobalAmount(globalEffects, config, amount, emitEvents);
             // cleanup

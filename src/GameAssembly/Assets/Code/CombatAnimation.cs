@@ -111,7 +111,7 @@ public abstract class AbilityEffect
 	protected CombatUnit UnitFromPos(AbilityInvocation call, CombatAnimationPosition target)
 	{
 		CombatUnit t = call.currentTarget;
-		if (target == CombatAnimationPosition.User) {
+		if (target == CombatAnimationPosition.Source) {
 			t = call.user;
 		}
 		return t;
@@ -131,7 +131,7 @@ public abstract class AbilityEffect
 		}
 		else {
 			if (side != CombatAnimationPosition.Default) {
-				if (side == CombatAnimationPosition.User) {
+				if (side == CombatAnimationPosition.Source) {
 					target = call.user;
 				} else {
 					target = call.currentTarget;

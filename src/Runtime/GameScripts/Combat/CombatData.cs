@@ -205,6 +205,7 @@ public class CombatData
             Player,
             Enemy,
             Global,
+            Token,
         }
         [XmlText]
         public string id;

@@ -57,6 +57,7 @@ namespace NorviVan
             None,
             Starting,
             WaitingMove,
+            Constructed,
             DoingMove,
             MoveFinished,
 
@@ -94,6 +95,8 @@ namespace NorviVan
         public const int ROWS = 2;
         public const int COLS = 2;
         public const int CELLS = 4;
+        public const int playerSize = ROWS;
+        public const int playerRows = COLS;
 
         public readonly int PLAYER_SIDE = 0;
         public int ENEMY_SIDE => 1 - PLAYER_SIDE;
@@ -549,7 +552,7 @@ namespace NorviVan
         }
 
 
-        public TimelineEvent StartCombatCoroutine(IEnumerator<AsyncFuncResult> func, CombatUnit unit, AbilityInvocation call = null, int extraDelay = -1, CombatAnimationHandle finishedHandle = null)
+        public TimelineEvent StartCombatCoroutine(IEnumerator<AsyncFuncResult> func, CombatUnit unit = null, AbilityInvocation call = null, int extraDelay = -1, CombatAnimationHandle finishedHandle = null)
         {
             TimelineEvent ev = new TimelineEvent(func, unit);
             ev.call = call;
@@ -1200,7 +1203,7 @@ namespace NorviVan
         {
             if (targets != null)
             {
-                if (ability.targetingType == TargetingType.Unset ||
+                if (ability.targetingType == TargetingType.Multiple ||
                     ability.targetingType == TargetingType.All ||
                     ability.targetingType == TargetingType.Random)
                 {
@@ -1351,7 +1354,7 @@ namespace NorviVan
         }
         public bool NeedManualTargeting(CombatUnit source, CombatAbility ability)
         {
-            if (ability.targetingType == TargetingType.Unset)
+            if (ability.targetingType == TargetingType.Multiple)
             {
                 var amount = ability.targetAmount.Int(this.ExpressionContext(new AbilityInvocation(ability, source, null), true));
                 return true;
@@ -1378,7 +1381,7 @@ namespace NorviVan
             return false;
         }
 
-        public Expression.EvalContext ExpressionContext(AbilityInvocation call, bool readOnly)
+        public Expression.EvalContext ExpressionContext(AbilityInvocation call, bool readOnly = false)
         {
             Expression amountOverride = call?.ability?.amount;
             var ctx2 = ExpressionContext(call, call?.currentTarget, amountOverride, readOnly);
@@ -1664,7 +1667,7 @@ namespace NorviVan
             return new CombatAnimationHandle((EffectAnimationBase)null);
         }
 
-        public virtual CombatAnimationHandle DoEffect(string name, Expression amount, AbilityInvocation call, CombatUnit target, Expression.EvalContext context)
+        public virtual CombatAnimationHandle DoEffect(string name, Expression amount, AbilityInvocation call, CombatUnit target, Expression.EvalContext context = null)
         {
             SomethingInterestingHappened();
             if (!data.EffectById.TryGetValue(name, out var effectGroup))
@@ -1983,7 +1986,7 @@ namespace NorviVan
         public CombatAnimationHandle RunEffectsAsAnimationHandle(List<AbilityEffect> effects, AbilityInvocation call, Expression amount, CombatUnit target, Expression.EvalContext context = null)
         {
             var handle = this.RunEffects(effects, call, amount, target, context: context);
-            var handleWait = new CombatAnimationHandle(looping:true);
+            var handleWait = new CombatAnimationHandle(manual:true);
             StartCombatCoroutine(handle.GetEnumerator(), null, call, -1, handleWait);
             return handleWait;
         }
@@ -2061,7 +2064,7 @@ namespace NorviVan
         }
 
 
-        public void HealUnit(CombatUnit unit, int amount, AbilityInvocation call)
+        public void HealUnit(CombatUnit unit, int amount, AbilityInvocation call = null)
         {
             if (unit == null || !unit.Alive || unit == placeholderUnit)
             {
@@ -2245,7 +2248,7 @@ namespace NorviVan
             var unit = SpawnUnit(setup.typeID, side, setup.position, false);
             if (unit != null)
             {
-                if (setup.aiControl != CombatUnitSetup.AiControl.Unset)
+                if (setup.aiControl != CombatUnitSetup.AiControl.Auto)
                 {
                     unit.aiEnabled = setup.aiControl == CombatUnitSetup.AiControl.True;
                 } else

@@ -635,7 +635,7 @@ namespace NorviVan
             var ability = combatUI.runner.data.AbilityById[call.ability.id];
             var previewInvocation = call.CopyBase();
             previewInvocation.currentTarget = currentTarget;
-            var context = combatUI.runner.ExpressionContext(previewInvocation);
+            var context = combatUI.runner.ExpressionContext(previewInvocation, true);
             context.SetVar("TARGET", currentTarget);
             context.SetVar("PREVIEW", 1);
 
@@ -707,7 +707,7 @@ namespace NorviVan
                 if (action.call.ability.targets == AllowedTargets.Self) continue;
                 if (action.call.ability is null || action.call.ability.tags.Contains("Helper")) continue;
 
-                if (action.call.progress >= AbilityInvocation.Progress.Ending) continue;
+                if (action.call.progress >= AbilityInvocation.Progress.AttackHit) continue;
 
                 if (action.call.user?.side == unit.side) continue;
 

@@ -65,7 +65,7 @@ namespace NorviVan
             List<TimelineShiftEntry> itemsToModify = new List<TimelineShiftEntry>();
             foreach (var VARIABLE in runner.Timeline)
             {
-                if (VARIABLE.Value.type == TimelineEvent.Type.Turn || VARIABLE.Value.type == TimelineEvent.Type.Coroutine)
+                if (VARIABLE.Value.type == TimelineEvent.Type.UnitTurn || VARIABLE.Value.type == TimelineEvent.Type.Coroutine)
                 {
                     itemsToModify.Add(new()
                     {
@@ -146,7 +146,7 @@ namespace NorviVan
             List<TimelineShiftEntry> itemsToModify = new List<TimelineShiftEntry>();
             foreach (var VARIABLE in runner.Timeline)
             {
-                if (VARIABLE.Value.type == TimelineEvent.Type.Turn || VARIABLE.Value.type == TimelineEvent.Type.Coroutine)
+                if (VARIABLE.Value.type == TimelineEvent.Type.UnitTurn || VARIABLE.Value.type == TimelineEvent.Type.Coroutine)
                 {
                     if (call.targets.Contains(VARIABLE.Value.unit))
                     {
@@ -614,7 +614,7 @@ namespace NorviVan
                     continue;
                 }
 
-                if (ev.type != TimelineEvent.Type.Turn)
+                if (ev.type != TimelineEvent.Type.UnitTurn)
                 {
                     continue;
                 }

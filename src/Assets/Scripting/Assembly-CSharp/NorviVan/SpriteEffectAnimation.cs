@@ -24,7 +24,7 @@ namespace NorviVan
 		{
 			if (spriteAnimation != null)
 			{
-				spriteAnimation.Stop(hideAtEnd: true);
+				spriteAnimation.Stop(finalize: true);
 			}
 		}
 

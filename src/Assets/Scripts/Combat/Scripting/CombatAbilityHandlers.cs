@@ -361,7 +361,7 @@ namespace NorviVan
 				var (moment, ev) = (kvPair.Key, kvPair.Value);
 				if (ev.unit == target)
 				{
-					if (ev.type == TimelineEvent.Type.TurnStart || ev.type == TimelineEvent.Type.Coroutine)
+					if (ev.type == TimelineEvent.Type.UnitTurn || ev.type == TimelineEvent.Type.Coroutine)
 					{
 						if (moment.tick > runner.CurrentTick || amount >= 0)
 						{
@@ -402,7 +402,7 @@ namespace NorviVan
 			{
 				return;
 			}
-			runner.DoMove(target, name, amountExpression: new Expression(amount));
+			runner.DoMove(target, name, amountOverride: new Expression(amount));
 		}
 		[AbilityGameplayHandler("")]
 		public static void ScheduleAbility(AbilityInvocation use, CombatRunner runner, string name, long amount, CombatUnit target)
@@ -411,18 +411,18 @@ namespace NorviVan
 			{
 				return;
 			}
-			runner.DoMove(target, name, delay: 0);
+			runner.DoMove(target, name, extraDelay: 0);
 		}
 
 		[AbilityGameplayHandler("")]
 		public static void RedirectTargetsVersusTargetToSelf(AbilityInvocation use, CombatRunner runner, string name, long amount, CombatUnit target)
 		{
-			CombatScriptExtra.RedirectTargetsVersusTargetToSelf(runner, use.user, target, preErrorReason:null);
+			CombatScriptExtra.RedirectTargetsVersusTargetToSelf(runner, use.user, target, filters:null);
 		}
 		[AbilityGameplayHandler("")]
 		public static void RedirectTargetsToSelf(AbilityInvocation use, CombatRunner runner, string name, long amount, CombatUnit target)
 		{
-			CombatScriptExtra.RedirectTargetsToSelf(runner, use.user, target, preErrorReason:null);
+			CombatScriptExtra.RedirectTargetsToSelf(runner, use.user, target, filters:null);
 		}
 		[AbilityGameplayHandler("")]
 		public static void RedirectAllToTarget(AbilityInvocation use, CombatRunner runner, string name, long amount, CombatUnit target)
@@ -436,7 +436,7 @@ namespace NorviVan
 			{
 				if (unit.side == targetUnit.side)
 				{
-					CombatScriptExtra.RedirectTargetsVersusTargetToSelf(runner, targetUnit, unit, preErrorReason:null);
+					CombatScriptExtra.RedirectTargetsVersusTargetToSelf(runner, targetUnit, unit, filters:null);
 				}
 			}
 		}
@@ -564,7 +564,7 @@ namespace NorviVan
 			int spawnSide = targetUnit.side;
 			if (runner.HasEmptySpot(spawnSide))
 			{
-				var unit = runner.SpawnUnit(name, spawnSide, delay: (int)amount);
+				var unit = runner.SpawnUnit(name, spawnSide, firstTurnDelay: (int)amount);
 				unit?.ui?.ArriveAnimation();
 			}
 		}

@@ -35,7 +35,7 @@ internal static class ExpressionSimplifier
         Node Alt; // it's like an alt: +Dex or -Dex but can't be multiplied etc
         if (amount.Root is Binop binopMul)
         {
-            if (binopMul.ExpressionType == Binop.Type.Plus)
+            if (binopMul.ExpressionType == Binop.Type.Add)
             {
                 Alt = binopMul.left as VariableExpr;
                 if (Alt != null)

@@ -11,8 +11,10 @@ namespace NorviVan
     {
         public enum ValidationAmount {
             None,
+            Schema,
             Partial,
             Full,
+            Runtime,
             Strict
         }
 
@@ -118,8 +120,8 @@ namespace NorviVan
                             }
 
                             switch(b.type) {
-                                case Expression.Binop.Type.EQ:
-                                case Expression.Binop.Type.NE: {
+                                case Expression.Binop.Type.Eq:
+                                case Expression.Binop.Type.InEq: {
                                     if(left.type.IsEnum && right.type.IsEnum && left.type != right.type) {
                                         result.Warn($"Comparing incompatible enum values {left.type} {right.type} in '{b.ToString()}'", context);
                                     }
@@ -140,12 +142,12 @@ namespace NorviVan
                         
                         Debug.Assert(left.category == Expression.Value.Type.Float, $"Expected float but found category {left.category} in {b}. @{context}");
                         switch(b.type) {
-                            case Expression.Binop.Type.EQ:
-                            case Expression.Binop.Type.NE:
-                            case Expression.Binop.Type.LT:
-                            case Expression.Binop.Type.LE:
-                            case Expression.Binop.Type.GT:
-                            case Expression.Binop.Type.GE:
+                            case Expression.Binop.Type.Eq:
+                            case Expression.Binop.Type.InEq:
+                            case Expression.Binop.Type.Lt:
+                            case Expression.Binop.Type.Le:
+                            case Expression.Binop.Type.Gt:
+                            case Expression.Binop.Type.Ge:
                                 return new ExprValueState{category=Expression.Value.Type.Integer};
                             default:
                                 return new ExprValueState{category=Expression.Value.Type.Float};
