@@ -93,6 +93,20 @@ namespace NorviVan.RewiredConsts {
 
         [ActionIdFieldInfo(categoryName = "Combat", friendlyName = "View status effects")]
         public const int ViewStatusEffects = 42;
+
+        [ActionIdFieldInfo(categoryName = "Map", friendlyName = "Force path")]
+        public const int MapForcePath = 43;
+        [ActionIdFieldInfo(categoryName = "Map", friendlyName = "Map stick X")]
+        public const int MapStickX = 44;
+        [ActionIdFieldInfo(categoryName = "Map", friendlyName = "Map stick Y")]
+        public const int MapStickY = 45;
+
+        [ActionIdFieldInfo(categoryName = "UI", friendlyName = "Focus combat action")]
+        public const int FocusCombatAction = 46;
+        [ActionIdFieldInfo(categoryName = "UI", friendlyName = "Focus move horizontal")]
+        public const int FocusMoveHorizontal = 47;
+        [ActionIdFieldInfo(categoryName = "UI", friendlyName = "Focus move vertical")]
+        public const int FocusMoveVertical = 48;
     }
 
     public static class Category {

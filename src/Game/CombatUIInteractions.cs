@@ -439,7 +439,7 @@ namespace NorviVan.UI
             }
 
             // HACK: If gamepad is inhering and not actively selection something, release focus
-            if (!player.GetButton(CombatInput.TARGETING) &&
+            if (!player.GetButton(RewiredConsts.Action.InspectUnits) &&
                 !selectionActive)
             {
                 gridSelectionActive = false;
@@ -661,23 +661,23 @@ namespace NorviVan.UI
         {
             var currentUnit = uiRunner.runner.UnitWithCurrentTurn();
             int toUse = -1;
-            if (player.GetButtonDown(CombatInput.ABILITY_1))
+            if (player.GetButtonDown(RewiredConsts.Action.Ability1))
             {
                 toUse = 0;
             }
-            else if (player.GetButtonDown(CombatInput.ABILITY_2))
+            else if (player.GetButtonDown(RewiredConsts.Action.Ability2))
             {
                 toUse = 1;
             }
-            else if (player.GetButtonDown(CombatInput.ABILITY_3))
+            else if (player.GetButtonDown(RewiredConsts.Action.Ability3))
             {
                 toUse = 2;
             }
-            else if (player.GetButtonDown(CombatInput.ABILITY_4))
+            else if (player.GetButtonDown(RewiredConsts.Action.Ability4))
             {
                 toUse = 3;
             }
-            else if (player.GetButtonDown(CombatInput.ABILITY_5))
+            else if (player.GetButtonDown(RewiredConsts.Action.Ability5))
             {
                 toUse = 4;
             }
@@ -688,7 +688,7 @@ namespace NorviVan.UI
                 return;
             }
 
-            if (player.GetButtonDown(CombatInput.OTHER_ACTIONS))
+            if (player.GetButtonDown(RewiredConsts.Action.OtherActions))
             {
                 moveSelectionUI.ToggleOtherActionMenu();
             }
@@ -735,11 +735,11 @@ namespace NorviVan.UI
             }
 
             var extraNavigationSytem = SceneSingleton<ExtraNavigationSystem>.instance;
-            extraNavigationSytem.CheckExtraNav(1, Command.ShoulderLeft);
-            extraNavigationSytem.CheckExtraNav(2, Command.ShoulderRight);
-            extraNavigationSytem.CheckExtraNav(3, Command.Touchpad);
+            extraNavigationSytem.CheckExtraNav(1, RewiredConsts.Action.InspectTrinkets);
+            extraNavigationSytem.CheckExtraNav(2, RewiredConsts.Action.InspectTimeline);
+            extraNavigationSytem.CheckExtraNav(3, RewiredConsts.Action.InspectAbility);
             
-            if (player.GetButtonDown(CombatInput.TARGETING))
+            if (player.GetButtonDown(RewiredConsts.Action.InspectUnits))
             {
                 if (selectionActive && gridSelectionActive)
                 {
@@ -751,7 +751,7 @@ namespace NorviVan.UI
                 }
                 GridCursorMove(true, !gridSelectionActive);
             }
-            if (player.GetButton(CombatInput.TARGETING) && !extraNavigationSytem.Active)
+            if (player.GetButton(RewiredConsts.Action.InspectUnits) && !extraNavigationSytem.Active)
             {
                 GridCursorMove(true);
 
@@ -761,7 +761,7 @@ namespace NorviVan.UI
                 if (!extraNavigationSytem.Active)
                     GridCursorMove(false);
 
-                if (player.GetButtonDown(CombatInput.CONFIRM) && gridSelectionActive)
+                if (player.GetButtonDown(RewiredConsts.Action.UISubmit) && gridSelectionActive)
                 {
                     var unit = GridXyToUnit(gridSelectionPosition);
                     if (unit != null)
@@ -770,7 +770,7 @@ namespace NorviVan.UI
                     }
                 }
             }
-            if (player.GetButtonUp(CombatInput.TARGETING))
+            if (player.GetButtonUp(RewiredConsts.Action.InspectUnits))
             {
                 if (gridSelectionUnitBackup != null && runner.units.Contains(gridSelectionUnitBackup) && gridSelectionUnitBackup.Alive)
                 {
@@ -804,14 +804,14 @@ namespace NorviVan.UI
                 }
             }
 
-            if (player.GetButtonDown(CombatInput.STATUS_DETAILS))
+            if (player.GetButtonDown(RewiredConsts.Action.ViewStatusEffects))
             {
                 if (lastHoveredUnit != null && lastHoveredUnit.Alive)
                 {
                     ShowStatusEffectGroup(lastHoveredUnit);
                 }
             }
-            if (player.GetButtonUp(CombatInput.STATUS_DETAILS))
+            if (player.GetButtonUp(RewiredConsts.Action.ViewStatusEffects))
             {
                 HideStatusEffectGroup();
             }
@@ -830,22 +830,22 @@ namespace NorviVan.UI
         {
             var offset = Vector2Int.zero;
 
-            var axes = player.GetAxis2D(CombatInput.MOVE_X, CombatInput.MOVE_Y);
+            var axes = player.GetAxis2D(RewiredConsts.Action.UIHorizontal, RewiredConsts.Action.UIVertical);
 
             bool horizontalAxis = Math.Abs(axes.x) > Math.Abs(axes.y);
-            if (player.GetButtonRepeating(CombatInput.MOVE_X) && horizontalAxis)
+            if (player.GetButtonRepeating(RewiredConsts.Action.UIHorizontal) && horizontalAxis)
             {
                 offset = Vector2Int.right;
             }
-            if (player.GetNegativeButtonRepeating(CombatInput.MOVE_X) && horizontalAxis)
+            if (player.GetNegativeButtonRepeating(RewiredConsts.Action.UIHorizontal) && horizontalAxis)
             {
                 offset = Vector2Int.left;
             }
-            if (player.GetButtonRepeating(CombatInput.MOVE_Y) && !horizontalAxis)
+            if (player.GetButtonRepeating(RewiredConsts.Action.UIVertical) && !horizontalAxis)
             {
                 offset = Vector2Int.down;
             }
-            if (player.GetNegativeButtonRepeating(CombatInput.MOVE_Y) && !horizontalAxis)
+            if (player.GetNegativeButtonRepeating(RewiredConsts.Action.UIVertical) && !horizontalAxis)
             {
                 offset = Vector2Int.up;
             }
@@ -931,7 +931,7 @@ namespace NorviVan.UI
                 HandleNormalInteractions(ref backHandled);
             }
 
-            if (player.GetButtonDown(CombatInput.CANCEL) || player.GetButtonDoublePressDown(CombatInput.PAUSE) || player.GetButtonLongPressDown(CombatInput.PAUSE))
+            if (player.GetButtonDown(RewiredConsts.Action.UICancel) || player.GetButtonDoublePressDown(RewiredConsts.Action.Pause) || player.GetButtonLongPressDown(RewiredConsts.Action.Pause))
             {
                 pauseMenu.Pause();
             }
@@ -944,7 +944,7 @@ namespace NorviVan.UI
 
         public void MaybePauseOnCancel()
         {
-            if (player.GetButtonDown(CombatInput.PAUSE))
+            if (player.GetButtonDown(RewiredConsts.Action.Pause))
             {
                 pauseMenu.Pause();
             }

@@ -9,6 +9,6 @@ namespace NorviVan.Data
     public static class Const
     {
         public const int EXTRA_NAV_JOURNAL = 1;
-        public const int EXTRA_NAV_SETTINGS = 2;
+        public const int EXTRA_NAV_SETTINGS = RewiredConsts.Action.InspectUI;
     }
 }

@@ -7,7 +7,7 @@ namespace NorviVan.UI
 
         public void OnMenuEvent(MenuEvent ev)
         {
-            if (ev.type == MenuEventType.Launch)
+            if (ev.type == MenuEvent.Type.Launch)
             {
                 var menu = this.GetComponent<IMenu>();
                 menu.Close();

@@ -2,6 +2,7 @@ using NorviVan.UI;
 using DG.Tweening;
 using Rewired;
 using UnityEngine;
+using Actions = NorviVan.RewiredConsts.Action;
 
 namespace NorviVan.UI
 {
@@ -57,7 +58,7 @@ namespace NorviVan.UI
                 return;
             }
 
-            if (player.GetButtonDown((int)Actions.CharacterStats))
+            if (player.GetButtonDown((int)Actions.PartyWindow))
             {
                 menu.Close();
                 return;

@@ -8,6 +8,7 @@ using UnityEngine;
 using UnityEngine.Assertions;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
+using Actions = NorviVan.RewiredConsts.Action;
 
 namespace NorviVan.UI
 {

@@ -19,7 +19,8 @@ namespace NorviVan.UI
             Opened,
             Closed,
             InputEnabled,
-            InputDisabled
+            InputDisabled,
+            Launch
         }
     }
 }

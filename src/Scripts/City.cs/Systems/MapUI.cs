@@ -140,7 +140,7 @@ namespace NorviVan {
 		private void Update() {
 			if (!player.isPlaying) return;
 			if (InputFocusManager.currentManager.CurrentGroupOnTop(GetComponent<SimpleMenu>())) {
-				if (player.GetButtonDown(Rewired.Consts.Action.Menu) || player.GetButtonDoublePressDown(Rewired.Consts.Action.Cancel) || player.GetButtonTimedPressDown(Rewired.Consts.Action.Cancel, 3f)) {
+				if (player.GetButtonDown(RewiredConsts.Action.Pause) || player.GetButtonDoublePressDown(RewiredConsts.Action.UICancel) || player.GetButtonTimedPressDown(RewiredConsts.Action.UICancel, 3f)) {
 					pauseMenu.Pause();
 					return;
 				}
@@ -157,15 +157,15 @@ namespace NorviVan {
 		}
 
 		public void MaybePauseOnCancel() {
-			if (blockCancelPause <= 0 && player.GetButtonDown(Rewired.Consts.Action.Cancel)) {
+			if (blockCancelPause <= 0 && player.GetButtonDown(RewiredConsts.Action.UICancel)) {
 				pauseMenu.Pause();
 			}
 		}
 
 		private void HandleMapInput() {
-			if (player.GetButtonDown(Rewired.Consts.Action.MapJournal)) {
+			if (player.GetButtonDown(RewiredConsts.Action.Journal)) {
 				OpenJournal();
-			} else if (player.GetButton(Rewired.Consts.Action.MapPartyWindow)) {
+			} else if (player.GetButton(RewiredConsts.Action.PartyWindow)) {
 				OpenPartyWindow();
 			}
 

@@ -204,7 +204,7 @@ namespace NorviVan.UI
 
         public void OnMenuEvent(MenuEvent ev)
         {
-            if (ev.type == MenuEventType.Opened)
+            if (ev.type == MenuEvent.Type.Opened)
             {
                 Util.RunNext(this, RefreshArrows);
             }

@@ -9,6 +9,7 @@ using UnityEngine.U2D;
 using UnityEngine.UI;
 using TMPro;
 using System.Xml.Linq;
+using UIAction = NorviVan.RewiredConsts.Action;
 
 namespace NorviVan
 {
@@ -89,7 +90,7 @@ namespace NorviVan
             mapData = new MapData();
             player = ReInput.players.SystemPlayer;
             cam = Camera.main;
-            player.controllers.maps.SetMapsEnabled(true, (int)PlayerFlags.eUiControlMap);
+            player.controllers.maps.SetMapsEnabled(true, RewiredConsts.Category.MapEditor);
             defaultZoom = cam.orthographicSize;
         }
 
@@ -296,18 +297,18 @@ namespace NorviVan
                 MoveMode();
             }
 
-            if (player.GetButtonUp((int)UIAction.EdgeMode))
+            if (player.GetButtonUp((int)UIAction.AddWire))
             {
                 EdgeDrawingMode();
             }
 
-            if (player.GetButtonDown((int)UIAction.AddMode))
+            if (player.GetButtonDown((int)UIAction.AddNode))
             {
                 EffectiveMode = EditorMode.AddMultiple;
             }
-            if (player.GetButtonUp((int)UIAction.AddMode))
+            if (player.GetButtonUp((int)UIAction.AddNode))
             {
-                if (player.GetButtonShortPressUp((int)UIAction.AddMode))
+                if (player.GetButtonShortPressUp((int)UIAction.AddNode))
                 {
                     EffectiveMode = SelectedMode;
                 }
@@ -316,12 +317,12 @@ namespace NorviVan
                     AddSingleMode();
                 }
             }
-            if (player.GetButtonDown((int)UIAction.FlipEdge))
+            if (player.GetButtonDown((int)UIAction.ReverseEdge))
             {
                 FlipEdge();
             }
             // DELETE: if DELETE pressed, delete selected stuff.
-            if (player.GetButtonDown((int)UIAction.DeleteSelection))
+            if (player.GetButtonDown((int)UIAction.DeleteObj))
             {
                 if (selectedEdge != null)
                 {
@@ -507,7 +508,7 @@ namespace NorviVan
                 }
                 else if (EffectiveMode == EditorMode.Select)
                 {
-                    if (!player.GetButton((int)UIAction.Modifier1))
+                    if (!player.GetButton((int)UIAction.SelectExtra))
                     {
                         ClearNodeSelection();
                     }
@@ -582,7 +583,7 @@ namespace NorviVan
             }
             var obj = (XmlMapPointDesc)o;
 
-            if (EffectiveMode == EditorMode.Select && player.GetButton((int)UIAction.Modifier1))
+            if (EffectiveMode == EditorMode.Select && player.GetButton((int)UIAction.SelectExtra))
             {
                 var nde = XmlToEditorWaypoint(obj);
                 if (selectedWaypoint.Contains(nde)) {

@@ -13,6 +13,7 @@ using UnityEngine.Diagnostics;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
+using Actions = NorviVan.RewiredConsts.Action;
 
 namespace NorviVan
 {
@@ -299,12 +300,12 @@ namespace NorviVan
             if (SceneSingleton<MapUI>.instance.inputEnabled) {
                 GamepadCursorMovement();
 
-                if (player.GetButtonDown((int)Actions.Confirm) && currentCursorWaypoint != null) {
+                if (player.GetButtonDown((int)Actions.UISubmit) && currentCursorWaypoint != null) {
                     WalkToWaypoint(currentCursorWaypoint);
                     ClearGampadCursor();
                 }
 
-                if (player.GetButtonDown((int)Actions.MapReturnToCharacter))
+                if (player.GetButtonDown((int)Actions.FocusPlayer))
                     cameraFraming.ShowPlayer();
 
                 var rightStick = player.GetAxis2D((int)Actions.MapStickX, (int)Actions.MapStickY);
@@ -492,7 +493,7 @@ namespace NorviVan
                 ClearGampadCursor();
                 cameraFraming.ShowPlayer();
             }
-            var rightStick = player.GetAxis2D((int)Actions.MoveHorizontal, (int)Actions.MoveVertical);
+            var rightStick = player.GetAxis2D((int)Actions.UIHorizontal, (int)Actions.UIVertical);
             if (SceneSingleton<ExtraNavigationSystem>.instance?.Active ?? false)
                 rightStick = Vector2.zero;
 
@@ -500,10 +501,10 @@ namespace NorviVan
             float bestDot = 0.0f;
 
             if (rightStick.magnitude > 0.5) {
-                if (player.GetButtonRepeating((int)Actions.MoveHorizontal) ||
-                    player.GetButtonRepeating((int)Actions.MoveVertical) ||
-                    player.GetNegativeButtonRepeating((int)Actions.MoveHorizontal) ||
-                    player.GetNegativeButtonRepeating((int)Actions.MoveVertical)) {
+                if (player.GetButtonRepeating((int)Actions.UIHorizontal) ||
+                    player.GetButtonRepeating((int)Actions.UIVertical) ||
+                    player.GetNegativeButtonRepeating((int)Actions.UIHorizontal) ||
+                    player.GetNegativeButtonRepeating((int)Actions.UIVertical)) {
                     foreach (var (id, p) in points) {
                         if (p == start) continue;
                         if (forcePath && !CanWalkTo(currentWaypoint, p)) {
