@@ -304,7 +304,7 @@ public class MusicHandler : MonoBehaviour
 	// Fade out a selected sound, can be music or sfx. Speed is regulated also
 	public static System.Collections.IEnumerator FadeOut(AudioSource audioSource,
 		float fadeTime,
-		bool pause)
+		bool pause = false)
 	{
 		float startVolume = audioSource.volume;
 

@@ -17,6 +17,9 @@ public class StoryJournal : IIxnenexSerializable
 		NewTeammate,
 		Combat,
 		EmotionChange,
+		Event,
+		DayTravel,
+		Log,
 	}
 
 	public enum JournalEventTag : short
@@ -30,6 +33,8 @@ public class StoryJournal : IIxnenexSerializable
 		Medicine,
 		Wounds,
 		Important,
+		Danger,
+		Text,
 	}
 
 	public class JournalDayRecord : IIxnenexSerializable

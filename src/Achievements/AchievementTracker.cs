@@ -224,7 +224,7 @@ namespace NorviVan.Achievements
             SaveSlot slot = SessionRuntime.instance.SaveSlot;
             GameSession gs = slot.session;
             if (gs.IsMainCampaign() && gs.MainAchievementsActive() &&
-                e.result == RunFinishedEvent.Result.PlayerVictory)
+                e.result == UI.JournalScroller.GameOverResult.Win)
             {
                 for (var i = 1; i <= slot.ascension && i - 1 < ASCENSION_ACHIEVEMENTS.Length; i++)
                 {

@@ -12,6 +12,7 @@ namespace NorviVan.MapGraph {
         RandomEvent,
         Store,
         NONE,
-        Exit
+        Exit,
+        UnknownNone
     }
 }

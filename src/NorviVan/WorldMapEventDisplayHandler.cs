@@ -612,7 +612,7 @@ namespace NorviVan
                 // add unused team slots to combat
                 combat.events.AddListener<CombatMaybeEnded>((object o, CombatMaybeEnded e) =>
                 {
-                    if (combat.UnitsAtSide(combat.PLAYER_SIDE, countDead: false) != 0)
+                    if (combat.UnitsAtSide(combat.PLAYER_SIDE) != 0)
                         return;
                     // add more units if team not fully on battlefield
                     int rolePosition = 0;
@@ -979,14 +979,14 @@ namespace NorviVan
                 var message =
                     new StoryJournal.JournalLogRecord(
                         conversationDisplay.emotionStartedMessage.GetLocalizedString(unitConfig?.NameWithFallback ?? ev.character.name, emotionText),
-                        StoryJournal.JournalEntryType.Metagame, StoryJournal.JournalEventTag.NONE);
+                        StoryJournal.JournalEntryType.EmotionChange, StoryJournal.JournalEventTag.None);
                 Profile.getInstance().activeSession.storyJournal.AddLogRecord(message);
             }
             else if (ev.changeRecord.newValue == 0 && ev.changeRecord.oldValue != 0)
             {
                 var message = new StoryJournal.JournalLogRecord(
                     conversationDisplay.emotionStoppedMessage.GetLocalizedString(unitConfig?.NameWithFallback ?? ev.character.name, emotionText),
-                    StoryJournal.JournalEntryType.Metagame, StoryJournal.JournalEventTag.NONE);
+                    StoryJournal.JournalEntryType.EmotionChange, StoryJournal.JournalEventTag.None);
                 Profile.getInstance().activeSession.storyJournal.AddLogRecord(message);
             }
         }

@@ -122,7 +122,7 @@ namespace NorviVan {
             }
         }
 
-        public string GetLocalizedString(Expression.EvalContext context){
+        public string GetLocalizedString(Expression.EvalContext context = null){
             // Get the object, make sure that the fallback is properly done in editor time, and not here
             var sTE = ResolveFallback();
             if(sTE == null){

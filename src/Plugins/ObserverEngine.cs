@@ -85,7 +85,7 @@ namespace NorviVan{
         }
 
         // Special Condition: Things sent to this class will also be sent to forwarded events
-        public void SendEvent<T>(object sender, T data){
+        public void SendEvent<T>(object sender = null, T data = default){
             if(MAX_DEPTH > 0 && depth >= MAX_DEPTH)
                 return;
             try{

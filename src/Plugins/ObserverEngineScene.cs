@@ -41,7 +41,7 @@ namespace NorviVan{
             }
         }
 
-        public static void SendEvent<T>(object sender, T data){
+        public static void SendEvent<T>(object sender = null, T data = default){
             Events?.SendEvent(sender, data);
         }
     }

@@ -11,7 +11,7 @@ public class InputFocusManager : MonoBehaviour {
 
     public interface IInputConsumer {
         string GetId();
-        void InputEnable(bool firstTime);
+        void InputEnable(bool firstTime = true);
         void InputDisable(bool early = false);
 
         public int Group() {

@@ -179,7 +179,7 @@ namespace NorviVan
             if(selectedReward.resource == "statIncrease" || selectedReward.resource == "inspirationNoScale")
             {
                 bool scale = selectedReward.resource == "statIncrease";
-                if(selectedReward.target == Reward.RewardTarget.RandomUnitInTeam)
+                if(selectedReward.target == Reward.RewardTarget.RandomTeamMember)
                 {
                     selectedReward = selectedReward.Copy();
                     ChooseStatIncreaseTarget(context.session, context.statsGiven, selectedReward, scale);
@@ -429,7 +429,7 @@ namespace NorviVan
             return candidates;
         }
 
-        public static List<PlayerCharacter> GetAbilityUpgradeCandidates(List<PlayerCharacter> teamMembers, bool unlockOnly)
+        public static List<PlayerCharacter> GetAbilityUpgradeCandidates(List<PlayerCharacter> teamMembers, bool unlockOnly = false)
         {
             List<PlayerCharacter> candidates = new();
 

@@ -211,7 +211,7 @@ namespace NorviVan
                 reward.target = Reward.RewardTarget.Default;
             }
 
-            MapRewardMenu.GiveAbilityUpgradeReward(reward, persistent: false);
+            MapRewardMenu.GiveAbilityUpgradeReward(reward, silent: false);
             session.eventContext.lastCharacter = preLastChar;
         }
 
@@ -234,7 +234,7 @@ namespace NorviVan
                 reward.target = Reward.RewardTarget.Default;
             }
 
-            MapRewardMenu.GiveAbilityUnlockReward(reward, persistent: false);
+            MapRewardMenu.GiveAbilityUnlockReward(reward, silent: false);
             session.eventContext.lastCharacter = preLastChar;
         }
 
@@ -263,7 +263,7 @@ namespace NorviVan
         [RegisterCommand]
         static void TriggerGameOver(bool win = false)
         {
-            SceneSingleton<MapUI>.instance.journalScroller.RunGameOverSequence(win ? JournalScroller.GameOverResult.Victory : JournalScroller.GameOverResult.Loss);
+            SceneSingleton<MapUI>.instance.journalScroller.RunGameOverSequence(win ? JournalScroller.GameOverResult.Win : JournalScroller.GameOverResult.Loose);
         }
         
         [RegisterCommand]
@@ -567,7 +567,7 @@ namespace NorviVan
                 fulfills = evt.condition.EvalBool(session.ExpressionContext);
             }
             MonoBehaviour.print($"Requiremetns: {fulfills}");
-            eventDisplayHandler.ShowEvent(eventId, session.Session, mapRenderer.loadedMapData);
+            eventDisplayHandler.ShowEvent(eventId, session.Session, mapRenderer.loadedMapData, null);
         }
         
         [RegisterCommand]
@@ -737,7 +737,7 @@ namespace NorviVan
             session.SaveSlot.achievements = new AchievementState();
             SingletonTemplate<AchievementTracker>.instance.Setup(session.SaveSlot);
             if (DevTools.DevToolsEnabled)
-                Profile.getInstance().platformInterface.ResetAchievments(achievmentsAndStats ? PlatformInterface.StatGroup.StatsAndAchievments : PlatformInterface.StatGroup.Achievments);
+                Profile.getInstance().platformInterface.ResetAchievments(achievmentsAndStats ? PlatformInterface.StatGroup.All : PlatformInterface.StatGroup.Achievments);
             else
                 Debug.LogWarning("not possible");
         }

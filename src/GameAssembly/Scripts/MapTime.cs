@@ -27,7 +27,7 @@ namespace NorviVan
         }
         
         // Start a new day
-        public void StartNextDay(int startingHour)
+        public void StartNextDay(int startingHour = STARTING_HOUR)
         {
             day++;
             currentMinute = MINUTES_IN_A_DAY * day + startingHour * MINUTES_IN_AN_HOUR;

@@ -55,7 +55,7 @@ namespace NorviVan
 			return -1;
 		}
 		
-		static public T RandomElement<T>(this IRandomGenerator random, IReadOnlyList<T> list, T defaultValue)
+		static public T RandomElement<T>(this IRandomGenerator random, IReadOnlyList<T> list, T defaultValue = default)
 		{
 			if (list.Count == 0)
 				return defaultValue;	

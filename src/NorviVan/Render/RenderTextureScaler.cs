@@ -145,7 +145,7 @@ namespace NorviVan
 				var settings = Profile.GetSettings();
 				if (scaler != null && settings != null)
 				{
-					scaler.SetScale(pixelScale, cursorStyle: settings.cursorStyle);	
+					scaler.SetScale(pixelScale, preferredMode: settings.cursorStyle);	
 				}
 			}
 		}

@@ -82,7 +82,7 @@ namespace NorviVan.UI
         {
             Profile p = Profile.getInstance();
             bool doneFading = false;
-            Fader.instance.Fade(0f, 1f, 0.3f, true, autofree: true, delegate
+            Fader.instance.Fade(0f, 1f, 0.3f, true, loading: true, delegate
             {
                 doneFading = true;
             });
@@ -133,7 +133,7 @@ namespace NorviVan.UI
 
             if ((loadResult != Profile.SaveLoadResult.Ok) && wipeAccepted)
             {
-                loadResult = p.LoadSession(session, wipe: true);
+                loadResult = p.LoadSession(session, force: true);
             }
 
             if (loadResult == Profile.SaveLoadResult.Ok)
@@ -151,7 +151,7 @@ namespace NorviVan.UI
                 }
                 else
                 {
-                    Fader.instance.Fade(1f, 0f, 0f, unpause: true, autofree: false, delegate
+                    Fader.instance.Fade(1f, 0f, 0f, blockClicks: true, loading: false, delegate
                     {
                         characterMenu.Open();
                     });
@@ -159,9 +159,9 @@ namespace NorviVan.UI
             }
             else
             {
-                Fader.instance.Fade(1f, 0f, 0f, unpause: true, autofree: false, delegate
+                Fader.instance.Fade(1f, 0f, 0f, blockClicks: true, loading: false, delegate
                 {
-                    GetComponent<SimpleMenu>().InputEnable(acceptEvents: false);
+                    GetComponent<SimpleMenu>().InputEnable(firstTime: false);
                 });
                 Debug.Log(string.Format("Loading save {0} failed", session));
             }
@@ -222,7 +222,7 @@ namespace NorviVan.UI
                 loadResult = p.LoadSession(index);
                 if (loadResult == Profile.SaveLoadResult.RunTooOld)
                 {
-                    loadResult = p.LoadSession(index, wipe: true);
+                    loadResult = p.LoadSession(index, force: true);
                 }
                 if (loadResult != Profile.SaveLoadResult.Ok)
                 {
@@ -249,7 +249,7 @@ namespace NorviVan.UI
 
             if (wipe && (!Profile.getInstance().data.startedFirstGame))
             {
-                characterMenu.NewGame(skippable: true);
+                characterMenu.NewGame(forceTutorial: true);
             }
             else
             {

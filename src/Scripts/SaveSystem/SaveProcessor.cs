@@ -109,7 +109,7 @@ namespace NorviVan
             }
         }
 
-        public Coroutine RunSave(bool force, Action<bool> done)
+        public Coroutine RunSave(bool force = true, Action<bool> done = null)
         {
             return StartCoroutine(SaveCoroutine(force, done));
         }

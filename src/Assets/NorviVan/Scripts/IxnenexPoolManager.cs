@@ -24,6 +24,10 @@ public class IxnenexPoolManager : SingletonTemplate<IxnenexPoolManager>
         return default(T);
     }
 
+    static public T Create<T>(T prefab) where T : Component => Create(prefab, Vector3.zero, Quaternion.identity);
+
+    public static GameObject Create(GameObject prefab) => Create(prefab, Vector3.zero, Quaternion.identity);
+
     static public void TurnOff()
     {
         activePool.turnedOn = false;

@@ -308,7 +308,7 @@ public static class Util
         return index;
     }
 
-    public static T RandomElement<T>(IReadOnlyList<T> list, T defaultValue)
+    public static T RandomElement<T>(this IReadOnlyList<T> list, T defaultValue = default)
     {
         return
             (list.Count == 0)

@@ -18,7 +18,8 @@ namespace NorviVan
             Any,        // each reward awarded in order with probability adjustment
             AnyRepeated,// all rewards awarded in order with probability adjustment, until 100% is reached
             Single,     // one reward awarded, with probability adjustment
-            SingleOrNone// one reward awarded with probability adjustment, after that no more 
+            SingleOrNone,// one reward awarded with probability adjustment, after that no more 
+            None
         }
 
         [XmlAttribute]
@@ -54,17 +55,17 @@ namespace NorviVan
 
                         if (statusEffect != null)
                         {
-                            return new StoryJournal.JournalLogRecord(LocalizedMessage.GetEntry("journal/found_artifact_name")?.GetLocalizedString(statusEffect.Name), StoryJournal.JournalEntryType.Event, StoryJournal.JournalEventTag.Item);
+                            return new StoryJournal.JournalLogRecord(LocalizedMessage.GetEntry("journal/found_artifact_name")?.GetLocalizedString(statusEffect.Name), StoryJournal.JournalEntryType.Event, StoryJournal.JournalEventTag.Trinket);
                         }
                         else
                         {
-                            return new StoryJournal.JournalLogRecord(LocalizedMessage.GetEntry("journal/found_artifact_unknown").GetLocalizedString(), StoryJournal.JournalEntryType.Event, StoryJournal.JournalEventTag.Item);
+                            return new StoryJournal.JournalLogRecord(LocalizedMessage.GetEntry("journal/found_artifact_unknown").GetLocalizedString(), StoryJournal.JournalEntryType.Event, StoryJournal.JournalEventTag.Trinket);
                         }
                     }
                 }
             }
 
-            return new StoryJournal.JournalLogRecord(LocalizedMessage.GetEntry("journal/found_resources_generic").GetLocalizedString(), StoryJournal.JournalEntryType.Event, StoryJournal.JournalEventTag.Resource);
+            return new StoryJournal.JournalLogRecord(LocalizedMessage.GetEntry("journal/found_resources_generic").GetLocalizedString(), StoryJournal.JournalEntryType.Event, StoryJournal.JournalEventTag.Resources);
         }
 
         public override bool RepeatOnResume => false;

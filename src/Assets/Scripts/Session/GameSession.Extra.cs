@@ -55,7 +55,7 @@ namespace NorviVan
         }
         public static List<PlayerCharacter> GetPlayerCharacterGroup(this GameSession session, Reward.RewardTarget target, Reward.RewardTarget defaultMeaning, string targetId = null, bool singleAsList = true)
         {
-            if (target == Reward.RewardTarget.Nothing)
+            if (target == Reward.RewardTarget.Default)
             {
                 target = defaultMeaning;
             }

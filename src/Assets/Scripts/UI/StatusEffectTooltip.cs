@@ -30,7 +30,7 @@ namespace NorviVan.UI
         public TextMeshProUGUI text;
         public Image image;
 
-        public void Show(StatusEffect effect, StatusEffectConfig config)
+        public void Show(StatusEffect effect, StatusEffectConfig config = null)
         {
             if (config == null && effect != null)
             {

@@ -27,13 +27,13 @@ namespace NorviVan
                     if (combatUnit != null)
                     {
                         var unitName = combatUnit.NameWithFallback ?? tmpPersonID;
-                        return new StoryJournal.JournalLogRecord(LocalizedMessage.GetEntry("journal/met_basic")?.GetLocalizedString(unitName) ?? ("Met " + unitName), StoryJournal.JournalEntryType.Member, StoryJournal.JournalEventTag.Danger);
+                        return new StoryJournal.JournalLogRecord(LocalizedMessage.GetEntry("journal/met_basic")?.GetLocalizedString(unitName) ?? ("Met " + unitName), StoryJournal.JournalEntryType.NewTeammate, StoryJournal.JournalEventTag.Danger);
                     }
                 }
                 return null;
             }
 
-            return new StoryJournal.JournalLogRecord(logEntry, StoryJournal.JournalEntryType.Member, StoryJournal.JournalEventTag.Danger);
+            return new StoryJournal.JournalLogRecord(logEntry, StoryJournal.JournalEntryType.NewTeammate, StoryJournal.JournalEventTag.Danger);
         }
 
         public override bool RepeatOnResume => true;

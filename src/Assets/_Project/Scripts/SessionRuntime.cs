@@ -142,7 +142,7 @@ namespace NorviVan
             RefreshAbilityCodex();
         }
 
-        public void SetGlobalArtifactAmount(StatusEffectConfig config, long amount, bool emitEvents)
+        public void SetGlobalArtifactAmount(StatusEffectConfig config, long amount, bool emitEvents = true)
         { 
             var result = SetGlobalAmount(globalEffects, config, amount, emitEvents);
             // cleanup
@@ -325,7 +325,7 @@ namespace NorviVan
             
         }
 
-        public PlayerCharacter AddTeamMember(string id, bool plain)
+        public PlayerCharacter AddTeamMember(string id, bool plain = false)
         {
             var gameData = SingletonTemplate<GameData>.instance;
             var session = Session;

@@ -19,7 +19,9 @@ namespace NorviVan.UI
             Opened,
             Closed,
             InputEnabled,
-            InputDisabled
+            InputDisabled,
+            OpenFinished,
+            Select
         }
     }
 }

@@ -107,7 +107,7 @@ namespace NorviVan.UI
 		}
 
 
-		public void Message(string message, UnityAction<bool> onResult){
+		public void Message(string message, UnityAction<bool> onResult = null){
 			SetLabel(message);
 			ReplaceCallback(onResult);
 			SetInteractions(Buttons.Accept, Buttons.Accept | Buttons.Cancel);

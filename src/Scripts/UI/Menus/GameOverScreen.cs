@@ -38,6 +38,8 @@ namespace NorviVan.UI
             menu = GetComponent<SimpleMenu>();
         }
 
+        private void ShowLast() => contentScroller.ShowLast();
+
         public void Open(bool victory)
         {
             this.victory = victory;

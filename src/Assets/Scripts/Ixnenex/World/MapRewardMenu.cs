@@ -68,13 +68,13 @@ namespace NorviVan
             return null;
         }
 
-        public void Show(string shortDescription, string longDescription, List<Reward> rewards, ResourceManager resources, LoadedMapData mapData, Util.VoidCallback _closeCallback, MapEventData commonEventProperties = null, ResourceAcquisition.RewardMode rewardMode = ResourceAcquisition.RewardMode.All)
+        public void Show(string shortDescription, string longDescription, List<Reward> rewards, ResourceManager resources, LoadedMapData mapData, Util.VoidCallback onFinish, MapEventData commonEventProperties = null, ResourceAcquisition.RewardMode rewardMode = ResourceAcquisition.RewardMode.All)
         {
             this.rewardMode = rewardMode;
             ChoiceEventDisplay disp = GetComponent<ChoiceEventDisplay>();
             disp.header.text = shortDescription?.Trim();
             disp.body.text = longDescription?.Trim();
-            this.closeCallback = _closeCallback;
+            this.closeCallback = onFinish;
 
             Util.ReturnAllChildren(choiceButtonContainer);
 

@@ -9,7 +9,7 @@ namespace NorviVan
         {
             if (string.IsNullOrEmpty(logEntry))
             {
-                return new StoryJournal.JournalLogRecord(LocalizedMessage.GetEntry("journal/team_found_shelter").GetLocalizedString(), StoryJournal.JournalEntryType.Event, StoryJournal.JournalEventTag.Rest);
+                return new StoryJournal.JournalLogRecord(LocalizedMessage.GetEntry("journal/team_found_shelter").GetLocalizedString(), StoryJournal.JournalEntryType.Event, StoryJournal.JournalEventTag.Shelter);
             }
             return new StoryJournal.JournalLogRecord(logEntry, StoryJournal.JournalEntryType.Event, StoryJournal.JournalEventTag.Danger);
         }

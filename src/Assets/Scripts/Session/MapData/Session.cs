@@ -94,7 +94,7 @@ namespace NorviVan
             writer.WriteSimpleArray(characterTraitIDs.ToArray());
         }
 
-        public void ChangeHealth(SessionRuntime session, int value, bool isPercentage, bool canKill = true)
+        public void ChangeHealth(SessionRuntime session, int value, bool isPercentage = false, bool canKill = true)
         {
             int normalizedValue = isPercentage ? maxHealth * value / 100 : value;
             if (normalizedValue > 0)
@@ -242,7 +242,7 @@ namespace NorviVan
             return (amount + 1) * (amount + 2) / 2 + 1;
         }
 
-        public List<string> UpgradableAbilities(CombatData combatData, bool includeUnlocks = true)
+        public List<string> UpgradableAbilities(CombatData combatData, bool includeUnlocks = true, bool excludePending = true)
         {
             List<string> result = new List<string>();
             if (combatData == null) return result;
@@ -263,7 +263,7 @@ namespace NorviVan
 
             foreach (var unitSkillId in skills)
             {
-                if (pendingUpgradableAbilities.Contains(unitSkillId))
+                if (excludePending && pendingUpgradableAbilities.Contains(unitSkillId))
                     continue;
 
                 if (combatData.AbilityById.TryGetValue(unitSkillId, out CombatAbility baseSkill) && baseSkill != null &&

@@ -19,7 +19,7 @@ namespace NorviVan
         bool Good();
         
         // helpers
-        public void Error(string message, PluginObject context) { AddMessage(Severity.Error, message, context); }
+        public void Error(string message, PluginObject context = null) { AddMessage(Severity.Error, message, context); }
         public void Warn(string message, PluginObject context) { AddMessage(Severity.Warning, message, context); }
         public void Info(string message, PluginObject context) { AddMessage(Severity.BestPractice, message, context); }
         public void Fatal(string message, PluginObject context) { AddMessage(Severity.Fatal, message, context); }
