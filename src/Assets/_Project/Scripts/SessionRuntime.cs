@@ -325,7 +325,7 @@ namespace NorviVan
             
         }
 
-        public PlayerCharacter AddTeamMember(string id, bool plain)
+        public PlayerCharacter AddTeamMember(string id, bool plain = false)
         {
             var gameData = SingletonTemplate<GameData>.instance;
             var session = Session;

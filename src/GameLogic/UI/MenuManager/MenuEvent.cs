@@ -20,7 +20,9 @@ namespace NorviVan.UI
             Closed,
             InputEnabled,
             InputDisabled,
-            Launch
+            Launch,
+            OpenFinished,
+            Select
         }
     }
 }
