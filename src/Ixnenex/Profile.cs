@@ -126,7 +126,7 @@ namespace NorviVan
             SingletonTemplate<SaveProcessor>.instance.RunSave(true, (bool done) => { });
         }
 
-        public SaveLoadResult LoadSession(int index, bool force = false)
+        public SaveLoadResult LoadSession(int index, bool force = true)
         {
             try
             {

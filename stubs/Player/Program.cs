@@ -44,7 +44,7 @@ public static class Program
 		// The persistent objects of the first scene, created as the game creates them on first use.
 		SaveProcessor.instance.name = nameof(SaveProcessor);
 		Profile.getInstance();
-		Debug.Log($"Content: {GameData.instance.combatData.units.items.Count} units, {GameData.instance.combatData.abilities.items.Count} abilities");
+		Debug.Log($"Content: {GameData.instance.combatData.units.items.Length} units, {GameData.instance.combatData.abilities.Length} abilities");
 		FrameLoop.Step();
 		Terminal.Shell.RegisterCommands();
 	}

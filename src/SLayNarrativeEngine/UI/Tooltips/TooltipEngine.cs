@@ -205,7 +205,7 @@ public class TooltipEngine : MonoBehaviour
         return ScreenToCanvas(RectTransformToScreen(input, rectOverride), output);
     }
 
-    public GameObject ShowHint(GameObject hint, UIHintBase hintOption, RectTransform parentElement, bool closePrevious, Rect? rectOverride = null)
+    public GameObject ShowHint(GameObject hint, UIHintBase hintOption, RectTransform parentElement, bool closePrevious = true, Rect? rectOverride = null)
     {
         Rect parentRect = RectTransformToScreen(parentElement, rectOverride);
 
