@@ -116,7 +116,7 @@ internal static class ExpressionRootVars
                 {
                     var attr = (Expression.ScriptRootFunction)attrs[0];
                     string funcName = m.Name;
-                    if (!string.IsNullOrEmpty(attr.nameOverride))
+                    if (!string.IsNullOrEmpty(attr.nameOverride) && !attr.nameOverride.StartsWith("$")) // "$Map" names the group, not the function
                     {
                         funcName = attr.nameOverride;
                     }
