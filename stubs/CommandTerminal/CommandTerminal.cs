@@ -78,10 +78,11 @@ namespace CommandTerminal
 			IssuedErrorMessage = message.Length == 0 ? format : string.Format(format, message);
 		}
 
-		/// <summary>Registers every [RegisterCommand] method of the assemblies loaded now.</summary>
+		/// <summary>Registers every [RegisterCommand] method of the loaded assemblies that use this library.</summary>
 		public void RegisterCommands()
 		{
-			foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
+			var own = typeof(RegisterCommandAttribute).Assembly.GetName().Name;
+			foreach (var asm in AppDomain.CurrentDomain.GetAssemblies().Where(a => a.GetReferencedAssemblies().Any(r => r.Name == own)))
 			{
 				Type[] types;
 				try { types = asm.GetTypes(); } catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
