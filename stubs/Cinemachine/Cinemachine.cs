@@ -47,5 +47,4 @@ namespace Cinemachine
 		public void GenerateImpulse() => impulseCount++;
 		public void GenerateImpulse(float force) => impulseCount++;
 	}
-	public class CinemachineBrain : MonoBehaviour { }
 }

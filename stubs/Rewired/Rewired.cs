@@ -165,17 +165,12 @@ namespace Rewired
 		}
 	}
 
-	public class InputManager : MonoBehaviour { }
-	public class InputManager_Base : MonoBehaviour { }
 }
 
 namespace Rewired.Dev
 {
 	[AttributeUsage(AttributeTargets.Field)] public sealed class ActionIdFieldInfoAttribute : Attribute { public string categoryName; public string friendlyName; }
 	[AttributeUsage(AttributeTargets.Field)] public sealed class PlayerIdFieldInfoAttribute : Attribute { public string friendlyName; }
-	[AttributeUsage(AttributeTargets.Field)] public sealed class MapCategoryIdFieldInfoAttribute : Attribute { public string friendlyName; }
-	[AttributeUsage(AttributeTargets.Field)] public sealed class LayoutIdFieldInfoAttribute : Attribute { public string friendlyName; }
-	[AttributeUsage(AttributeTargets.Field)] public sealed class CustomControllerFieldInfoAttribute : Attribute { public string friendlyName; }
 }
 
 namespace Rewired.Integration.UnityUI

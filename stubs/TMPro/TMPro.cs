@@ -100,7 +100,6 @@ namespace TMPro
 		}
 	}
 	public class TextMeshProUGUI : TMP_Text { }
-	public class TextMeshPro : TMP_Text { }
 
 	public static class TMP_TextUtilities
 	{

@@ -145,7 +145,6 @@ namespace UnityEngine.EventSystems
 		public virtual void Process() { }
 		public virtual bool IsPointerOverGameObject(int pointerId) => false;
 	}
-	public class StandaloneInputModule : BaseInputModule { }
 	public abstract class BaseRaycaster : UIBehaviour { public abstract void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList); }
 	public class PhysicsRaycaster : BaseRaycaster { public override void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList) { } }
 	public class Physics2DRaycaster : PhysicsRaycaster { public int eventMask { get; set; } = -1; }

@@ -57,8 +57,6 @@ namespace UnityEngine.UI
 		public override Texture mainTexture => texture;
 	}
 	public class Text : MaskableGraphic { public string text { get; set; } }
-	public class Mask : UIBehaviour { public bool showMaskGraphic { get; set; } }
-	public class RectMask2D : UIBehaviour { }
 
 	[Serializable]
 	public struct Navigation
@@ -315,8 +313,6 @@ namespace UnityEngine.UI
 		public bool childForceExpandWidth { get; set; } = true;
 		public bool childForceExpandHeight { get; set; } = true;
 	}
-	public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
-	public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
 	public class GridLayoutGroup : LayoutGroup
 	{
 		public enum Constraint { Flexible, FixedColumnCount, FixedRowCount }
@@ -324,14 +320,6 @@ namespace UnityEngine.UI
 		public Vector2 spacing { get; set; }
 		public Constraint constraint { get; set; }
 		public int constraintCount { get; set; } = 2;
-	}
-	public class ContentSizeFitter : UIBehaviour, ILayoutSelfController
-	{
-		public enum FitMode { Unconstrained, MinSize, PreferredSize }
-		public FitMode horizontalFit { get; set; }
-		public FitMode verticalFit { get; set; }
-		public void SetLayoutHorizontal() { }
-		public void SetLayoutVertical() { }
 	}
 	public class CanvasScaler : UIBehaviour
 	{
@@ -346,11 +334,6 @@ namespace UnityEngine.UI
 	{
 		public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
 		public static void MarkLayoutForRebuild(RectTransform rect) { }
-	}
-	public static class LayoutUtility
-	{
-		public static float GetPreferredWidth(RectTransform rect) => rect.rect.width;
-		public static float GetPreferredHeight(RectTransform rect) => rect.rect.height;
 	}
 }
 

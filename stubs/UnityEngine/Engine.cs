@@ -110,33 +110,9 @@ namespace UnityEngine
 	}
 
 	public enum KeyCode { None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32, BackQuote = 96, F1 = 282, Mouse0 = 323, Mouse1 = 324 }
-	public static class Input
-	{
-		public static Vector3 mousePosition { get; set; }
-		public static Vector2 mouseScrollDelta { get; set; }
-		public static bool GetKey(KeyCode k) => false;
-		public static bool GetKeyDown(KeyCode k) => false;
-		public static bool GetKeyUp(KeyCode k) => false;
-		public static bool GetMouseButton(int b) => false;
-		public static bool GetMouseButtonDown(int b) => false;
-		public static bool GetMouseButtonUp(int b) => false;
-	}
 
 	public static class GUIUtility { public static string systemCopyBuffer { get; set; } = ""; }
 
-	public static class PlayerPrefs
-	{
-		static readonly Dictionary<string, object> values = new Dictionary<string, object>();
-		public static int GetInt(string key, int def = 0) => values.TryGetValue(key, out var v) && v is int i ? i : def;
-		public static float GetFloat(string key, float def = 0) => values.TryGetValue(key, out var v) && v is float f ? f : def;
-		public static string GetString(string key, string def = "") => values.TryGetValue(key, out var v) && v is string s ? s : def;
-		public static void SetInt(string key, int v) => values[key] = v;
-		public static void SetFloat(string key, float v) => values[key] = v;
-		public static void SetString(string key, string v) => values[key] = v;
-		public static bool HasKey(string key) => values.ContainsKey(key);
-		public static void DeleteKey(string key) => values.Remove(key);
-		public static void Save() { }
-	}
 
 	// Assets
 	public class ScriptableObject : Object
@@ -235,7 +211,6 @@ namespace UnityEngine
 	}
 	public class AudioClip : Object { public float length { get; set; } }
 	public class AnimationClip : Object { public float length { get; set; } }
-	public class Font : Object { }
 
 	public static class Resources
 	{
@@ -285,18 +260,6 @@ namespace UnityEngine
 		public Vector2 size { get; set; }
 		public SpriteDrawMode drawMode { get; set; }
 	}
-	public class LineRenderer : Renderer
-	{
-		Vector3[] points = new Vector3[0];
-		public int positionCount { get => points.Length; set => Array.Resize(ref points, value); }
-		public void SetPosition(int i, Vector3 p) => points[i] = p;
-		public Vector3 GetPosition(int i) => points[i];
-		public void SetPositions(Vector3[] p) { points = (Vector3[])p.Clone(); }
-		public Color startColor { get; set; }
-		public Color endColor { get; set; }
-		public float widthMultiplier { get; set; } = 1;
-	}
-	public enum ParticleSystemRenderSpace { View, World, Local, Facing, Velocity }
 	public class ParticleSystemRenderer : Renderer { public Vector3 pivot { get; set; } }
 
 	public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
@@ -411,7 +374,6 @@ namespace UnityEngine
 		public void Pause() { isPlaying = false; }
 		public void UnPause() { isPlaying = clip != null; }
 	}
-	public class AudioListener : Behaviour { public static float volume { get; set; } = 1; }
 
 	public class ParticleSystem : Component
 	{
@@ -489,22 +451,6 @@ namespace UnityEngine
 	}
 	public struct GradientColorKey { public Color color; public float time; public GradientColorKey(Color c, float t) { color = c; time = t; } }
 	public struct GradientAlphaKey { public float alpha; public float time; public GradientAlphaKey(float a, float t) { alpha = a; time = t; } }
-	[Serializable]
-	public class AnimationCurve
-	{
-		public Keyframe[] keys { get; set; } = new Keyframe[0];
-		public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
-		public static AnimationCurve Linear(float t0, float v0, float t1, float v1) => new AnimationCurve(new Keyframe(t0, v0), new Keyframe(t1, v1));
-		public static AnimationCurve EaseInOut(float t0, float v0, float t1, float v1) => Linear(t0, v0, t1, v1);
-		public float Evaluate(float t)
-		{
-			if (keys.Length == 0) return 0;
-			if (t <= keys[0].time) return keys[0].value;
-			for (var i = 1; i < keys.Length; i++)
-				if (t <= keys[i].time) return Mathf.Lerp(keys[i - 1].value, keys[i].value, Mathf.InverseLerp(keys[i - 1].time, keys[i].time, t));
-			return keys[keys.Length - 1].value;
-		}
-	}
 	public struct Keyframe { public float time, value; public Keyframe(float time, float value) { this.time = time; this.value = value; } }
 
 	// Attributes the scripts carry for the editor; they mean nothing at run time.
@@ -513,20 +459,9 @@ namespace UnityEngine
 	public sealed class HideInInspector : Attribute { }
 	[AttributeUsage(AttributeTargets.Field)] public sealed class HeaderAttribute : Attribute { public HeaderAttribute(string header) { } }
 	[AttributeUsage(AttributeTargets.Field)] public sealed class TooltipAttribute : Attribute { public TooltipAttribute(string tooltip) { } }
-	[AttributeUsage(AttributeTargets.Field)] public sealed class SpaceAttribute : Attribute { public SpaceAttribute() { } public SpaceAttribute(float height) { } }
 	[AttributeUsage(AttributeTargets.Field)] public sealed class RangeAttribute : Attribute { public RangeAttribute(float min, float max) { } }
-	[AttributeUsage(AttributeTargets.Field)] public sealed class MinAttribute : Attribute { public MinAttribute(float min) { } }
-	[AttributeUsage(AttributeTargets.Field)] public sealed class TextAreaAttribute : Attribute { public TextAreaAttribute() { } public TextAreaAttribute(int min, int max) { } }
-	[AttributeUsage(AttributeTargets.Field)] public sealed class MultilineAttribute : Attribute { public MultilineAttribute() { } public MultilineAttribute(int lines) { } }
 	[AttributeUsage(AttributeTargets.Method)] public sealed class ContextMenu : Attribute { public ContextMenu(string itemName) { } }
 	[AttributeUsage(AttributeTargets.Field)] public sealed class ContextMenuItemAttribute : Attribute { public ContextMenuItemAttribute(string name, string function) { } }
 	[AttributeUsage(AttributeTargets.Class, AllowMultiple = true)] public sealed class RequireComponent : Attribute { public RequireComponent(Type t) { } public RequireComponent(Type t, Type t2) { } }
-	[AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
-	[AttributeUsage(AttributeTargets.Class)] public sealed class ExecuteInEditMode : Attribute { }
-	[AttributeUsage(AttributeTargets.Class)] public sealed class ExecuteAlways : Attribute { }
-	[AttributeUsage(AttributeTargets.Class)] public sealed class DefaultExecutionOrder : Attribute { public DefaultExecutionOrder(int order) { } }
-	[AttributeUsage(AttributeTargets.Class)] public sealed class AddComponentMenu : Attribute { public AddComponentMenu(string menu) { } }
 	[AttributeUsage(AttributeTargets.Class)] public sealed class CreateAssetMenuAttribute : Attribute { public string fileName { get; set; } public string menuName { get; set; } public int order { get; set; } }
-	[AttributeUsage(AttributeTargets.Method)] public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute { public RuntimeInitializeOnLoadMethodAttribute() { } public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType t) { } }
-	public enum RuntimeInitializeLoadType { AfterSceneLoad, BeforeSceneLoad, AfterAssembliesLoaded, BeforeSplashScreen, SubsystemRegistration }
 }

@@ -131,11 +131,6 @@ namespace UnityEngine
 		public override string ToString() => $"({x}, {y})";
 	}
 
-	public struct Vector3Int
-	{
-		public int x, y, z;
-		public Vector3Int(int x, int y, int z) { this.x = x; this.y = y; this.z = z; }
-	}
 
 	public struct Quaternion
 	{

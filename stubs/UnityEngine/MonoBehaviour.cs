@@ -17,7 +17,6 @@ namespace UnityEngine
 	}
 	public sealed class WaitForSeconds : YieldInstruction { internal readonly float seconds; public WaitForSeconds(float seconds) => this.seconds = seconds; }
 	public sealed class WaitForEndOfFrame : YieldInstruction { }
-	public sealed class WaitForFixedUpdate : YieldInstruction { }
 	public sealed class WaitForSecondsRealtime : CustomYieldInstruction
 	{
 		float until = -1;

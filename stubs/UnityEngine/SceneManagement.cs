@@ -114,7 +114,6 @@ namespace UnityEngine.Pool
 			public void Dispose() => Release(value);
 		}
 	}
-	public class ListPool<T> : CollectionPool<List<T>, T> { }
 }
 
 namespace UnityEngine.U2D
