@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's engine services: Debug, Application, Screen, Cursor, input, assets, rendering and audio components (plain holders of their values).
+// Stand-in for UnityEngine's engine services: Debug, Application, Screen, Cursor, assets, rendering, animation and audio components (plain holders of their values).
 using System;
 using System.Collections.Generic;
 

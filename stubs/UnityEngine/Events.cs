@@ -15,7 +15,6 @@ namespace UnityEngine.Events
 		protected readonly List<Delegate> listeners = new List<Delegate>();
 		public int GetPersistentEventCount() => 0;
 		public void RemoveAllListeners() => listeners.Clear();
-		protected void Fire(params object[] args) { foreach (var l in listeners.ToArray()) l.DynamicInvoke(args); }
 	}
 	[Serializable]
 	public class UnityEvent : UnityEventBase

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.SceneManagement: scene loads raise sceneLoaded/sceneUnloaded and destroy what DontDestroyOnLoad did not keep. Engine scenes are not written, so a loaded scene holds nothing of its own.
+// Stand-in for UnityEngine.SceneManagement (scene loads raise sceneLoaded/sceneUnloaded and destroy what DontDestroyOnLoad did not keep; engine scenes are not written, so a loaded scene holds nothing of its own), and for UnityEngine.Audio, Playables, Pool, U2D, Assertions, Serialization and Scripting.
 using System;
 using System.Linq;
 
