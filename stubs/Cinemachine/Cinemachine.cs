@@ -13,17 +13,13 @@ namespace Cinemachine
 	}
 	public abstract class CinemachineVirtualCameraBase : MonoBehaviour
 	{
-		public int m_Priority = 10;
-		public int Priority { get => m_Priority; set => m_Priority = value; }
 		public Transform Follow { get; set; }
-		public Transform LookAt { get; set; }
 	}
 	[Serializable] public struct LensSettings { public float OrthographicSize; public float FieldOfView; }
 	public class CinemachineVirtualCamera : CinemachineVirtualCameraBase
 	{
 		public LensSettings m_Lens = new LensSettings { OrthographicSize = 5, FieldOfView = 60 };
 		public CinemachineComponentBase GetCinemachineComponent(CinemachineCore.Stage stage) => stage == CinemachineCore.Stage.Body ? GetComponent<CinemachineComponentBase>() : null;
-		public T GetCinemachineComponent<T>() where T : CinemachineComponentBase => GetComponent<T>();
 	}
 	public class CinemachineTargetGroup : MonoBehaviour
 	{
@@ -34,7 +30,6 @@ namespace Cinemachine
 			Array.Resize(ref m_Targets, m_Targets.Length + 1);
 			m_Targets[m_Targets.Length - 1] = new Target { target = t, weight = weight, radius = radius };
 		}
-		public void RemoveMember(Transform t) => m_Targets = Array.FindAll(m_Targets, x => x.target != t);
 	}
 	public class CinemachineConfiner2D : MonoBehaviour
 	{

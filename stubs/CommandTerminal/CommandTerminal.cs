@@ -13,7 +13,6 @@ namespace CommandTerminal
 	public class RegisterCommandAttribute : Attribute
 	{
 		public RegisterCommandAttribute() { }
-		public RegisterCommandAttribute(string commandName) { Name = commandName; }
 		public string Name { get; set; }
 		public string Help { get; set; }
 		public string Hint { get; set; }
@@ -25,15 +24,6 @@ namespace CommandTerminal
 	{
 		public string String { get; set; }
 		public int Int => Parse(int.TryParse(String, NumberStyles.Integer, CultureInfo.InvariantCulture, out var v), v, "int");
-		public float Float => Parse(float.TryParse(String, NumberStyles.Float, CultureInfo.InvariantCulture, out var v), v, "float");
-		public bool Bool
-		{
-			get
-			{
-				if (string.Equals(String, "true", StringComparison.OrdinalIgnoreCase) || String == "1") return true;
-				return Parse(string.Equals(String, "false", StringComparison.OrdinalIgnoreCase) || String == "0", false, "bool");
-			}
-		}
 		T Parse<T>(bool ok, T value, string type)
 		{
 			if (ok) return value;
@@ -57,7 +47,6 @@ namespace CommandTerminal
 			Logs.Add(item);
 			Logged?.Invoke(item);
 		}
-		public void Clear() => Logs.Clear();
 	}
 
 	public class CommandInfo

@@ -11,42 +11,28 @@ namespace DG.Tweening
 	public delegate void TweenCallback<in T>(T value);
 	public enum Ease { Unset, Linear, InSine, OutSine, InOutSine, InQuad, OutQuad, InOutQuad, InCubic, OutCubic, InOutCubic, InQuart, OutQuart, InOutQuart, InQuint, OutQuint, InOutQuint, InExpo, OutExpo, InOutExpo, InCirc, OutCirc, InOutCirc, InElastic, OutElastic, InOutElastic, InBack, OutBack, InOutBack, InBounce, OutBounce, InOutBounce, Flash, InFlash, OutFlash, InOutFlash }
 	public enum RotateMode { Fast, FastBeyond360, WorldAxisAdd, LocalAxisAdd }
-	public enum LoopType { Restart, Yoyo, Incremental }
 
 	public abstract class Tween
 	{
 		internal float duration, delay, elapsed;
-		internal bool started, isComplete, killed, playing = true, relative, fromMode, autoKill = true, ignoreTimeScale;
-		internal int loops = 1, loopsDone;
-		internal LoopType loopType;
+		internal bool started, isComplete, killed, playing = true, relative, autoKill = true, ignoreTimeScale;
 		internal Ease ease = Ease.OutQuad;
 		internal Sequence parent;
 		public float timeScale = 1;
 		public object target;
-		public object id;
-		public TweenCallback onComplete, onKill, onUpdate, onStart, onStepComplete;
+		public TweenCallback onComplete;
 
 		internal Tween() => DOTween.Add(this);
 		internal float Eased(float t) => EaseMath.Evaluate(ease, t);
 		internal virtual void Begin() { }
 		internal abstract void Render(float time);
-		internal float FullDuration => loops < 0 ? float.PositiveInfinity : duration * loops;
 
 		/// <summary>Moves the tween to <paramref name="time"/> seconds after its delay; true once finished.</summary>
 		internal bool GoTo(float time)
 		{
-			if (!started) { started = true; Begin(); onStart?.Invoke(); }
-			if (duration <= 0) Render(0);
-			else
-			{
-				var loop = Math.Min((int)(time / duration), loops < 0 ? int.MaxValue : loops - 1);
-				var local = time - loop * duration;
-				if (loopType == LoopType.Yoyo && loop % 2 == 1) local = duration - local;
-				while (loopsDone < loop) { loopsDone++; onStepComplete?.Invoke(); }
-				Render(Math.Min(local, duration));
-			}
-			onUpdate?.Invoke();
-			return time >= FullDuration;
+			if (!started) { started = true; Begin(); }
+			Render(Math.Min(time, duration));
+			return time >= duration;
 		}
 
 		internal void Update(float dt)
@@ -61,7 +47,6 @@ namespace DG.Tweening
 		{
 			if (isComplete) return;
 			isComplete = true;
-			onStepComplete?.Invoke();
 			onComplete?.Invoke();
 			if (autoKill) Kill();
 		}
@@ -69,7 +54,6 @@ namespace DG.Tweening
 		{
 			if (killed) return;
 			killed = true;
-			onKill?.Invoke();
 			DOTween.Remove(this);
 		}
 	}
@@ -121,7 +105,7 @@ namespace DG.Tweening
 		{
 			if (t != null) { DOTween.Remove(t); t.parent = this; }
 			items.Add((at, t, null));
-			duration = Math.Max(duration, at + (t == null ? 0 : t.delay + t.FullDuration));
+			duration = Math.Max(duration, at + (t == null ? 0 : t.delay + t.duration));
 		}
 		internal void AddCallback(float at, TweenCallback c) { items.Add((at, null, c)); duration = Math.Max(duration, at); }
 		internal float Last => lastStart;
@@ -142,7 +126,6 @@ namespace DG.Tweening
 	{
 		static readonly List<Tween> active = new List<Tween>();
 		static bool hooked;
-		public static bool useSafeMode = true;
 		internal static void Add(Tween t)
 		{
 			if (!hooked) { hooked = true; FrameLoop.Updated += () => Update(Time.deltaTime, Time.unscaledDeltaTime); }
@@ -162,18 +145,16 @@ namespace DG.Tweening
 		{
 			var n = 0;
 			foreach (var t in active.ToArray())
-				if (Equals(t.target, targetOrId) || Equals(t.id, targetOrId)) { if (complete) t.Complete(); t.Kill(); n++; }
+				if (Equals(t.target, targetOrId)) { if (complete) t.Complete(); t.Kill(); n++; }
 			return n;
 		}
-		public static int KillAll(bool complete = false) { var n = active.Count; foreach (var t in active.ToArray()) { if (complete) t.Complete(); t.Kill(); } return n; }
 		public static int Complete(object targetOrId, bool withCallbacks = false)
 		{
 			var n = 0;
 			foreach (var t in active.ToArray())
-				if (Equals(t.target, targetOrId) || Equals(t.id, targetOrId)) { t.Complete(withCallbacks); n++; }
+				if (Equals(t.target, targetOrId)) { t.Complete(withCallbacks); n++; }
 			return n;
 		}
-		public static bool IsTweening(object targetOrId) => active.Exists(t => (Equals(t.target, targetOrId) || Equals(t.id, targetOrId)) && t.playing && !t.isComplete);
 		public static TweenerCore<float> To(Func<float> getter, Action<float> setter, float end, float duration) => new TweenerCore<float>(() => getter(), v => setter(v), end, duration, Mathf.LerpUnclamped, (a, b) => a + b);
 		public static TweenerCore<Vector3> To(Func<Vector3> getter, Action<Vector3> setter, Vector3 end, float duration) => new TweenerCore<Vector3>(() => getter(), v => setter(v), end, duration, Vector3.LerpUnclamped, (a, b) => a + b);
 		public static TweenerCore<Vector2> To(Func<Vector2> getter, Action<Vector2> setter, Vector2 end, float duration) => new TweenerCore<Vector2>(() => getter(), v => setter(v), end, duration, Vector2.LerpUnclamped, (a, b) => a + b);
@@ -192,7 +173,6 @@ namespace DG.Tweening
 			float v = from;
 			return DOTween.To(() => v, x => { v = x; onVirtualUpdate((int)Math.Round(x)); }, to, duration).SetEase(Ease.Linear);
 		}
-		public static Tween DelayedCall(float delay, TweenCallback callback, bool ignoreTimeScale = true) => DOTween.Sequence().AppendInterval(delay).AppendCallback(callback).SetUpdate(ignoreTimeScale);
 	}
 
 	public static class TweenSettingsExtensions
@@ -202,17 +182,10 @@ namespace DG.Tweening
 		public static T SetEase<T>(this T t, Ease ease, float amplitude, float period) where T : Tween { t.ease = ease; return t; }
 		public static T SetDelay<T>(this T t, float delay) where T : Tween { t.delay = delay; if (t.parent != null) t.parent.duration += delay; return t; }
 		public static T SetUpdate<T>(this T t, bool isIndependentUpdate) where T : Tween { t.ignoreTimeScale = isIndependentUpdate; return t; }
-		public static T SetLoops<T>(this T t, int loops, LoopType loopType = LoopType.Restart) where T : Tween { t.loops = loops == 0 ? 1 : loops; t.loopType = loopType; return t; }
 		public static T SetAutoKill<T>(this T t, bool autoKill = true) where T : Tween { t.autoKill = autoKill; return t; }
 		public static T SetRelative<T>(this T t, bool isRelative = true) where T : Tween { t.relative = isRelative; return t; }
 		public static T SetTarget<T>(this T t, object target) where T : Tween { t.target = target; return t; }
-		public static T SetId<T>(this T t, object id) where T : Tween { t.id = id; return t; }
-		public static T SetLink<T>(this T t, GameObject go) where T : Tween { t.target ??= go; return t; }
 		public static T OnComplete<T>(this T t, TweenCallback action) where T : Tween { t.onComplete = action; return t; }
-		public static T OnKill<T>(this T t, TweenCallback action) where T : Tween { t.onKill = action; return t; }
-		public static T OnUpdate<T>(this T t, TweenCallback action) where T : Tween { t.onUpdate = action; return t; }
-		public static T OnStart<T>(this T t, TweenCallback action) where T : Tween { t.onStart = action; return t; }
-		public static T OnStepComplete<T>(this T t, TweenCallback action) where T : Tween { t.onStepComplete = action; return t; }
 		public static T From<T>(this T t) where T : Tweener { t.SetFromCurrent(); return t; }
 		public static T From<T>(this T t, bool isRelative) where T : Tweener { t.relative = isRelative; t.SetFromCurrent(); return t; }
 		public static TweenerCore<T> From<T>(this TweenerCore<T> t, T fromValue, bool setImmediately = true, bool isRelative = false) { t.SetFrom(fromValue, isRelative); return t; }
@@ -224,9 +197,7 @@ namespace DG.Tweening
 		public static Sequence Append(this Sequence s, Tween t) { s.SetLast(s.duration); s.Add(s.duration, t); return s; }
 		public static Sequence Join(this Sequence s, Tween t) { s.Add(s.Last, t); return s; }
 		public static Sequence Insert(this Sequence s, float atPosition, Tween t) { s.Add(atPosition, t); return s; }
-		public static Sequence Prepend(this Sequence s, Tween t) { s.Add(0, t); return s; }
 		public static Sequence AppendInterval(this Sequence s, float interval) { s.SetLast(s.duration); s.duration += interval; return s; }
-		public static Sequence PrependInterval(this Sequence s, float interval) { s.delay += interval; return s; }
 		public static Sequence AppendCallback(this Sequence s, TweenCallback callback) { s.SetLast(s.duration); s.AddCallback(s.duration, callback); return s; }
 		public static Sequence InsertCallback(this Sequence s, float atPosition, TweenCallback callback) { s.AddCallback(atPosition, callback); return s; }
 	}
@@ -236,26 +207,21 @@ namespace DG.Tweening
 		public static void Complete(this Tween t) => Complete(t, false);
 		public static void Complete(this Tween t, bool withCallbacks)
 		{
-			if (t == null || t.killed || t.isComplete || t.loops < 0) return;
-			t.GoTo(t.FullDuration);
+			if (t == null || t.killed || t.isComplete) return;
+			t.GoTo(t.duration);
 			t.Finish();
 		}
 		public static void Kill(this Tween t, bool complete = false) { if (t == null) return; if (complete) t.Complete(); t.Kill(); }
 		public static T Play<T>(this T t) where T : Tween { t.playing = true; return t; }
 		public static T Pause<T>(this T t) where T : Tween { t.playing = false; return t; }
-		public static void PlayForward(this Tween t) => t.playing = true;
 		public static void Restart(this Tween t, bool includeDelay = true, float changeDelayTo = -1)
 		{
-			t.elapsed = 0; t.isComplete = false; t.playing = true; t.loopsDone = 0;
+			t.elapsed = 0; t.isComplete = false; t.playing = true;
 			if (changeDelayTo >= 0) t.delay = changeDelayTo;
 			if (t.killed) { t.killed = false; DOTween.Add(t); }
 			if (t.started) t.GoTo(0);
 		}
 		public static void Rewind(this Tween t, bool includeDelay = true) { t.elapsed = 0; t.isComplete = false; t.playing = false; if (t.started) t.GoTo(0); }
-		public static bool IsActive(this Tween t) => t != null && !t.killed;
-		public static bool IsPlaying(this Tween t) => t != null && !t.killed && t.playing && !t.isComplete;
-		public static bool IsComplete(this Tween t) => t != null && t.isComplete;
-		public static float Duration(this Tween t, bool includeLoops = true) => includeLoops ? t.FullDuration : t.duration;
 		public static YieldInstruction WaitForCompletion(this Tween t) => new WaitUntilDone(t);
 		sealed class WaitUntilDone : YieldInstruction, System.Collections.IEnumerator
 		{
@@ -277,16 +243,12 @@ namespace DG.Tweening
 		public static TweenerCore<float> DOFade(this CanvasGroup t, float end, float d) => Float(t, () => t.alpha, v => t.alpha = v, end, d);
 		public static TweenerCore<float> DOFade(this AudioSource t, float end, float d) => Float(t, () => t.volume, v => t.volume = v, end, d);
 		public static TweenerCore<Color> DOFade(this Graphic t, float end, float d) => Alpha(t, () => t.color, v => t.color = v, end, d);
-		public static TweenerCore<Color> DOFade(this SpriteRenderer t, float end, float d) => Alpha(t, () => t.color, v => t.color = v, end, d);
-		public static TweenerCore<Color> DOColor(this Graphic t, Color end, float d) => Target(DOTween.To(() => t.color, v => t.color = v, end, d), t);
-		public static TweenerCore<Color> DOColor(this SpriteRenderer t, Color end, float d) => Target(DOTween.To(() => t.color, v => t.color = v, end, d), t);
 		public static TweenerCore<Color> DOColor(this Material t, Color end, string property, float d) => Target(DOTween.To(() => t.GetColor(property), v => t.SetColor(property, v), end, d), t);
 		public static TweenerCore<float> DOFloat(this Material t, float end, string property, float d) => Float(t, () => t.GetFloat(property), v => t.SetFloat(property, v), end, d);
 		public static TweenerCore<float> DOFillAmount(this Image t, float end, float d) => Float(t, () => t.fillAmount, v => t.fillAmount = v, end, d);
 		public static TweenerCore<Vector3> DOMove(this Transform t, Vector3 end, float d, bool snapping = false) => Vec3(t, () => t.position, v => t.position = v, end, d);
 		public static TweenerCore<Vector3> DOLocalMove(this Transform t, Vector3 end, float d, bool snapping = false) => Vec3(t, () => t.localPosition, v => t.localPosition = v, end, d);
 		public static TweenerCore<float> DOLocalMoveY(this Transform t, float end, float d, bool snapping = false) => Float(t, () => t.localPosition.y, v => { var p = t.localPosition; p.y = v; t.localPosition = p; }, end, d);
-		public static TweenerCore<float> DOLocalMoveX(this Transform t, float end, float d, bool snapping = false) => Float(t, () => t.localPosition.x, v => { var p = t.localPosition; p.x = v; t.localPosition = p; }, end, d);
 		public static TweenerCore<Vector3> DOScale(this Transform t, Vector3 end, float d) => Vec3(t, () => t.localScale, v => t.localScale = v, end, d);
 		public static TweenerCore<Vector3> DOScale(this Transform t, float end, float d) => t.DOScale(new Vector3(end, end, end), d);
 		public static TweenerCore<Vector3> DORotate(this Transform t, Vector3 end, float d, RotateMode mode = RotateMode.Fast)
@@ -320,7 +282,6 @@ namespace DG.Tweening
 	{
 		public float duration = 1, delay;
 		public Ease easeType = Ease.OutQuad;
-		public bool autoPlay = true, autoKill;
 		public Tween tween;
 		public Vector3 endValueV3;
 		float progress;

@@ -21,7 +21,5 @@ namespace Febucci.UI
 			SkipTypewriter();
 		}
 		public void SkipTypewriter() { isTyping = false; onTextShowed.Invoke(); }
-		public void StartShowingText(bool restart = false) => ShowText(text);
-		public void StopShowingText() => isTyping = false;
 	}
 }

@@ -34,7 +34,6 @@ namespace UnityEngine.Localization
 		public TableReference TableReference { get; set; }
 		public TableEntryReference TableEntryReference { get; set; }
 		public bool IsEmpty => TableReference.IsEmpty || TableEntryReference.IsEmpty;
-		public void SetReference(TableReference table, TableEntryReference entry) { TableReference = table; TableEntryReference = entry; }
 		public override string ToString() => $"{TableReference.TableCollectionName}/{TableEntryReference.Key}";
 	}
 
@@ -44,8 +43,6 @@ namespace UnityEngine.Localization
 		public LocalizedString() { }
 		public LocalizedString(TableReference table, TableEntryReference entry) { TableReference = table; TableEntryReference = entry; }
 		public IList<object> Arguments { get; set; }
-		public event Action<string> StringChanged;
-		public void RefreshString() => StringChanged?.Invoke(GetLocalizedString());
 		StringTableEntry Entry => LocalizationSettings.StringDatabase.GetTable(TableReference)?.GetEntry(TableEntryReference);
 		public string GetLocalizedString() => GetLocalizedString(Arguments == null ? new object[0] : new List<object>(Arguments).ToArray());
 		public string GetLocalizedString(params object[] args)
@@ -55,18 +52,9 @@ namespace UnityEngine.Localization
 			return e.GetLocalizedString(args);
 		}
 		public object GetSourceValue(SmartFormat.Core.Extensions.ISelectorInfo selector) => GetLocalizedString(selector.CurrentValue);
-		public AsyncOperationHandle<string> GetLocalizedStringAsync() => new AsyncOperationHandle<string>(GetLocalizedString());
 	}
 
-	public struct AsyncOperationHandle<T>
-	{
-		public AsyncOperationHandle(T result) { Result = result; }
-		public T Result { get; }
-		public bool IsDone => true;
-		public T WaitForCompletion() => Result;
-	}
 
-	public class Locale : ScriptableObject { public string Identifier { get; set; } = "en"; public string LocaleName => Identifier; }
 }
 
 namespace UnityEngine.Localization.Settings
@@ -74,11 +62,7 @@ namespace UnityEngine.Localization.Settings
 	public static class LocalizationSettings
 	{
 		public static LocalizedStringDatabase StringDatabase { get; } = new LocalizedStringDatabase();
-		public static Locale SelectedLocale { get; set; } = ScriptableObject.CreateInstance<Locale>();
-		public static event Action<Locale> SelectedLocaleChanged;
-		public static AsyncOperationHandle<LocalizationSettingsInit> InitializationOperation => new AsyncOperationHandle<LocalizationSettingsInit>(null);
 	}
-	public class LocalizationSettingsInit { }
 
 	public class LocalizedStringDatabase
 	{
@@ -106,7 +90,6 @@ namespace UnityEngine.Localization.Tables
 		public string TableCollectionName { get; set; }
 		public Guid TableCollectionNameGuid { get; set; } = Guid.NewGuid();
 		public string GetKey(long id) => keys.TryGetValue(id, out var k) ? k : null;
-		public long GetId(string key) { foreach (var p in keys) if (p.Value == key) return p.Key; return 0; }
 	}
 	public class SharedTableEntry
 	{
@@ -118,8 +101,6 @@ namespace UnityEngine.Localization.Tables
 	{
 		readonly List<IMetadata> items = new List<IMetadata>();
 		public void AddMetadata(IMetadata md) => items.Add(md);
-		public T GetMetadata<T>() where T : IMetadata { foreach (var m in items) if (m is T t) return t; return default; }
-		public bool HasMetadata<T>() where T : IMetadata => GetMetadata<T>() != null;
 	}
 
 	public class StringTableEntry
@@ -129,9 +110,7 @@ namespace UnityEngine.Localization.Tables
 		public StringTable Table { get; internal set; }
 		public SharedTableEntry SharedEntry { get; internal set; }
 		public string Key => SharedEntry.Key;
-		public long KeyId => SharedEntry.Id;
 		public string Value { get; set; }
-		public string LocalizedValue => Value;
 		public bool IsSmart { get; set; }
 		public void AddTagMetadata<T>() where T : IMetadata, new() => tags.AddMetadata(new T());
 		public string GetLocalizedString() => GetLocalizedString(new object[0]);
@@ -191,7 +170,6 @@ namespace UnityEngine.Localization.Tables
 			SharedData.keys[shared.Id] = key;
 			return entries[key] = new StringTableEntry { Table = this, SharedEntry = shared, Value = value };
 		}
-		public int Count => entries.Count;
 		/// <summary>Adds the entries of a strings file: &lt;strings&gt;&lt;string key="..." smart="true"&gt;text&lt;/string&gt;...&lt;/strings&gt;.</summary>
 		public void LoadXml(string xml)
 		{
@@ -215,8 +193,6 @@ namespace UnityEngine.Localization.SmartFormat
 	public class SmartFormatter
 	{
 		public SmartParser Parser { get; } = new SmartParser();
-		public List<ISource> SourceExtensions { get; } = new List<ISource>();
-		public void AddExtensions(params ISource[] sources) => SourceExtensions.AddRange(sources);
 	}
 }
 namespace UnityEngine.Localization.SmartFormat.Core.Extensions

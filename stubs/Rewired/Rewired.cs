@@ -1,4 +1,4 @@
-// Stand-in for Rewired: players and actions that report no input unless fed through Player.Press/SetAxis; controllers and maps as plain data.
+// Stand-in for Rewired: players and actions that report no input (no device is attached); controllers and maps as plain data.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -55,50 +55,34 @@ namespace Rewired
 		public string elementIdentifierName;
 		public ControllerMap controllerMap;
 		public Pole axisContribution;
-		public AxisRange axisRange;
 		public ControllerElementType elementType;
 		public KeyCode keyCode;
-		public string actionDescriptiveName;
 	}
 	public class ControllerTemplateActionElementMap { public int actionId, elementIdentifierId; }
 	public class ControllerTemplateMap { public IList<ControllerTemplateActionElementMap> ElementMaps = new List<ControllerTemplateActionElementMap>(); }
 
 	public class Player
 	{
-		readonly HashSet<int> down = new HashSet<int>(), held = new HashSet<int>(), up = new HashSet<int>();
-		readonly Dictionary<int, float> axes = new Dictionary<int, float>();
-		int frame = -1;
 		public int id; public string name, descriptiveName;
 		public bool isPlaying = true;
 		public ControllerHelper controllers { get; }
 		internal Player(int id) { this.id = id; name = "Player" + id; controllers = new ControllerHelper(this); }
 
-		/// <summary>Feeds a button press that holds until Release (for the start and tests).</summary>
-		public void Press(int action) { Sync(); if (held.Add(action)) down.Add(action); }
-		public void Release(int action) { Sync(); if (held.Remove(action)) up.Add(action); }
-		public void SetAxis(int action, float value) => axes[action] = value;
-		void Sync() { if (frame != Time.frameCount) { frame = Time.frameCount; down.Clear(); up.Clear(); } }
-
-		static int Id(string name) => ReInput.mapping.GetAction(name)?.id ?? -1;
-		public bool GetButton(string action) => GetButton(Id(action));
-		public bool GetButtonDown(string action) => GetButtonDown(Id(action));
-		public float GetAxis(string action) => GetAxis(Id(action));
-		public bool GetButton(int action) => held.Contains(action);
-		public bool GetButtonDown(int action) { Sync(); return down.Contains(action); }
-		public bool GetButtonUp(int action) { Sync(); return up.Contains(action); }
-		public bool GetButtonRepeating(int action) => GetButtonDown(action);
-		public bool GetNegativeButton(int action) => GetAxis(action) < 0;
+		// No device is attached: every action reports no input.
+		public bool GetButton(string action) => false;
+		public bool GetButtonDown(string action) => false;
+		public bool GetButton(int action) => false;
+		public bool GetButtonDown(int action) => false;
+		public bool GetButtonUp(int action) => false;
+		public bool GetButtonRepeating(int action) => false;
 		public bool GetNegativeButtonDown(int action) => false;
 		public bool GetNegativeButtonRepeating(int action) => false;
 		public bool GetButtonDoublePressDown(int action) => false;
 		public bool GetButtonTimedPressDown(int action, float time) => false;
 		public bool GetButtonShortPressUp(int action) => false;
 		public bool GetButtonLongPressDown(int action) => false;
-		public bool GetAnyButton() => held.Count > 0;
-		public bool GetAnyButtonDown() { Sync(); return down.Count > 0; }
-		public float GetAxis(int action) => axes.TryGetValue(action, out var v) ? v : 0;
-		public float GetAxisRaw(int action) => GetAxis(action);
-		public Vector2 GetAxis2D(int x, int y) => new Vector2(GetAxis(x), GetAxis(y));
+		public float GetAxis(int action) => 0;
+		public Vector2 GetAxis2D(int x, int y) => Vector2.zero;
 
 		public class ControllerHelper
 		{
@@ -107,7 +91,6 @@ namespace Rewired
 			internal ControllerHelper(Player p) { player = p; maps = new MapHelper(p); }
 			public MapHelper maps { get; }
 			public bool hasMouse => true;
-			public bool hasKeyboard => true;
 			public Mouse Mouse => ReInput.controllers.Mouse;
 			public Keyboard Keyboard => ReInput.controllers.Keyboard;
 			public int joystickCount => joysticks.Count;
@@ -115,23 +98,19 @@ namespace Rewired
 			public bool ContainsController(Controller c) => c is Joystick j ? joysticks.Contains(j) : c != null;
 			public void AddController(Controller c, bool removeFromOtherPlayers) { if (c is Joystick j && !joysticks.Contains(j)) joysticks.Add(j); }
 			public Controller GetLastActiveController() => Keyboard;
-			public Controller GetController(ControllerType type, int id) => type == ControllerType.Mouse ? Mouse : type == ControllerType.Keyboard ? Keyboard : joysticks.Find(j => j.id == id);
 		}
 		public class MapHelper
 		{
 			readonly Player player;
 			readonly Dictionary<string, bool> enabledCategories = new Dictionary<string, bool>();
 			internal MapHelper(Player p) { player = p; }
-			public void SetMapsEnabled(bool state, string categoryName) => enabledCategories[categoryName] = state;
 			public void SetMapsEnabled(bool state, int categoryId) => enabledCategories[categoryId.ToString()] = state;
 			public IEnumerable<ActionElementMap> ElementMapsWithAction(Controller controller, int actionId, bool skipDisabledMaps) { yield break; }
-			public IEnumerable<ActionElementMap> ButtonMapsWithAction(int actionId, bool skipDisabledMaps) { yield break; }
 		}
 	}
 
 	public static class ReInput
 	{
-		public static bool isReady => true;
 		public static PlayerHelper players { get; } = new PlayerHelper();
 		public static ControllerHelper controllers { get; } = new ControllerHelper();
 		public static MappingHelper mapping { get; } = new MappingHelper();
@@ -140,16 +119,13 @@ namespace Rewired
 		{
 			readonly Dictionary<int, Player> all = new Dictionary<int, Player>();
 			public Player GetPlayer(int id) { if (!all.TryGetValue(id, out var p)) all[id] = p = new Player(id); return p; }
-			public Player GetPlayer(string name) { foreach (var p in all.Values) if (p.name == name) return p; return null; }
 			public Player SystemPlayer => GetPlayer(9999999);
-			public int playerCount => all.Count;
 		}
 		public class ControllerHelper
 		{
 			public Mouse Mouse { get; } = new Mouse();
 			public Keyboard Keyboard { get; } = new Keyboard();
 			public IList<Joystick> Joysticks { get; } = new List<Joystick>();
-			public int joystickCount => Joysticks.Count;
 			public bool IsJoystickAssigned(Joystick j) => false;
 			public Controller GetLastActiveController() => Keyboard;
 		}
@@ -158,7 +134,6 @@ namespace Rewired
 			public IList<InputAction> Actions { get; } = new List<InputAction>();
 			public IList<InputActionCategory> ActionCategories { get; } = new List<InputActionCategory>();
 			public IList<InputMapCategory> MapCategories { get; } = new List<InputMapCategory>();
-			public InputAction GetAction(int id) { foreach (var a in Actions) if (a.id == id) return a; return null; }
 			public InputAction GetAction(string name) { foreach (var a in Actions) if (a.name == name) return a; return null; }
 			public IEnumerable<InputAction> ActionsInCategory(int categoryId, bool sort = false) { foreach (var a in Actions) if (a.categoryId == categoryId) yield return a; }
 			public ControllerTemplateMap GetControllerTemplateMapInstance(Guid templateGuid, int categoryId, int layoutId) => null;
@@ -178,16 +153,6 @@ namespace Rewired.Integration.UnityUI
 	public class RewiredStandaloneInputModule : UnityEngine.EventSystems.BaseInputModule
 	{
 		public bool allowMouseInput { get; set; } = true;
-		public bool allowMouseInputIfTouchSupported { get; set; } = true;
-		public bool moveOneElementPerAxisPress { get; set; }
-		public float repeatDelay { get; set; }
-		public float inputActionsPerSecond { get; set; } = 10;
-		public bool UseAllRewiredGamePlayers { get; set; } = true;
-		public int[] RewiredPlayerIds { get; set; } = { 0 };
-		public string horizontalAxis { get; set; } = "UIHorizontal";
-		public string verticalAxis { get; set; } = "UIVertical";
-		public string submitButton { get; set; } = "UISubmit";
-		public string cancelButton { get; set; } = "UICancel";
 	}
 }
 

@@ -13,7 +13,6 @@ namespace Steamworks
 		static readonly List<Action> pending = new List<Action>();
 		static bool hooked;
 		public static bool Init() => SteamManager.Initialized = true;
-		public static void Shutdown() => SteamManager.Initialized = false;
 		/// <summary>Runs the callbacks that are due.</summary>
 		public static void RunCallbacks() { var due = pending.ToArray(); pending.Clear(); foreach (var a in due) a(); }
 		internal static void Post(Action a)
@@ -29,7 +28,6 @@ namespace Steamworks
 		readonly Action<T> handler;
 		Callback(Action<T> handler) => this.handler = handler;
 		public static Callback<T> Create(Action<T> func) { var c = new Callback<T>(func); registered.Add(c); return c; }
-		public void Unregister() => registered.Remove(this);
 		internal static void Raise(T data) => SteamAPI.Post(() => { foreach (var c in registered.ToArray()) c.handler(data); });
 	}
 

@@ -9,9 +9,6 @@ using UnityEngine.UI;
 namespace TMPro
 {
 	public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
-	public enum TextAlignmentOptions { TopLeft, Top, TopRight, Left, Center, Right, BottomLeft, Bottom, BottomRight }
-	[Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4 }
-	public enum TextWrappingModes { NoWrap, Normal }
 
 	public struct TMP_CharacterInfo
 	{
@@ -26,7 +23,6 @@ namespace TMPro
 		internal string id, linkText;
 		public int linkTextfirstCharacterIndex, linkTextLength;
 		public string GetLinkID() => id;
-		public string GetLinkText() => linkText;
 	}
 	public class TMP_TextInfo
 	{
@@ -34,7 +30,6 @@ namespace TMPro
 		public TMP_LinkInfo[] linkInfo = new TMP_LinkInfo[0];
 		public int characterCount, linkCount, lineCount = 1, pageCount = 1;
 	}
-	public class TMP_FontAsset : UnityEngine.ScriptableObject { }
 
 	public abstract class TMP_Text : MaskableGraphic
 	{
@@ -43,30 +38,11 @@ namespace TMPro
 		string content = "";
 		TMP_TextInfo info;
 		public virtual string text { get => content; set { content = value ?? ""; info = null; } }
-		public void SetText(string value) => text = value;
-		public void SetText(string format, float arg0) => text = format.Replace("{0}", arg0.ToString());
 		public TMP_TextInfo textInfo => info ??= Parse(content);
-		public float fontSize { get; set; } = 36;
-		public FontStyles fontStyle { get; set; }
-		public TextAlignmentOptions alignment { get; set; }
 		public TextOverflowModes overflowMode { get; set; }
-		public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
-		public bool enableWordWrapping { get; set; } = true;
-		public bool richText { get; set; } = true;
 		public int pageToDisplay { get; set; } = 1;
-		public int maxVisibleCharacters { get; set; } = 99999;
-		public int firstVisibleCharacter { get; set; }
 		public Vector4 margin { get; set; }
-		public TMP_FontAsset font { get; set; }
-		public bool isTextOverflowing => false;
-		public float preferredWidth => textInfo.characterCount * GlyphWidth;
-		public float preferredHeight => content.Length == 0 ? 0 : LineHeight;
-		public float renderedWidth => preferredWidth;
-		public float renderedHeight => preferredHeight;
-		public Vector2 GetPreferredValues() => new Vector2(preferredWidth, preferredHeight);
-		public Vector2 GetPreferredValues(string t) => new Vector2(Parse(t).characterCount * GlyphWidth, LineHeight);
 		public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) => info = null;
-		public string GetParsedText() => tag.Replace(content, "");
 
 		static TMP_TextInfo Parse(string s)
 		{
@@ -145,12 +121,9 @@ namespace TMPro
 			RefreshShownValue();
 			if (notify) onValueChanged.Invoke(v);
 		}
-		public void AddOptions(List<OptionData> o) { options.AddRange(o); RefreshShownValue(); }
 		public void AddOptions(List<string> o) { options.AddRange(o.ConvertAll(s => new OptionData(s))); RefreshShownValue(); }
 		public void ClearOptions() { options.Clear(); current = 0; RefreshShownValue(); }
 		public void RefreshShownValue() { if (captionText != null) captionText.text = current < options.Count ? options[current].text : ""; }
-		public void Show() { }
-		public void Hide() { }
 	}
 
 	public class TMP_InputField : Selectable
@@ -160,15 +133,6 @@ namespace TMPro
 		string content = "";
 		public string text { get => content; set { if (content == value) return; content = value ?? ""; onValueChanged.Invoke(content); } }
 		public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
-		public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
-		public SubmitEvent onSubmit { get; set; } = new SubmitEvent();
-		public int characterLimit { get; set; }
-		public int caretPosition { get; set; }
-		public bool isFocused { get; private set; }
-		public TMP_Text textComponent { get; set; }
 		public Graphic placeholder { get; set; }
-		public void SetTextWithoutNotify(string v) => content = v ?? "";
-		public void ActivateInputField() => isFocused = true;
-		public void DeactivateInputField() { isFocused = false; onEndEdit.Invoke(content); }
 	}
 }

@@ -31,14 +31,12 @@ namespace UnityEngine.EventSystems
 		protected bool m_Used;
 		public virtual void Use() => m_Used = true;
 		public virtual void Reset() => m_Used = false;
-		public virtual bool used => m_Used;
 	}
 	public class BaseEventData : AbstractEventData
 	{
 		readonly EventSystem system;
 		public BaseEventData(EventSystem eventSystem) { system = eventSystem; }
 		public GameObject selectedObject { get => system?.currentSelectedGameObject; set => system?.SetSelectedGameObject(value, this); }
-		public BaseInputModule currentInputModule => system?.currentInputModule;
 	}
 	public class AxisEventData : BaseEventData
 	{
@@ -49,58 +47,31 @@ namespace UnityEngine.EventSystems
 	public struct RaycastResult
 	{
 		public GameObject gameObject { get; set; }
-		public float distance;
-		public Vector3 worldPosition;
-		public Vector2 screenPosition;
-		public bool isValid => gameObject != null;
 	}
 	public class PointerEventData : BaseEventData
 	{
 		public enum InputButton { Left, Right, Middle }
 		public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
-		public int pointerId { get; set; }
 		public Vector2 position { get; set; }
 		public Vector2 delta { get; set; }
-		public Vector2 pressPosition { get; set; }
 		public Vector2 scrollDelta { get; set; }
 		public InputButton button { get; set; }
 		public int clickCount { get; set; }
-		public float clickTime { get; set; }
-		public bool dragging { get; set; }
-		public bool eligibleForClick { get; set; }
-		public bool useDragThreshold { get; set; }
 		public GameObject pointerEnter { get; set; }
-		public GameObject pointerPress { get; set; }
-		public GameObject pointerDrag { get; set; }
-		public GameObject pointerClick { get; set; }
-		public GameObject rawPointerPress { get; set; }
-		public GameObject lastPress { get; set; }
 		public RaycastResult pointerCurrentRaycast { get; set; }
-		public RaycastResult pointerPressRaycast { get; set; }
-		public List<GameObject> hovered { get; } = new List<GameObject>();
-		public Camera enterEventCamera => null;
-		public Camera pressEventCamera => null;
 		public bool IsPointerMoving() => delta.sqrMagnitude > 0;
-		public bool IsScrolling() => scrollDelta.sqrMagnitude > 0;
 	}
 
 	public static class ExecuteEvents
 	{
 		public delegate void EventFunction<T1>(T1 handler, BaseEventData eventData);
-		public static T ValidateEventData<T>(BaseEventData data) where T : class => data as T;
 		public static EventFunction<IPointerEnterHandler> pointerEnterHandler { get; } = (h, d) => h.OnPointerEnter((PointerEventData)d);
 		public static EventFunction<IPointerExitHandler> pointerExitHandler { get; } = (h, d) => h.OnPointerExit((PointerEventData)d);
-		public static EventFunction<IPointerDownHandler> pointerDownHandler { get; } = (h, d) => h.OnPointerDown((PointerEventData)d);
-		public static EventFunction<IPointerUpHandler> pointerUpHandler { get; } = (h, d) => h.OnPointerUp((PointerEventData)d);
-		public static EventFunction<IPointerClickHandler> pointerClickHandler { get; } = (h, d) => h.OnPointerClick((PointerEventData)d);
-		public static EventFunction<IPointerMoveHandler> pointerMoveHandler { get; } = (h, d) => h.OnPointerMove((PointerEventData)d);
 		public static EventFunction<IScrollHandler> scrollHandler { get; } = (h, d) => h.OnScroll((PointerEventData)d);
 		public static EventFunction<ISelectHandler> selectHandler { get; } = (h, d) => h.OnSelect(d);
 		public static EventFunction<IDeselectHandler> deselectHandler { get; } = (h, d) => h.OnDeselect(d);
-		public static EventFunction<IMoveHandler> moveHandler { get; } = (h, d) => h.OnMove((AxisEventData)d);
 		public static EventFunction<ISubmitHandler> submitHandler { get; } = (h, d) => h.OnSubmit(d);
 		public static EventFunction<ICancelHandler> cancelHandler { get; } = (h, d) => h.OnCancel(d);
-		public static EventFunction<IUpdateSelectedHandler> updateSelectedHandler { get; } = (h, d) => h.OnUpdateSelected(d);
 
 		public static bool Execute<T>(GameObject target, BaseEventData eventData, EventFunction<T> functor) where T : IEventSystemHandler
 		{
@@ -129,21 +100,13 @@ namespace UnityEngine.EventSystems
 	public abstract class UIBehaviour : MonoBehaviour
 	{
 		public virtual bool IsActive() => isActiveAndEnabled;
-		protected virtual void Awake() { }
 		protected virtual void OnEnable() { }
-		protected virtual void Start() { }
 		protected virtual void OnDisable() { }
-		protected virtual void OnDestroy() { }
 		protected virtual void OnRectTransformDimensionsChange() { }
-		protected virtual void OnTransformParentChanged() { }
-		protected virtual void OnValidate() { }
 	}
 
 	public abstract class BaseInputModule : UIBehaviour
 	{
-		protected EventSystem eventSystem => GetComponent<EventSystem>();
-		public virtual void Process() { }
-		public virtual bool IsPointerOverGameObject(int pointerId) => false;
 	}
 	public abstract class BaseRaycaster : UIBehaviour { public abstract void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList); }
 	public class PhysicsRaycaster : BaseRaycaster { public override void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList) { } }
@@ -155,11 +118,8 @@ namespace UnityEngine.EventSystems
 		bool selecting;
 		public static EventSystem current { get; set; }
 		public GameObject currentSelectedGameObject => selected;
-		public GameObject firstSelectedGameObject { get; set; }
 		public bool sendNavigationEvents { get; set; } = true;
 		public bool alreadySelecting => selecting;
-		public int pixelDragThreshold { get; set; } = 10;
-		public BaseInputModule currentInputModule => GetComponent<BaseInputModule>();
 		protected override void OnEnable() { if (current == null) current = this; }
 		protected override void OnDisable() { if (current == this) current = null; }
 		public void SetSelectedGameObject(GameObject go) => SetSelectedGameObject(go, new BaseEventData(this));
@@ -172,9 +132,6 @@ namespace UnityEngine.EventSystems
 			ExecuteEvents.Execute(selected, data, ExecuteEvents.selectHandler);
 			selecting = false;
 		}
-		public bool IsPointerOverGameObject() => false;
-		public bool IsPointerOverGameObject(int pointerId) => false;
-		public void RaycastAll(PointerEventData data, List<RaycastResult> results) { }
 	}
 
 	public enum EventTriggerType { PointerEnter, PointerExit, PointerDown, PointerUp, PointerClick, Drag, Drop, Scroll, UpdateSelected, Select, Deselect, Move, InitializePotentialDrag, BeginDrag, EndDrag, Submit, Cancel }

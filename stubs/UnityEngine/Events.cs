@@ -20,21 +20,17 @@ namespace UnityEngine.Events
 	public class UnityEvent : UnityEventBase
 	{
 		public void AddListener(UnityAction call) => listeners.Add(call);
-		public void RemoveListener(UnityAction call) => listeners.Remove(call);
 		public void Invoke() { foreach (var l in listeners.ToArray()) ((UnityAction)l)(); }
 	}
 	[Serializable]
 	public class UnityEvent<T0> : UnityEventBase
 	{
 		public void AddListener(UnityAction<T0> call) => listeners.Add(call);
-		public void RemoveListener(UnityAction<T0> call) => listeners.Remove(call);
 		public void Invoke(T0 arg0) { foreach (var l in listeners.ToArray()) ((UnityAction<T0>)l)(arg0); }
 	}
 	[Serializable]
 	public class UnityEvent<T0, T1> : UnityEventBase
 	{
 		public void AddListener(UnityAction<T0, T1> call) => listeners.Add(call);
-		public void RemoveListener(UnityAction<T0, T1> call) => listeners.Remove(call);
-		public void Invoke(T0 arg0, T1 arg1) { foreach (var l in listeners.ToArray()) ((UnityAction<T0, T1>)l)(arg0, arg1); }
 	}
 }

@@ -101,19 +101,9 @@ namespace UnityEngine
 			if (c.Step()) coroutines.Add(c);
 			return c;
 		}
-		public Coroutine StartCoroutine(string methodName) => StartCoroutine((IEnumerator)MessageCache.Find(GetType(), methodName).Invoke(this, null));
 		public void StopCoroutine(Coroutine c) { if (c == null) return; c.done = true; coroutines.Remove(c); }
-		public void StopCoroutine(IEnumerator routine)
-		{
-			foreach (var c in coroutines.Where(c => c.stack.Contains(routine)).ToArray()) StopCoroutine(c);
-		}
 		public void StopAllCoroutines() { foreach (var c in coroutines.ToArray()) c.done = true; coroutines.Clear(); }
 
-		public void Invoke(string methodName, float time) => invokes.Add((methodName, Time.time + time, -1));
-		public void InvokeRepeating(string methodName, float time, float repeatRate) => invokes.Add((methodName, Time.time + time, repeatRate));
-		public void CancelInvoke() => invokes.Clear();
-		public void CancelInvoke(string methodName) => invokes.RemoveAll(i => i.name == methodName);
-		public bool IsInvoking(string methodName) => invokes.Any(i => i.name == methodName);
 		public static void print(object message) => Debug.Log(message);
 
 		internal void Tick(string phase)
@@ -198,7 +188,6 @@ namespace UnityEngine
 		public static float unscaledDeltaTime { get; private set; }
 		public static float time { get; private set; }
 		public static float unscaledTime { get; private set; }
-		public static double timeAsDouble => time;
 		public static double unscaledTimeAsDouble => unscaledTime;
 		public static float fixedDeltaTime { get; set; } = 0.02f;
 		public static int frameCount { get; private set; }

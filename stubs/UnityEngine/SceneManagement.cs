@@ -11,8 +11,6 @@ namespace UnityEngine.SceneManagement
 		internal int handle;
 		public string name { get; internal set; }
 		public bool isLoaded => handle != 0;
-		public int buildIndex => -1;
-		public bool IsValid() => handle != 0;
 		public override bool Equals(object o) => o is Scene s && s.handle == handle;
 		public override int GetHashCode() => handle;
 		public static bool operator ==(Scene a, Scene b) => a.handle == b.handle;
@@ -27,8 +25,6 @@ namespace UnityEngine.SceneManagement
 		public static event Action<Scene> sceneUnloaded;
 		public static event Action<Scene, Scene> activeSceneChanged;
 
-		public static Scene GetActiveScene() => active;
-		public static int sceneCount => active.isLoaded ? 1 : 0;
 
 		public static void LoadScene(string name) => LoadScene(name, LoadSceneMode.Single);
 		public static void LoadScene(string name, LoadSceneMode mode)
@@ -61,18 +57,11 @@ namespace UnityEngine.SceneManagement
 			FrameLoop.Updated += Poll;
 			return op;
 		}
-		public static AsyncOperation UnloadSceneAsync(string name)
-		{
-			var op = new AsyncOperation();
-			op.Complete();
-			return op;
-		}
 	}
 }
 
 namespace UnityEngine.Audio
 {
-	public class AudioMixerGroup : Object { }
 	public class AudioMixer : Object
 	{
 		readonly System.Collections.Generic.Dictionary<string, float> values = new System.Collections.Generic.Dictionary<string, float>();
@@ -87,8 +76,6 @@ namespace UnityEngine.Playables
 	public class PlayableDirector : Behaviour
 	{
 		public PlayState state { get; private set; }
-		public double time { get; set; }
-		public double duration { get; set; }
 		public event Action<PlayableDirector> played;
 		public event Action<PlayableDirector> paused;
 		public event Action<PlayableDirector> stopped;
@@ -122,7 +109,6 @@ namespace UnityEngine.U2D
 	{
 		public System.Collections.Generic.List<Sprite> sprites = new System.Collections.Generic.List<Sprite>();
 		public Sprite GetSprite(string name) => sprites.Find(s => s.name == name);
-		public int spriteCount => sprites.Count;
 	}
 	public class SpriteShapeRenderer : Renderer { public Color color { get; set; } = Color.white; public void SetLocalAABB(Bounds b) => bounds = b; }
 	public class SpriteShapeController : Behaviour { public Spline spline { get; } = new Spline(); }
@@ -130,9 +116,6 @@ namespace UnityEngine.U2D
 	{
 		readonly System.Collections.Generic.List<Vector3> points = new System.Collections.Generic.List<Vector3>();
 		public int GetPointCount() => points.Count;
-		public void Clear() => points.Clear();
-		public void InsertPointAt(int i, Vector3 p) => points.Insert(i, p);
-		public Vector3 GetPosition(int i) => points[i];
 		public void SetPosition(int i, Vector3 p) => points[i] = p;
 		public void SetSpriteIndex(int i, int sprite) { }
 		public void SetLeftTangent(int i, Vector3 t) { }
