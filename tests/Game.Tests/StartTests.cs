@@ -35,5 +35,6 @@ public class StartTests
         var second = RunPlayer(folder, "PrintTime\n");
         Assert.Contains("Has save data, trying to read it", second);
         Assert.DoesNotContain("Failed to load save file properly", second);
+        Directory.Delete(folder, true);
     }
 }
