@@ -54,7 +54,6 @@ namespace UnityEngine.Localization
 		public object GetSourceValue(SmartFormat.Core.Extensions.ISelectorInfo selector) => GetLocalizedString(selector.CurrentValue);
 	}
 
-
 }
 
 namespace UnityEngine.Localization.Settings

@@ -19,7 +19,6 @@ namespace UnityEngine
 		public static void Assert(bool condition, object message) { if (!condition) sink(LogType.Assert, message?.ToString()); }
 	}
 
-
 	public static class Application
 	{
 		public static string persistentDataPath { get; set; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "NorviVan");
@@ -41,7 +40,7 @@ namespace UnityEngine
 					if (!f()) return;
 			hasQuit = true;
 			foreach (var go in GameObject.all.ToArray())
-				if (go) go.BroadcastMessage("OnApplicationQuit");
+				if (go && go.transform.parent == null) go.BroadcastMessage("OnApplicationQuit");
 			quitting?.Invoke();
 			isPlaying = false;
 		}
@@ -93,7 +92,6 @@ namespace UnityEngine
 	public enum KeyCode { None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32, BackQuote = 96, F1 = 282, Mouse0 = 323, Mouse1 = 324 }
 
 	public static class GUIUtility { public static string systemCopyBuffer { get; set; } = ""; }
-
 
 	// Assets
 	public class ScriptableObject : Object

@@ -109,7 +109,6 @@ namespace UnityEngine
 		public override string ToString() => $"({x}, {y})";
 	}
 
-
 	public struct Quaternion
 	{
 		public float x, y, z, w;

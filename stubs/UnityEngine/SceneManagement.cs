@@ -25,7 +25,6 @@ namespace UnityEngine.SceneManagement
 		public static event Action<Scene> sceneUnloaded;
 		public static event Action<Scene, Scene> activeSceneChanged;
 
-
 		public static void LoadScene(string name) => LoadScene(name, LoadSceneMode.Single);
 		public static void LoadScene(string name, LoadSceneMode mode)
 		{
