@@ -49,7 +49,6 @@ namespace UnityEngine
 	public sealed class Coroutine : YieldInstruction
 	{
 		internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
-		internal MonoBehaviour owner;
 		internal bool done;
 		internal float waitUntilTime = -1;
 		internal Coroutine waitingFor;
@@ -84,7 +83,6 @@ namespace UnityEngine
 	public class MonoBehaviour : Behaviour
 	{
 		internal readonly List<Coroutine> coroutines = new List<Coroutine>();
-		readonly List<(string name, float at, float repeat)> invokes = new List<(string, float, float)>();
 
 		internal override void Message(string name)
 		{
@@ -96,7 +94,7 @@ namespace UnityEngine
 
 		public Coroutine StartCoroutine(IEnumerator routine)
 		{
-			var c = new Coroutine { owner = this, lastFrame = Time.frameCount };
+			var c = new Coroutine { lastFrame = Time.frameCount };
 			c.stack.Push(routine);
 			if (c.Step()) coroutines.Add(c);
 			return c;
@@ -108,18 +106,7 @@ namespace UnityEngine
 
 		internal void Tick(string phase)
 		{
-			if (phase == "Update")
-			{
-				if (!started) { started = true; Message("Start"); if (destroyed || !isActiveAndEnabled) return; }
-				for (var i = 0; i < invokes.Count; i++)
-				{
-					var inv = invokes[i];
-					if (Time.time < inv.at) continue;
-					if (inv.repeat >= 0) invokes[i] = (inv.name, inv.at + Math.Max(inv.repeat, 0.0001f), inv.repeat);
-					else invokes.RemoveAt(i--);
-					Message(inv.name);
-				}
-			}
+			if (phase == "Update" && !started) { started = true; Message("Start"); if (destroyed || !isActiveAndEnabled) return; }
 			Message(phase);
 			if (phase == "Update")
 				foreach (var c in coroutines.ToArray())
