@@ -42,7 +42,7 @@ public static class Program
 		ServeContent(Path.Combine(AppContext.BaseDirectory, "content"));
 		SceneManager.LoadScene("MainMenu");
 		// The persistent objects of the first scene, created as the game creates them on first use.
-		SaveProcessor.instance.name = nameof(SaveProcessor);
+		_ = SaveProcessor.instance;
 		Profile.getInstance();
 		Debug.Log($"Content: {GameData.instance.combatData.units.items.Length} units, {GameData.instance.combatData.abilities.Length} abilities");
 		FrameLoop.Step();

@@ -48,7 +48,7 @@ namespace UnityEngine.SceneManagement
 			var op = new AsyncOperation { progress = 0.9f };
 			void Poll()
 			{
-				if (!op.allowSceneActivation) { FrameLoop.Updated -= Poll; FrameLoop.Updated += Poll; return; }
+				if (!op.allowSceneActivation) return;
 				FrameLoop.Updated -= Poll;
 				LoadScene(name, mode);
 				op.Complete();
