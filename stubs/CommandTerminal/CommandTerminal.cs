@@ -51,7 +51,7 @@ namespace CommandTerminal
 
 	public class CommandInfo
 	{
-		public string name, help, hint;
+		public string name, help;
 		public int minArgs, maxArgs;
 		public MethodInfo method;
 	}
@@ -81,7 +81,7 @@ namespace CommandTerminal
 						var attr = m.GetCustomAttribute<RegisterCommandAttribute>();
 						if (attr == null) continue;
 						var name = attr.Name ?? m.Name;
-						Commands[name] = new CommandInfo { name = name, help = attr.Help, hint = attr.Hint, minArgs = attr.MinArgCount, maxArgs = attr.MaxArgCount, method = m };
+						Commands[name] = new CommandInfo { name = name, help = attr.Help, minArgs = attr.MinArgCount, maxArgs = attr.MaxArgCount, method = m };
 					}
 			}
 			Commands["help"] = new CommandInfo { name = "help", help = "List the commands, or show one command's help", maxArgs = 1, method = typeof(CommandShell).GetMethod(nameof(Help), BindingFlags.NonPublic | BindingFlags.Static) };
