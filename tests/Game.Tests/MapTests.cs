@@ -94,6 +94,23 @@ public class MapTests
     }
 
     [Fact]
+    public void AbilityUpgradeUnlocksFirstThenMarksAnUpgradeOnce()
+    {
+        var session = SessionTests.NewRun();
+        var bat = session.teamMembers[0];
+        var reward = new Reward { resource = "abilityUpgrade", target = Reward.RewardTarget.CharacterId, targetId = "cw.char_bat" };
+        MapRewardMenu.GiveAbilityUpgradeReward(reward, silent: true);
+        Assert.Contains("cw.bleeding_cut", bat.skills);
+        Assert.Empty(bat.pendingUpgradableAbilities);
+
+        MapRewardMenu.GiveAbilityUpgradeReward(reward, silent: true);
+        Assert.Equal(new[] { "cw.strike" }, bat.pendingUpgradableAbilities);
+        MapRewardMenu.GiveAbilityUpgradeReward(reward, silent: true);
+        Assert.Equal(new[] { "cw.strike" }, bat.pendingUpgradableAbilities);
+        Assert.Equal(2, bat.totalAbilityUpgrades);
+    }
+
+    [Fact]
     public void ConversationNeedsItsTriggerFlagAndParticipants()
     {
         var session = SessionTests.NewRun();
