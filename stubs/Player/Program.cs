@@ -1,7 +1,8 @@
 // The start: what the Unity player does for this game, and no more. It points the persistent data path at the folder given,
 // serves content/ as the text assets Unity would have imported (through the game's own ResourceList and ResourceManager),
-// loads the first scene, lets the game's persistent objects come up through their own accessors, runs the game's console
-// on standard input with the frame loop, and quits through Application.Quit at end of input.
+// writes the player log (Player.log, the last run's kept as Player-prev.log), loads the first scene, lets the game's
+// persistent objects come up through their own accessors, runs the game's console on standard input with the frame loop,
+// and quits through Application.Quit at end of input.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -14,6 +15,8 @@ using UnityEngine.SceneManagement;
 
 public static class Program
 {
+	static StreamWriter log;
+
 	static int Main(string[] args)
 	{
 		if (args.Length < 1)
@@ -21,7 +24,12 @@ public static class Program
 			Console.Error.WriteLine("usage: Player <data folder>");
 			return 2;
 		}
-		Debug.sink = (type, text) => Console.WriteLine((type == LogType.Log ? "" : type + ": ") + text);
+		Debug.sink = (type, text) =>
+		{
+			var entry = (type == LogType.Log ? "" : type + ": ") + text;
+			Console.WriteLine(entry);
+			log?.WriteLine(entry);
+		};
 		Terminal.Buffer.Logged += item => Console.WriteLine(item.type == TerminalLogType.Input ? "> " + item.message : item.message);
 		Start(args[0]);
 		string line;
@@ -39,6 +47,10 @@ public static class Program
 	{
 		Directory.CreateDirectory(dataFolder);
 		Application.persistentDataPath = Path.GetFullPath(dataFolder);
+		// The player's log: the last run's Player.log becomes Player-prev.log, this run's lines go to Player.log.
+		var logPath = Application.consoleLogPath;
+		if (File.Exists(logPath)) File.Move(logPath, Path.Combine(Path.GetDirectoryName(logPath), "Player-prev.log"), true);
+		log = new StreamWriter(logPath) { AutoFlush = true };
 		ServeContent(Path.Combine(AppContext.BaseDirectory, "content"));
 		SceneManager.LoadScene("MainMenu");
 		// The persistent objects of the first scene, created as the game creates them on first use.

@@ -5,15 +5,16 @@ using Xunit;
 
 public class StartTests
 {
+    static Process StartPlayer(string dataFolder) => Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Player.dll")}\" \"{dataFolder}\"")
+    {
+        RedirectStandardInput = true,
+        RedirectStandardOutput = true,
+        UseShellExecute = false,
+    });
+
     static string RunPlayer(string dataFolder, string input)
     {
-        var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Player.dll")}\" \"{dataFolder}\"")
-        {
-            RedirectStandardInput = true,
-            RedirectStandardOutput = true,
-            UseShellExecute = false,
-        };
-        using var player = Process.Start(start);
+        using var player = StartPlayer(dataFolder);
         player.StandardInput.Write(input);
         player.StandardInput.Close();
         var output = player.StandardOutput.ReadToEnd();
@@ -31,10 +32,28 @@ public class StartTests
         Assert.Contains("Error: Command GetResource", first);
         Assert.Contains("Quit save done", first);
         Assert.True(File.Exists(Path.Combine(folder, "sessions.sav")));
+        Assert.False(File.Exists(Path.Combine(folder, "exitCheck")));
 
         var second = RunPlayer(folder, "PrintTime\n");
         Assert.Contains("Has save data, trying to read it", second);
         Assert.DoesNotContain("Failed to load save file properly", second);
+        Assert.Empty(Directory.GetFiles(folder, "crash-log-copy-*"));
+        Directory.Delete(folder, true);
+    }
+
+    [Fact]
+    public void StartAfterAKilledRunKeepsItsLog()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "norvivan-crash-" + Guid.NewGuid().ToString("N"));
+        using (var killed = StartPlayer(folder))
+        {
+            while (!killed.StandardOutput.ReadLine().StartsWith("Content:")) { }
+            killed.Kill();
+            killed.WaitForExit();
+        }
+        RunPlayer(folder, "PrintTime\n");
+        var copy = Assert.Single(Directory.GetFiles(folder, "crash-log-copy-*.txt"));
+        Assert.Contains("Previous run closed properly.", File.ReadAllText(copy));
         Directory.Delete(folder, true);
     }
 }
