@@ -240,6 +240,10 @@ namespace NorviVan
                                     continue;
                                 }
                             }
+                            if(t.category != Expression.Value.Type.Object || t.type == null) {
+                                result.Warn($"Unrecognized trying to acces property '{name}' on non object in expression '{ve}'", context);
+                                return new ExprValueState {};
+                            }
                             if(t.type == typeof(ExprValueState.AnyType) || t.type == typeof(object)) {
                                 continue;
                             }
