@@ -75,7 +75,7 @@ namespace NorviVan.UI
                             return;
                         }
                     }
-                    if (amountLimit > 0 && members.Count >= amountLimit) {
+                    if (amountLimit > 0 && members.Count > amountLimit) {
                         members.RemoveAt(members.Count - 1);
                     }
                 }
