@@ -176,7 +176,7 @@ namespace NorviVan
 
             foreach (var shift in itemsToModify)
             {
-                long tick = runner.random.Range(0, (int)lastTick - runner.CurrentTick) - shift.moment.tick;
+                long tick = runner.CurrentTick + runner.random.Range(0, (int)lastTick - runner.CurrentTick) - shift.moment.tick;
                 shift.amount = tick;
             }
 
