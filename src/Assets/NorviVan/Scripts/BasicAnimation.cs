@@ -74,6 +74,7 @@ public class BasicAnimation : MonoBehaviour
     {
         if (
             (animationParts == null) || (animationParts.Length == 0)
+            || (index >= animationParts.Length)
         )
         {
             return;
