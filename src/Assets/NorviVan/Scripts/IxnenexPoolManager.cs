@@ -18,7 +18,7 @@ public class IxnenexPoolManager : SingletonTemplate<IxnenexPoolManager>
     {
         if (prefab.gameObject != null)
         {
-            return Create(prefab.gameObject, position, rotation, parent).GetComponent<T>();
+            return Create(prefab.gameObject, position, rotation, parent)?.GetComponent<T>();
         }
 
         return default(T);
@@ -61,13 +61,13 @@ public class IxnenexPoolManager : SingletonTemplate<IxnenexPoolManager>
             activePool.pooledObjects.Add(instanceID, queue);
         }
 
+        while (queue.Count > 0 && queue.Peek() == null)
+            queue.Dequeue();
+
         if (queue.Count > 0)
         {
             instance = queue.Dequeue();
-            if (parent != null)
-            {
-                instance.transform.SetParent(parent, false);
-            }
+            instance.transform.SetParent(parent != null ? parent : activePool.transform, false);
             instance.SetActive(true);
         }
         else
