@@ -32,6 +32,9 @@ public class SingletonTemplate<T> : MonoBehaviour where T : SingletonTemplate<T>
     //Virtual Awake() that uses the base's Awake as singletone setup and virtual ones can specify their own instantiation procedures
     protected virtual void Awake()
     {
+        if (currentInstance == null)
+            currentInstance = (T)this;
+
         if (currentInstance != null && this != currentInstance)
         {
             var cachedObject = gameObject;
