@@ -15,7 +15,7 @@ namespace NorviVan
 		[XmlElement("frame")] public string[] frames;
 
 		[XmlIgnore] public int TotalFrameCount { get { if (frames != null) { return frames.Length; } else { return frameCount; } } }
-		public float FrameTime { get { if (length > 0) { return length / System.Math.Max(1, frames.Length); } else { return frameTime; } } }
+		public float FrameTime { get { if (length > 0) { return length / System.Math.Max(1, TotalFrameCount); } else { return frameTime; } } }
 	}
 	public class NamedEffect : PluginObjectDefault
 	{
