@@ -550,7 +550,7 @@ namespace NorviVan
 			if (runner.HasEmptySpot(spawnSide))
 			{
 				var unit = runner.SpawnUnit(name, spawnSide);
-				unit?.ui.ArriveAnimation();
+				unit?.ui?.ArriveAnimation();
 			}
 		}
 		[AbilityGameplayHandler("")]
@@ -580,7 +580,7 @@ namespace NorviVan
 			if (runner.HasEmptySpot(spawnSide))
 			{
 				var unit = runner.SpawnUnit(name, spawnSide);
-				unit?.ui.ArriveAnimation();
+				unit?.ui?.ArriveAnimation();
 			}
 		}
 
