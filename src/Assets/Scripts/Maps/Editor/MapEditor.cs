@@ -245,6 +245,8 @@ namespace NorviVan
             float bestDiff = 100000;
             foreach (var p in edgeObjects)
             {
+                if (p.Value.from == null || p.Value.to == null)
+                    continue;
                 var p1 = p.Value.from.transform.position;
                 var p2 = p.Value.to.transform.position;
                 var d = (p2 - p1).magnitude;
