@@ -16,8 +16,14 @@ namespace NorviVan
         
         override public DifficultyScaling Autoscale => _autoscale;
 
-        [XmlAttribute]
+        [XmlAttribute("target")]
         [DefaultValue(RewardTarget.Default)]
+        public RewardTarget SerializedTarget
+        {
+            get => target;
+            set => target = value;
+        }
+
         private RewardTarget target;
 
         private int GetStatValue(GameSession session)
