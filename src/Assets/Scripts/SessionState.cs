@@ -15,8 +15,8 @@ namespace NorviVan
         [XmlAttribute("stat")] public string statId;
 
         [XmlAttribute("required")] 
-        public string requiredString { get => requiredAmount.ToString(); set => requiredAmount = new Expression(value); }
+        public string requiredString { get => requiredAmount?.ToString(); set => requiredAmount = new Expression(value); }
         [XmlAttribute("optimal")]
-        public string optimalString { get => optimalAmount.ToString(); set => optimalAmount = new Expression(value); }
+        public string optimalString { get => optimalAmount?.ToString(); set => optimalAmount = new Expression(value); }
     }
 }
