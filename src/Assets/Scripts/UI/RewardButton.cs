@@ -24,7 +24,7 @@ namespace NorviVan.UI
             {
                 var artifact = combatData.artifacts.ItemById(reward.name);
                 var effect = combatData.StatusEffectById.GetValueOrDefault(reward.name);
-                if (artifact != null)
+                if (artifact != null && effect != null)
                 {
                     var newReward = IxnenexPoolManager.Create(artifactTooltipPrefab).GetComponent<BasicHintDisplay>();
                     var evalContext = new Expression.EvalContext(ExpressionRootVars.COMBAT_BUILTINS);
