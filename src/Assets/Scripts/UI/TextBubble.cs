@@ -32,7 +32,7 @@ namespace NorviVan
 
         public void Hide()
         {
-            rect.transform.localScale = Vector3.one;
+            rect.transform.localScale = Vector3.zero;
         }
 
         public void FinishHide()
