@@ -26,7 +26,7 @@ namespace NorviVan
 
         public override StoryJournal.JournalLogRecord GetLogEntry(GameSession session, GameData data)
         {
-            string logEntry = "";
+            string logEntry = this.logEntry;
             var tag = StoryJournal.JournalEventTag.None;
             if (string.IsNullOrEmpty(this.logEntry))
             {
