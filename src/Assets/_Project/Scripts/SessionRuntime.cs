@@ -360,7 +360,7 @@ namespace NorviVan
 
             var mainCampaignBoss = saveSlot.mainCampaignBoss;
             // Ability order matter here. Skill at index i provides unlock number i
-            for (int i = Math.Max(0, character.skills.Count - unit.baseSkills.Length); i < unit.unlockableBaseSkills.Length; i++)
+            for (int i = Math.Max(0, character.skills.Count - (unit.baseSkills?.Length ?? 0)); i < (unit.unlockableBaseSkills?.Length ?? 0); i++)
             {
                 if (i >= mainCampaignBoss)
                     break; // character ignores higher unlocks
