@@ -60,8 +60,8 @@ namespace NorviVan
             ValidateNamedEffects(data);
             ValidateStatusEffects(data);
 
-            if (level <= ValidationAmount.Schema)
-                return true;
+            if (level < ValidationAmount.Schema)
+                return result.Good();
 
             if (level >= ValidationAmount.Full)
             {
