@@ -46,10 +46,12 @@ namespace NorviVan
 
         public virtual bool RemoveUnit(CombatUnit unit)
         {
-            var key = new GridPosition(unit.side, PositionToColRow(unit.position));
-            if (UnitInPosition.ContainsKey(key))
+            if (UnitToKey.TryGetValue(unit, out var key))
             {
-                UnitInPosition.Remove(key);
+                if (UnitInPosition.TryGetValue(key, out CombatUnit occupant) && occupant == unit)
+                {
+                    UnitInPosition.Remove(key);
+                }
                 UnitToKey.Remove(unit);
                 teams[unit.side].Remove(unit);
                 return true;
@@ -194,7 +196,7 @@ namespace NorviVan
             if (UnitToKey.ContainsKey(data.unit))
             {
                 //we insure to check that we are not removing the wrong unit
-                if (UnitInPosition[UnitToKey[data.unit]] == data.unit)
+                if (UnitInPosition.TryGetValue(UnitToKey[data.unit], out CombatUnit occupant) && occupant == data.unit)
                 {
                     UnitInPosition.Remove(UnitToKey[data.unit]);
                 }
