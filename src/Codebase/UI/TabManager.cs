@@ -92,7 +92,7 @@ namespace NorviVan.UI {
         public bool wrap = true;
 
         void Advance(int direction) {
-            int count = transform.childCount;
+            int count = tabs.Length;
             if (count <= 0) return;
 
             if (index < 0 || index >= count)
