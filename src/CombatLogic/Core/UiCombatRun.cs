@@ -130,7 +130,11 @@ namespace NorviVan {
 				plainSprite.sprite = io.resources.GetSprite(config.sprite);
 				projectile = plainSprite.gameObject;
 			} else {
-				projectile = io.EffectAnimation(config.animation, Vector2.zero, Vector3.one).gameObject;
+				var anim = io.EffectAnimation(config.animation, Vector2.zero, Vector3.one);
+				if (anim == null) {
+					return new CombatAnimationHandle((EffectAnimationBase)null);
+				}
+				projectile = anim.gameObject;
 			}
 
 			var sourcePos = UnitPosition(config.sourcePosition, source);
@@ -244,6 +248,7 @@ namespace NorviVan {
 					while (!summonFinished) {
 						yield return AsyncFuncResult.AnimationsDone();
 					}
+					summonFinished = false;
 				}
 			}
 			foreach (var focus in HandleFocusBuffChoice(unit)) {
