@@ -156,6 +156,8 @@ namespace NorviVan
                         return (long)value;
                     case Type.Float:
                         return (float)value;
+                    case Type.Range:
+                        return ToInt(ref c);
                     case Type.Object:
                         {
                             if (value != null) return 1;
@@ -356,7 +358,13 @@ namespace NorviVan
 
             public override Expression.Value Eval(ref EvalExecContext a) => new Expression.Value(this.value);
 
-            public override string ToString() => this.value.ToString();
+            public override string ToString() => FormatFloat(this.value);
+
+            private static string FormatFloat(float v)
+            {
+                string s = v.ToString("R", CultureInfo.InvariantCulture).Replace("E+", "E");
+                return s.IndexOfAny(new[] { '.', 'E', 'e' }) < 0 ? s + ".0" : s;
+            }
         }
 
         public class ConstString : Expression.Node
@@ -533,7 +541,7 @@ namespace NorviVan
             {
                 if (va.type != vb.type)
                 {
-                    if (va.type == Value.Type.Float && vb.type == Value.Type.Integer && IsLosslessFloat(va.ToFloat(ref c)))
+                    if (va.type == Value.Type.Float && vb.type == Value.Type.Integer && type != Type.Div && IsLosslessFloat(va.ToFloat(ref c)))
                     {
                         va = FromLosslessFloat(va.ToFloat(ref c));
                         return new Value(DoOpInt(va.ToInt(ref c), vb.ToInt(ref c), type));
@@ -1872,31 +1880,38 @@ namespace NorviVan
         private static Expression.Node ParseLogicExpr(ParseContext inp)
         {
             Expression.Node a = Expression.ParseEqExpression(inp);
-            char c = inp.peek();
-            switch (c)
+            while (true)
             {
-                case char.MinValue:
-                case ')':
-                case ',':
-                    return a;
-                case '&':
-                case '|':
-                    inp.consume();
-                    inp.expect(c);
-                    Expression.Node a2 = Expression.ParseLogicExpr(inp);
-                    return (Expression.Node)new Expression.Binop(a, a2, c == '|' ? Expression.Binop.Type.Or : Expression.Binop.Type.And);
-                case 'A':
-                    if (inp.peekWord() == "AND")
-                    {
-                        inp.word();
-                        Expression.Node a3 = Expression.ParseLogicExpr(inp);
-                        return (Expression.Node)new Expression.Binop(a, a3, Expression.Binop.Type.And);
-                    }
-                    break;
+                char c = inp.peek();
+                switch (c)
+                {
+                    case char.MinValue:
+                    case ')':
+                    case ',':
+                        return a;
+                    case '&':
+                    case '|':
+                        inp.consume();
+                        inp.expect(c);
+                        if (c == '|')
+                            return (Expression.Node)new Expression.Binop(a, Expression.ParseLogicExpr(inp), Expression.Binop.Type.Or);
+                        Expression.Node a2 = Expression.ParseEqExpression(inp);
+                        a = (Expression.Node)new Expression.Binop(a, a2, Expression.Binop.Type.And);
+                        continue;
+                    case 'A':
+                        if (inp.peekWord() == "AND")
+                        {
+                            inp.word();
+                            Expression.Node a3 = Expression.ParseEqExpression(inp);
+                            a = (Expression.Node)new Expression.Binop(a, a3, Expression.Binop.Type.And);
+                            continue;
+                        }
+                        break;
+                }
+                if (char.IsLetter(c))
+                    throw new System.ArgumentException(string.Format("Unexpected token '{0}' at {1} in expression '{2}'", (object)inp.peekWord(), (object)inp.pos, (object)inp.text));
+                throw new System.ArgumentException(string.Format("Unexpected symbol '{0}' at {1} in expression '{2}'", (object)Expression.DebugChar(c), (object)inp.pos, (object)inp.text));
             }
-            if (char.IsLetter(c))
-                throw new System.ArgumentException(string.Format("Unexpected token '{0}' at {1} in expression '{2}'", (object)inp.peekWord(), (object)inp.pos, (object)inp.text));
-            throw new System.ArgumentException(string.Format("Unexpected symbol '{0}' at {1} in expression '{2}'", (object)Expression.DebugChar(c), (object)inp.pos, (object)inp.text));
         }
 
         private static Expression.Node ParseExpression(string text)
