@@ -338,6 +338,7 @@ namespace NorviVan.UI
                     }
                     else
                     {
+                        previewSelectionSet.Clear();
                         bool hoverOnSelected = false;
                         foreach (var u in selectedUnits)
                         {
@@ -986,8 +987,8 @@ namespace NorviVan.UI
                     top = BottomPanels.UnitInfo;
                 else if (bottomPanelFlags.HasFlag(BottomPanels.AbilitySelction))
                     top = BottomPanels.AbilitySelction;
-                else if (bottomPanelFlags.HasFlag(BottomPanels.AbilitySelction))
-                    top = BottomPanels.AbilitySelction;
+                else if (bottomPanelFlags.HasFlag(BottomPanels.SelectTargetReq))
+                    top = BottomPanels.SelectTargetReq;
 
                 ShowHidePanels(top, true);
                 ShowHidePanels(top, false);
