@@ -129,7 +129,7 @@ public class ConversationDisplay : MonoBehaviour
         int currentStep = 0;
         currentSide = 0;
 
-        PlayerCharacter[] displayedCharacter = new PlayerCharacter[2];
+        displayedCharacter = new PlayerCharacter[2];
         int lastRegion = 1;
 
         for (int i = 0; i < 2 && i < participants.Count; i++)
@@ -268,6 +268,10 @@ public class ConversationDisplay : MonoBehaviour
                     }
                     currentStep++;
                 }
+            }
+            else if (line.side >= 0)
+            {
+                currentStep++;
             }
             currentSide = nextSide;
         }
