@@ -44,11 +44,11 @@ namespace NorviVan.UI
         }
 
         public void Increase() {
-            Value = val + 1;
+            Value = val + step;
         }
 
         public void Decrease() {
-            Value = val - 1;
+            Value = val - step;
         }
 
     }
