@@ -19,7 +19,6 @@ namespace NorviVan
         {
             yield return new WaitForSeconds(timeout);
             Stop();
-            OnFinish.Invoke();
         }
 
         void OnEnable()
