@@ -46,6 +46,7 @@ namespace NorviVan
             var targetMat = unit?.animationMaterial;
             if (targetMat == null)
             {
+                gameObject.SetActive(false);
                 return;
             }
             unit.DOKill(true);
