@@ -419,6 +419,7 @@ namespace NorviVan
                             {
                                 retainedList[i] = localDescr[i];
                                 localPushRequired[i] = true;
+                                pushesRequired++;
                             }
                         }
                         else
