@@ -66,7 +66,11 @@ namespace NorviVan
 			}
 
 			if (mapping != null)
+			{
 				mapping.Clear();
+				foreach (var r in result)
+					mapping[r.ID] = r;
+			}
 
 			return result.ToArray();
 		}
