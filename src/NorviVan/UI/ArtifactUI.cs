@@ -98,7 +98,8 @@ namespace NorviVan.UI
                     {
                         var statusCfg = combat.data.StatusEffectById.GetValueOrDefault(artifact.id);
 
-                        ctx.Add("c", statusCfg.constants);
+                        if (statusCfg?.constants != null)
+                            ctx.Add("c", statusCfg.constants);
                         ctx.SetVar("statusConfig",statusCfg);
                     }
                     state.context = ctx;
