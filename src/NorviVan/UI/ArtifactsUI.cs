@@ -22,6 +22,8 @@ namespace NorviVan.UI
             base.SetData(data);
             icon.SetData(data);
             var cfg = GameData.instance.combatData.StatusEffectById.GetValueOrDefault(Data.artifact.id);
+            if (cfg == null)
+                return;
 
             nameText.text = cfg.Name;
             descriptionText.text = cfg.description?.GetLocalizedString(Data.context);
