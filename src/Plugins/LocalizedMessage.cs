@@ -55,7 +55,7 @@ namespace NorviVan {
         public void IdFixup(string prefix, string v){
             // We must painfully check whether the values are actually unset in XML for some reason,
             // as sometimes they are just NULL and sometimes an empty string ""
-            if (id_raw != null || id_resolved != null) return;
+            if (!string.IsNullOrEmpty(id_raw) || !string.IsNullOrEmpty(id_resolved)) return;
             id_resolved = prefix + '/' + v;
         }
 
