@@ -74,9 +74,9 @@ public class CombatData
     [XmlIgnore]
     public Dictionary<string, XmlAnimationDescr> AnimationById {
         get {
-            if (animationById == null || animationById.Count != animations.Length) {
+            if (animationById == null || animationById.Count != (animations?.Length ?? 0)) {
                 animationById = new Dictionary<string, XmlAnimationDescr>();
-                foreach (var animation in animations) {
+                foreach (var animation in animations ?? new XmlAnimationDescr[]{}) {
                     animationById[animation.id] = animation;
                 }
             }
