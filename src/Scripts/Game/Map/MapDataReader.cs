@@ -356,6 +356,7 @@ public class MapDataReader
 		try {
 			result = (MapData)Serializer.Deserialize(reader);
 			if (validate != ContentValidator.ValidationAmount.None) {
+				result.content?.RefreshIds();
 				Validate(result, validate);
 			}
 		}catch (InvalidOperationException ex) {
@@ -372,6 +373,7 @@ public class MapDataReader
 		try {
 			result = (MapContent)MapContentSerializer.Deserialize(reader);
 			if (validate != ContentValidator.ValidationAmount.None) {
+				result.RefreshIds();
 				Validate(result, validate);
 			}
 		}catch (InvalidOperationException ex) {
