@@ -86,7 +86,7 @@ namespace NorviVan
 				writer.Write(pointId);
 				writer.Write(position); 
 				writer.Write((short)waypointType);
-				writer.Write(contentNode);
+				writer.WriteStringNullAsEmpty(contentNode);
 				writer.Write(iconVariantOverride);
 			}
 		}
