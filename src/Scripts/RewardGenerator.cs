@@ -45,7 +45,8 @@ namespace NorviVan
                 return;
 
             output.name = targetPc.combatID;
-            output.amount *= (targetPc.stats.GetStatValue("TRAINING") + 1);
+            if(scale)
+                output.amount *= (targetPc.stats.GetStatValue("TRAINING") + 1);
             statsGiven.TryAdd(targetPc.combatID, 0);
             statsGiven[targetPc.combatID] += output.amount;
         }
