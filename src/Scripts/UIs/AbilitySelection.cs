@@ -252,7 +252,7 @@ namespace NorviVan.UI
             }
             movableUI.Select();
             
-            if (!useButtonA)
+            if (!useButtonA || abilities.Count == 0)
                 return;
             
             if (activatePreview)
