@@ -102,7 +102,12 @@ namespace NorviVan.UI
 
         public void SetValue(int val, OnDoneCallback onDoneCb)
         {
-            SetValue(val);
+            if (!SetValue(val) && lastTime <= 0)
+            {
+                if (onDoneCb != null)
+                    onDoneCb();
+                return;
+            }
             cb = onDoneCb;
         }
 
