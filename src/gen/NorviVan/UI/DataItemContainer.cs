@@ -150,7 +150,7 @@ namespace NorviVan.UI
             
             foreach (var data in items)
             {
-                if (i >= resizeTarget)
+                if (i >= count)
                 {
                     break;
                 }
