@@ -14,4 +14,13 @@ public class ExpressionTests
         Assert.Equal(7, new Expression("max(a, 3) + a * 2").Int(ctx));
         Assert.False(new Expression("missing > 1").EvalBool(ctx)); // an error gives the default errorValue
     }
+
+    [Fact]
+    public void AndBindsTighterThanOrAndFloatsStayFloats()
+    {
+        var ctx = new Expression.EvalContext(new Dictionary<string, object> { { "a", 0 } }, null);
+        Assert.True(new Expression("a == 1 && a == 1 || a == 0").EvalBool(ctx));
+        Assert.Equal(0.5f, new Expression("1.0 / 2").EvalFloat(ctx));
+        Assert.Equal(0.5f, new Expression(new Expression("a + 2.0 / 4").ToString()).EvalFloat(ctx)); // written back, 2.0 reads as a float again
+    }
 }
