@@ -90,4 +90,17 @@ public class SessionTests
         SessionRuntime.instance.IncreaseCharacterMetaProgress("cw.char_bat", 5);
         Assert.Equal(6, slot.characterMetaProgress["cw.char_bat"].totalPoints);
     }
+
+    [Fact]
+    public void InspirationForARandomMemberIsScaledByTrainingUnlessMarkedNoScale()
+    {
+        var session = NewRun();
+        foreach (var pc in session.teamMembers) pc.stats.SetStatValue("TRAINING", 1);
+        var rewards = RewardGenerator.FinalizeRewardList(new()
+        {
+            new Reward { resource = "statIncrease", amount = 1, target = Reward.RewardTarget.RandomTeamMember },
+            new Reward { resource = "inspirationNoScale", amount = 1, target = Reward.RewardTarget.RandomTeamMember },
+        }, session, Profile.GetSaveSlot(), null, GameData.instance.combatData);
+        Assert.Equal(new[] { 2, 1 }, rewards.Select(r => r.amount));
+    }
 }
