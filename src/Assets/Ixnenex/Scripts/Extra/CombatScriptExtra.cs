@@ -63,14 +63,14 @@ namespace NorviVan
         public static void Maneuvering([ImplicitArg] CombatRunner runner, AbilityInvocation call)
         {
             List<TimelineShiftEntry> itemsToModify = new List<TimelineShiftEntry>();
-            foreach (var VARIABLE in runner.Timeline)
+            foreach (var entry in runner.Timeline)
             {
-                if (VARIABLE.Value.type == TimelineEvent.Type.UnitTurn || VARIABLE.Value.type == TimelineEvent.Type.Coroutine)
+                if (entry.Value.type == TimelineEvent.Type.UnitTurn || entry.Value.type == TimelineEvent.Type.Coroutine)
                 {
                     itemsToModify.Add(new()
                     {
-                        moment = VARIABLE.Key,
-                        ev = VARIABLE.Value,
+                        moment = entry.Key,
+                        ev = entry.Value,
                         amount = 0
                     });
                 }
@@ -144,16 +144,16 @@ namespace NorviVan
         public static void RandomizeTimeline([ImplicitArg] CombatRunner runner, AbilityInvocation call)
         {
             List<TimelineShiftEntry> itemsToModify = new List<TimelineShiftEntry>();
-            foreach (var VARIABLE in runner.Timeline)
+            foreach (var entry in runner.Timeline)
             {
-                if (VARIABLE.Value.type == TimelineEvent.Type.UnitTurn || VARIABLE.Value.type == TimelineEvent.Type.Coroutine)
+                if (entry.Value.type == TimelineEvent.Type.UnitTurn || entry.Value.type == TimelineEvent.Type.Coroutine)
                 {
-                    if (call.targets.Contains(VARIABLE.Value.unit))
+                    if (call.targets.Contains(entry.Value.unit))
                     {
                         itemsToModify.Add(new()
                         {
-                            moment = VARIABLE.Key,
-                            ev = VARIABLE.Value,
+                            moment = entry.Key,
+                            ev = entry.Value,
                             amount = 0
                         });
                     }
@@ -190,11 +190,11 @@ namespace NorviVan
         [ScriptRootFunction]
         public static bool PreparingAbility([ImplicitArg] CombatRunner runner, CombatUnit unit)
         {
-            foreach (var VARIABLE in runner.Timeline)
+            foreach (var entry in runner.Timeline)
             {
-                if (VARIABLE.Value.type == TimelineEvent.Type.Coroutine)
+                if (entry.Value.type == TimelineEvent.Type.Coroutine)
                 {
-                    if (VARIABLE.Value.unit == unit)
+                    if (entry.Value.unit == unit)
                     {
                         return true;
                     }
