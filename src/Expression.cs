@@ -122,7 +122,7 @@ namespace NorviVan
                         return (long)(float)value;
                     case Type.Range:
                         var r = (Expression.Range)value;
-                        return ((IRandomGenerator)c.context.variables.GetValueOrDefault("random", (object)null)).Range((int)r.low.ToInt(ref c), (int)r.high.ToInt(ref c));
+                        return ((IRandomGenerator)c.context.variables.GetValueOrDefault("random", null)).Range((int)r.low.ToInt(ref c), (int)r.high.ToInt(ref c));
                     case Type.Object:
                         return value == null ? 0 : 1;
                     default:
@@ -249,14 +249,14 @@ namespace NorviVan
 
             public object VarOrNull(string name)
             {
-                if (variables == null) return (object)null;
+                if (variables == null) return null;
                 return variables.GetValueOrDefault(name);
             }
 
             public bool TryGetValue(string name, out object result)
             {
                 if (variables != null) return variables.TryGetValue(name, out result);
-                result = (object)null;
+                result = null;
                 return false;
             }
 
@@ -315,9 +315,9 @@ namespace NorviVan
                 foreach (KeyValuePair<string, object> variable in variables)
                 {
                     if (variable.Value is Expression expression)
-                        UnityEngine.Debug.Log((object)string.Format("v {0} : ({1})", (object)variable.Key, (object)(expression)));
+                        UnityEngine.Debug.Log(string.Format("v {0} : ({1})", variable.Key, expression));
                     else
-                        UnityEngine.Debug.Log((object)string.Format("v {0} : {1}", (object)variable.Key, variable.Value));
+                        UnityEngine.Debug.Log(string.Format("v {0} : {1}", variable.Key, variable.Value));
                 }
             }
         }
@@ -375,7 +375,7 @@ namespace NorviVan
 
             public ConstString(string value) => this.value = value;
 
-            public override Expression.Value Eval(ref EvalExecContext a) => Expression.Value.FromObj((object)this.value);
+            public override Expression.Value Eval(ref EvalExecContext a) => Expression.Value.FromObj(this.value);
 
             public override string ToString() => this.value.IndexOf('\'') < 0 ? "'" + this.value + "'" : "\"" + this.value + "\"";
         }
@@ -433,7 +433,7 @@ namespace NorviVan
             public override T Traverse<T>(Expression.Node.visit<T> visitor, Func<T, T, T> combine)
             {
                 bool visitChildren = true;
-                T obj = visitor((Expression.Node)this, ref visitChildren);
+                T obj = visitor(this, ref visitChildren);
                 if (visitChildren)
                 {
                     obj = combine(obj, this.left.Traverse<T>(visitor, combine));
@@ -842,8 +842,8 @@ namespace NorviVan
             public override string ToString()
             {
                 if (this.value is ConstFloat || this.value is ConstInt || this.value is VariableExpr || this.value is FuncExpr)
-                    return $"{(object)op}{(object)this.value.ToString()}";
-                return $"{(object)op}({(object)this.value.ToString()})";
+                    return $"{op}{this.value.ToString()}";
+                return $"{op}({this.value.ToString()})";
             }
         }
 
@@ -858,7 +858,7 @@ namespace NorviVan
 
             public VariableExpr(List<string> names)
             {
-                this.obj = (Expression.Node)null;
+                this.obj = null;
                 this.names = names;
             }
 
@@ -876,7 +876,7 @@ namespace NorviVan
 
             public override Expression.Value Eval(ref EvalExecContext c)
             {
-                object obj = (object)null;
+                object obj = null;
                 bool subExprResolved = false;
                 if (this.obj != null)
                 {
@@ -886,7 +886,7 @@ namespace NorviVan
                 }
                 string vname = string.Join<string>(".", (IEnumerable<string>)this.names);
                 if (vname == "null")
-                    return Expression.Value.FromObj((object)null);
+                    return Expression.Value.FromObj(null);
                 object resolvedExpr = Expression.LookupVariable(ref c, this.names, true, obj, !subExprResolved);
                 Expression.Value from1;
                 try
@@ -916,7 +916,7 @@ namespace NorviVan
                             from1 = new Expression.Value(flag ? 1 : 0);
                             break;
                         case null:
-                            from1 = Expression.Value.FromObj((object)null);
+                            from1 = Expression.Value.FromObj(null);
                             break;
                         default:
                             if (!resolvedExpr.GetType().IsPrimitive)
@@ -1118,7 +1118,7 @@ namespace NorviVan
                                 if (t.IsEnum)
                                     rargs[pi] = System.Enum.Parse(t, $"{val.ToObject()}");
                                 else
-                                    rargs[pi] = (object)val.ToObject();
+                                    rargs[pi] = val.ToObject();
                             }
                             break;
                     }
@@ -1329,7 +1329,7 @@ namespace NorviVan
 
             public override Expression.Value Eval(ref EvalExecContext c)
             {
-                return Expression.Value.FromObj((object)this.expr);
+                return Expression.Value.FromObj(this.expr);
             }
 
             public override string ToString()
@@ -1563,12 +1563,12 @@ namespace NorviVan
             try
             {
                 if (integer)
-                    return (Expression.Node)new Expression.ConstInt(long.Parse(numStr, (IFormatProvider)CultureInfo.InvariantCulture));
-                return (Expression.Node)new Expression.ConstFloat(float.Parse(numStr, (IFormatProvider)CultureInfo.InvariantCulture));
+                    return new Expression.ConstInt(long.Parse(numStr, CultureInfo.InvariantCulture));
+                return new Expression.ConstFloat(float.Parse(numStr, CultureInfo.InvariantCulture));
             }
             catch (System.FormatException e)
             {
-                throw new System.FormatException(string.Format("Bad number format '{0}' at {1} in expression '{2}'. {3}", (object)numStr, (object)p, (object)inp.text, (object)e.Message), e);
+                throw new System.FormatException(string.Format("Bad number format '{0}' at {1} in expression '{2}'. {3}", numStr, p, inp.text, e.Message), e);
             }
         }
 
@@ -1588,20 +1588,20 @@ namespace NorviVan
             {
                 case "EXPR":
                     if (args.Count == 1)
-                        return (Expression.Node)new Expression.ExprExpr(args[0]);
-                    throw new System.ArgumentException(string.Format("Expression expression EXPR() requires value at {0},", (object)inp.pos) + "in epxression '" + inp.text + "'");
+                        return new Expression.ExprExpr(args[0]);
+                    throw new System.ArgumentException(string.Format("Expression expression EXPR() requires value at {0},", inp.pos) + "in epxression '" + inp.text + "'");
                 case "min":
-                    return (Expression.Node)new Expression.Binop(args[0], args[1], Expression.Binop.Type.Min);
+                    return new Expression.Binop(args[0], args[1], Expression.Binop.Type.Min);
                 case "max":
-                    return (Expression.Node)new Expression.Binop(args[0], args[1], Expression.Binop.Type.Max);
+                    return new Expression.Binop(args[0], args[1], Expression.Binop.Type.Max);
                 case "strings":
                     if (args[0] is Expression.ConstString conststr)
-                        return (Expression.Node)new Expression.ConstObj(conststr.Value.Split(",", System.StringSplitOptions.None));
-                    throw new System.ArgumentException(string.Format("Expression strings() requires string {0},", (object)inp.pos) + "in epxression '" + inp.text + "'");
+                        return new Expression.ConstObj(conststr.Value.Split(",", System.StringSplitOptions.None));
+                    throw new System.ArgumentException(string.Format("Expression strings() requires string {0},", inp.pos) + "in epxression '" + inp.text + "'");
                 default:
                     if (isBuiltin)
-                        return (Expression.Node)new BuiltinFuncExpr(funcName, args);
-                    return (Expression.Node)null;
+                        return new BuiltinFuncExpr(funcName, args);
+                    return null;
             }
         }
 
@@ -1618,13 +1618,13 @@ namespace NorviVan
                     inp.consume();
                     string subname = inp.word();
                     if (string.IsNullOrEmpty(subname))
-                        throw new System.ArgumentException(string.Format("Expected identifier at {0},", (object)inp.pos) + "in epxression '" + inp.text + "'");
+                        throw new System.ArgumentException(string.Format("Expected identifier at {0},", inp.pos) + "in epxression '" + inp.text + "'");
                     names.Add(subname);
                     c = inp.peek();
                 }
                 if (names.Count > 0)
                 {
-                    prefix = (Expression.Node)new Expression.VariableExpr(prefix, names);
+                    prefix = new Expression.VariableExpr(prefix, names);
                     names = null;
                 }
                 while (c == '(')
@@ -1649,7 +1649,7 @@ namespace NorviVan
                     if (prefix is Expression.VariableExpr ve)
                         resExpr = HandleBuiltin(ve, args, inp);
                     if (resExpr == null)
-                        resExpr = (Expression.Node)new Expression.FuncExpr(prefix, args);
+                        resExpr = new Expression.FuncExpr(prefix, args);
                     prefix = resExpr;
                     c = inp.peek();
                 }
@@ -1672,12 +1672,12 @@ namespace NorviVan
                     return ParseFuncOrVariable(n, inp);
                 case '"':
                 case '\'':
-                    return (Expression.Node)new Expression.ConstString(inp.readString());
+                    return new Expression.ConstString(inp.readString());
                 default:
                     if (c >= '0' && c <= '9' || c == '-' || c == '+')
                         return ParseNumber(inp);
                     if (char.IsLetter(c))
-                        return ParseFuncOrVariable((Expression.Node)null, inp);
+                        return ParseFuncOrVariable(null, inp);
                     throw new System.ArgumentException($"Unexpected symbol '{DebugChar(c)}' at {inp.pos}," + "exptected number, variable or () while parsing '" + inp.text + "'");
             }
         }
@@ -1690,7 +1690,7 @@ namespace NorviVan
                 case '!':
                     inp.consume();
                     Expression.Node n = ParseAtom(inp);
-                    return (Expression.Node)new Expression.UnaryOp(n, c);
+                    return new Expression.UnaryOp(n, c);
                 case '+':
                 case '-':
                     char c2 = inp.peek2();
@@ -1698,7 +1698,7 @@ namespace NorviVan
                         return ParseAtom(inp);
                     inp.consume();
                     Expression.Node n2 = ParseAtom(inp);
-                    return (Expression.Node)new Expression.UnaryOp(n2, c);
+                    return new Expression.UnaryOp(n2, c);
                 default:
                     return ParseAtom(inp);
             }
@@ -1724,7 +1724,7 @@ namespace NorviVan
                         else if (c == '%')
                             eop = Expression.Binop.Type.Mod;
                         Expression.Node a2 = Expression.ParseUnaryOp(inp);
-                        a = (Expression.Node)new Expression.Binop(a, a2, eop);
+                        a = new Expression.Binop(a, a2, eop);
                         break;
                     case char.MinValue:
                     case '!':
@@ -1740,7 +1740,7 @@ namespace NorviVan
                     case '|':
                         return a;
                     default:
-                        throw new System.ArgumentException(string.Format("Unexpected symbol '{0}' at {1} while parsing '{2}'", (object)Expression.DebugChar(c), (object)inp.pos, (object)inp.text));
+                        throw new System.ArgumentException(string.Format("Unexpected symbol '{0}' at {1} while parsing '{2}'", Expression.DebugChar(c), inp.pos, inp.text));
                 }
             }
         }
@@ -1758,7 +1758,7 @@ namespace NorviVan
                         inp.consume();
                         Expression.Binop.Type eop = c == '-' ? Expression.Binop.Type.Sub : Expression.Binop.Type.Add;
                         Expression.Node a2 = Expression.ParseMulDivExpr(inp);
-                        a = (Expression.Node)new Expression.Binop(a, a2, eop);
+                        a = new Expression.Binop(a, a2, eop);
                         break;
                     case char.MinValue:
                     case '!':
@@ -1772,7 +1772,7 @@ namespace NorviVan
                     case '|':
                         return a;
                     default:
-                        throw new System.ArgumentException(string.Format("Unexpected symbol '{0}' at {1} while parsing '{2}'", (object)Expression.DebugChar(c), (object)inp.pos, (object)inp.text));
+                        throw new System.ArgumentException(string.Format("Unexpected symbol '{0}' at {1} while parsing '{2}'", Expression.DebugChar(c), inp.pos, inp.text));
                 }
             }
         }
@@ -1822,16 +1822,16 @@ namespace NorviVan
                     case '=':
                     case 'A':
                     case '|':
-                        return (Expression.Node)(chainRoot == null ? a1 : chainRoot);
+                        return chainRoot == null ? a1 : chainRoot;
                     default:
-                        throw new System.ArgumentException(string.Format("Unexpected symbol '{0}' at {1} while parsing '{2}'", (object)Expression.DebugChar(c), (object)inp.pos, (object)inp.text));
+                        throw new System.ArgumentException(string.Format("Unexpected symbol '{0}' at {1} while parsing '{2}'", Expression.DebugChar(c), inp.pos, inp.text));
                 }
             }
         }
 
         private static string DebugChar(char c)
         {
-            return c == '\0' ? "\\0" : string.Format("{0}", (object)c);
+            return c == '\0' ? "\\0" : string.Format("{0}", c);
         }
 
         private static Expression.Node ParseEqExpression(ParseContext inp)
@@ -1851,7 +1851,7 @@ namespace NorviVan
                         Expression.Node a2 = Expression.ParseCompareExpr(inp);
                         if (inp.peek() == '!')
                             throw new System.ArgumentException("Can't chain '!=' operators while parsing '" + inp.text + "'");
-                        return (Expression.Node)new Expression.Binop(a, a2, Expression.Binop.Type.InEq);
+                        return new Expression.Binop(a, a2, Expression.Binop.Type.InEq);
                     case '=':
                         inp.consume();
                         inp.expect('=');
@@ -1870,9 +1870,9 @@ namespace NorviVan
                     case ',':
                     case 'A':
                     case '|':
-                        return (Expression.Node)(chainRoot == null ? a : chainRoot);
+                        return chainRoot == null ? a : chainRoot;
                     default:
-                        throw new System.ArgumentException(string.Format("Unexpected symbol '{0}' at {1} in expression '{2}'", (object)Expression.DebugChar(c), (object)inp.pos, (object)inp.text));
+                        throw new System.ArgumentException(string.Format("Unexpected symbol '{0}' at {1} in expression '{2}'", Expression.DebugChar(c), inp.pos, inp.text));
                 }
             }
         }
@@ -1894,23 +1894,23 @@ namespace NorviVan
                         inp.consume();
                         inp.expect(c);
                         if (c == '|')
-                            return (Expression.Node)new Expression.Binop(a, Expression.ParseLogicExpr(inp), Expression.Binop.Type.Or);
+                            return new Expression.Binop(a, Expression.ParseLogicExpr(inp), Expression.Binop.Type.Or);
                         Expression.Node a2 = Expression.ParseEqExpression(inp);
-                        a = (Expression.Node)new Expression.Binop(a, a2, Expression.Binop.Type.And);
+                        a = new Expression.Binop(a, a2, Expression.Binop.Type.And);
                         continue;
                     case 'A':
                         if (inp.peekWord() == "AND")
                         {
                             inp.word();
                             Expression.Node a3 = Expression.ParseEqExpression(inp);
-                            a = (Expression.Node)new Expression.Binop(a, a3, Expression.Binop.Type.And);
+                            a = new Expression.Binop(a, a3, Expression.Binop.Type.And);
                             continue;
                         }
                         break;
                 }
                 if (char.IsLetter(c))
-                    throw new System.ArgumentException(string.Format("Unexpected token '{0}' at {1} in expression '{2}'", (object)inp.peekWord(), (object)inp.pos, (object)inp.text));
-                throw new System.ArgumentException(string.Format("Unexpected symbol '{0}' at {1} in expression '{2}'", (object)Expression.DebugChar(c), (object)inp.pos, (object)inp.text));
+                    throw new System.ArgumentException(string.Format("Unexpected token '{0}' at {1} in expression '{2}'", inp.peekWord(), inp.pos, inp.text));
+                throw new System.ArgumentException(string.Format("Unexpected symbol '{0}' at {1} in expression '{2}'", Expression.DebugChar(c), inp.pos, inp.text));
             }
         }
 
@@ -1919,7 +1919,7 @@ namespace NorviVan
             ParseContext inp = new ParseContext(text);
             Expression.Node expr = Expression.ParseLogicExpr(inp);
             if (!inp.done())
-                throw new System.ArgumentException(string.Format("Expected expression to end at position {0} in expression {1}'", (object)inp.pos, (object)text));
+                throw new System.ArgumentException(string.Format("Expected expression to end at position {0} in expression {1}'", inp.pos, text));
             return expr;
         }
 
@@ -1943,12 +1943,12 @@ namespace NorviVan
 
         public Expression(int value)
         {
-            this.root = (Expression.Node)new Expression.ConstInt((long)value);
+            this.root = new Expression.ConstInt((long)value);
         }
 
         public Expression(long value)
         {
-            this.root = (Expression.Node)new Expression.ConstInt(value);
+            this.root = new Expression.ConstInt(value);
         }
 
         public Expression(Expression.Node value)
@@ -1974,35 +1974,35 @@ namespace NorviVan
             }
             else
             {
-                this.root = (Expression.Node)new Expression.Binop(this.root, b, Expression.Binop.Type.Add);
+                this.root = new Expression.Binop(this.root, b, Expression.Binop.Type.Add);
             }
         }
 
         public void ModifyAdd(long value)
         {
-            this.ModifyAddExpr((Expression.Node)new Expression.ConstInt(value));
+            this.ModifyAddExpr(new Expression.ConstInt(value));
         }
 
         public void ModifyAddPos(long value)
         {
             if (this.root == null)
-                this.root = (Expression.Node)new Expression.Binop((Expression.Node)new Expression.ConstInt(0L), (Expression.Node)new Expression.ConstInt(value), Expression.Binop.Type.Max);
+                this.root = new Expression.Binop(new Expression.ConstInt(0L), new Expression.ConstInt(value), Expression.Binop.Type.Max);
             else
-                this.root = (Expression.Node)new Expression.Binop((Expression.Node)new Expression.ConstInt(0L), (Expression.Node)new Expression.Binop((Expression.Node)new Expression.ConstInt(value), this.root, Expression.Binop.Type.Add), Expression.Binop.Type.Max);
+                this.root = new Expression.Binop(new Expression.ConstInt(0L), new Expression.Binop(new Expression.ConstInt(value), this.root, Expression.Binop.Type.Add), Expression.Binop.Type.Max);
         }
 
         public void ModifyMul(long value)
         {
             if (this.root == null)
                 return;
-            this.root = (Expression.Node)new Expression.Binop(this.root, (Expression.Node)new Expression.ConstInt(value), Expression.Binop.Type.Mul);
+            this.root = new Expression.Binop(this.root, new Expression.ConstInt(value), Expression.Binop.Type.Mul);
         }
 
         public void ModifyExtraPercent(long value)
         {
             if (this.root == null)
                 return;
-            this.root = (Expression.Node)new Expression.Binop((Expression.Node)new Expression.Binop(this.root, (Expression.Node)new Expression.ConstInt(100L + value), Expression.Binop.Type.Mul), (Expression.Node)new Expression.ConstInt(100L), Expression.Binop.Type.Div);
+            this.root = new Expression.Binop(new Expression.Binop(this.root, new Expression.ConstInt(100L + value), Expression.Binop.Type.Mul), new Expression.ConstInt(100L), Expression.Binop.Type.Div);
         }
 
         private Expression.Value EvalInternal(
@@ -2047,7 +2047,7 @@ namespace NorviVan
             Expression.EvalExecContext c;
             Expression.Value v = this.EvalInternal(data, out err, out c);
             if (err)
-                return (object)0;
+                return 0;
             return v.ToObject();
         }
 
@@ -2065,7 +2065,7 @@ namespace NorviVan
             catch (System.Exception ex)
             {
                 if (enableWarnings)
-                    UnityEngine.Debug.LogWarning((object)string.Format("Failed to eval expression '{0}' {1}", (object)this.ToString(), (object)ex));
+                    UnityEngine.Debug.LogWarning(string.Format("Failed to eval expression '{0}' {1}", this.ToString(), ex));
                 return errorValue;
             }
         }
@@ -2085,8 +2085,8 @@ namespace NorviVan
             {
                 if (enableWarnings)
                 {
-                    UnityEngine.Debug.LogWarning((object)("Error in expression '" + root?.ToString() + "'"));
-                    UnityEngine.Debug.LogWarning((object)ex);
+                    UnityEngine.Debug.LogWarning(("Error in expression '" + root?.ToString() + "'"));
+                    UnityEngine.Debug.LogWarning(ex);
                 }
                 return errorValue;
             }
@@ -2105,7 +2105,7 @@ namespace NorviVan
             }
             catch (System.Exception ex)
             {
-                UnityEngine.Debug.LogWarning((object)ex);
+                UnityEngine.Debug.LogWarning(ex);
                 return errorValue;
             }
         }
@@ -2120,7 +2120,7 @@ namespace NorviVan
                 if (err)
                 {
                     if (showWarning)
-                        UnityEngine.Debug.LogWarning((object)("Failed to evalute expression '" + this.ToString() + "'"));
+                        UnityEngine.Debug.LogWarning(("Failed to evalute expression '" + this.ToString() + "'"));
                     return errorValue;
                 }
                 Expression.Range range = v.ToRange(ref c);
@@ -2132,7 +2132,7 @@ namespace NorviVan
             catch (System.Exception ex)
             {
                 if (showWarning)
-                    UnityEngine.Debug.LogWarning((object)ex);
+                    UnityEngine.Debug.LogWarning(ex);
                 return errorValue;
             }
         }
@@ -2188,17 +2188,17 @@ namespace NorviVan
 
             public string DisplayString()
             {
-                return this.low != this.high ? string.Format("{0}-{1}", (object)this.low, (object)this.high) : string.Format("{0}", (object)this.low);
+                return this.low != this.high ? string.Format("{0}-{1}", this.low, this.high) : string.Format("{0}", this.low);
             }
 
             public string DisplayStringAlt()
             {
-                return this.low != this.high ? string.Format("{0}..{1}", (object)this.low, (object)this.high) : string.Format("{0}", (object)this.low);
+                return this.low != this.high ? string.Format("{0}..{1}", this.low, this.high) : string.Format("{0}", this.low);
             }
 
             public override string ToString()
             {
-                return string.Format("{{{0},{1}}}", (object)this.low, (object)this.high);
+                return string.Format("{{{0},{1}}}", this.low, this.high);
             }
         }
 
@@ -2241,7 +2241,7 @@ namespace NorviVan
             string expr = string.Join(".", (IEnumerable<string>)names);
             if (c.variableStack.Contains(expr))
                 throw new System.ArgumentException("Recursive variable definition when resolving '" + expr + "'");
-            object o = (object)null;
+            object o = null;
             if (!startAtRoot)
             {
                 o = rootOverride;
@@ -2254,7 +2254,7 @@ namespace NorviVan
             for (int index = startAtRoot ? 1 : 0; index < names.Count; ++index)
             {
                 if (o == null)
-                    return (object)null;
+                    return null;
                 var exprRecurse = o as Expression;
                 if (exprRecurse != null)
                 {
@@ -2266,7 +2266,7 @@ namespace NorviVan
                     {
                         o = exprRecurse.root.Eval(ref c).ToObject();
                         if (o == null)
-                            return (object)null;
+                            return null;
                     }
                 }
 
@@ -2301,13 +2301,13 @@ namespace NorviVan
                     }
                     MemberInfo member = overload != null ? overload : members[0];
                     if (member.MemberType.HasFlag(MemberTypes.Property))
-                        o = (object)((PropertyInfo)member).GetValue(o);
+                        o = ((PropertyInfo)member).GetValue(o);
                     else if (member.MemberType.HasFlag(MemberTypes.Field))
-                        o = (object)((FieldInfo)member).GetValue(o);
+                        o = ((FieldInfo)member).GetValue(o);
                     else if (member.MemberType == MemberTypes.Method)
                     {
                         System.Reflection.MethodInfo method = (System.Reflection.MethodInfo)member;
-                        o = (object)new InvokeHandle() { o = o, method = method};
+                        o = new InvokeHandle() { o = o, method = method};
                     }
                     else
                         throw new System.ArgumentException("Member '" + names[index] + "' not supported in type '" + type.Name + "', when processing expression '" + expr + "'");
