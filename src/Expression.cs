@@ -900,17 +900,17 @@ namespace NorviVan
                                 throw new ArgumentException("Variable '" + vname + "' is null expression");
                             from1 = expression.Root.Eval(ref c);
                             break;
-                        case float num:
-                            from1 = new Expression.Value(num);
+                        case float f:
+                            from1 = new Expression.Value(f);
                             break;
-                        case double num1:
-                            from1 = new Expression.Value((float)num1);
+                        case double d:
+                            from1 = new Expression.Value((float)d);
                             break;
-                        case int num2:
-                            from1 = new Expression.Value((long)num2);
+                        case int i:
+                            from1 = new Expression.Value((long)i);
                             break;
-                        case long num3:
-                            from1 = new Expression.Value(num3);
+                        case long l:
+                            from1 = new Expression.Value(l);
                             break;
                         case bool flag:
                             from1 = new Expression.Value(flag ? 1 : 0);
