@@ -379,7 +379,7 @@ namespace NorviVan
             Debug.Log("Starting get save descriptions");
             platform.GetSaveDescriptions((SaveDescription[] remoteDescr) =>
             {
-                SaveDescription[] retainedList = new SaveDescription[3];
+                SaveDescription[] retainedList = new SaveDescription[SLOTS];
                 Debug.Log("Get save save descriptions done");
                 if (remoteDescr == null)
                 {
