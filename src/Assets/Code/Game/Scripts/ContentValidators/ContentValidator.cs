@@ -228,10 +228,6 @@ namespace NorviVan
                         // Expand the type one by one mapping types on the way. If any fails then abort.
                         for(int i = index; i<ve.Names.Count; ++i) {
                             var name = ve.Names[i];
-                            if(t.category != Expression.Value.Type.Object) {
-                                result.Warn($"Unrecognized trying to acces property '{name}' on non object in expression '{ve}'", context);
-                                return new ExprValueState {};
-                            }
                             if(t.type == typeof(Expression)) {
                                 if(t.value is Expression expr) {
                                     t = expr.Root.Traverse(visit, combine);
