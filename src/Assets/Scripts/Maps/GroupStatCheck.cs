@@ -16,15 +16,9 @@ namespace NorviVan
         
         override public DifficultyScaling Autoscale => _autoscale;
 
-        [XmlAttribute("target")]
+        [XmlAttribute]
         [DefaultValue(RewardTarget.Default)]
-        public RewardTarget SerializedTarget
-        {
-            get => target;
-            set => target = value;
-        }
-
-        private RewardTarget target;
+        public RewardTarget target;
 
         private int GetStatValue(GameSession session)
         {
