@@ -356,7 +356,8 @@ public class MapDataReader
 		try {
 			result = (MapData)Serializer.Deserialize(reader);
 			if (validate != ContentValidator.ValidationAmount.None) {
-				result.content?.RefreshIds();
+				if (validate >= ContentValidator.ValidationAmount.Strict)
+					result.content?.RefreshIds();
 				Validate(result, validate);
 			}
 		}catch (InvalidOperationException ex) {
@@ -373,7 +374,8 @@ public class MapDataReader
 		try {
 			result = (MapContent)MapContentSerializer.Deserialize(reader);
 			if (validate != ContentValidator.ValidationAmount.None) {
-				result.RefreshIds();
+				if (validate >= ContentValidator.ValidationAmount.Strict)
+					result.RefreshIds();
 				Validate(result, validate);
 			}
 		}catch (InvalidOperationException ex) {
