@@ -371,7 +371,7 @@ namespace NorviVan
 
                 SceneSingleton<MapUI>.instance.characterChoiceWindow.Choose(candidates, member =>
                 {
-                    member.stats.GiveNormalStat(statId, reward.amount);
+                    member.HandleStatReward(statId, reward.amount);
                 });
             }
         }

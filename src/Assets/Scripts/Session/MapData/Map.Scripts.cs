@@ -16,6 +16,7 @@ namespace NorviVan
             foreach (PlayerCharacter member in sessionRuntime.Session.teamMembers)
             {
                 member.stats.GiveNormalStat(statId, amount);
+                member.RefreshFromStats();
             }
         }
 
@@ -25,6 +26,7 @@ namespace NorviVan
             var session = sessionRuntime.Session;
 
             member.stats.GiveNormalStat(statId, amount);
+            member.RefreshFromStats();
         }
 
 
