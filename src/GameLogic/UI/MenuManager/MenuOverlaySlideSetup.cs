@@ -9,7 +9,7 @@ namespace NorviVan.UI
 
         public void OpenAnimation() {
             MenuManager.OpenWithOverlay(GetComponent<IMenu>(), slideFrom, () => {
-            });
+            }, slideTo);
         }
 
         public void CloseAnimation() {
