@@ -167,8 +167,6 @@ namespace NorviVan.UI
                 return;
             }
 
-            inspiration.AddChange(-cost, false);
-
             var rng = new UnityRandomGenerator();
             CombatData combatData = SingletonTemplate<GameData>.instance.combatData;
             CombatUnitConfig warrior = combatData.units.ItemById(currentCharacter.combatID);
@@ -203,6 +201,7 @@ namespace NorviVan.UI
                 return;
             }
 
+            inspiration.AddChange(-cost, false);
             currentCharacter.pendingUpgradableAbilities.Add(selected.id);
             currentCharacter.abilityUpgradeOrder = session.abilityUpgradePriorityCounter++;
             currentCharacter.totalAbilityUpgrades++;
