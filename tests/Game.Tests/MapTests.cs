@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Reflection;
 using CommandTerminal;
 using NorviVan;
 using NorviVan.Conversations;
@@ -108,6 +109,49 @@ public class MapTests
         MapRewardMenu.GiveAbilityUpgradeReward(reward, silent: true);
         Assert.Equal(new[] { "cw.strike" }, bat.pendingUpgradableAbilities);
         Assert.Equal(2, bat.totalAbilityUpgrades);
+    }
+
+    [Fact]
+    public void RandomUpgradeWithEveryUpgradePendingCostsNothing()
+    {
+        var bat = SessionTests.NewRun().teamMembers[0];
+        var go = new GameObject("party tab");
+        go.SetActive(false);
+        var tab = go.AddComponent<NorviVan.UI.PartyWindowUnitTab>();
+        typeof(NorviVan.UI.PartyWindowUnitTab).GetField("currentCharacter", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(tab, bat); // as SetCharacter sets it
+        bat.stats.SetStatValue("FREE_INSP", 10);
+        bat.pendingUpgradableAbilities.AddRange(bat.skills);
+        tab.OnRandomAbilityUpgrade();
+        Assert.Equal(10, bat.stats.GetStatValue("FREE_INSP"));
+        Object.Destroy(go);
+    }
+
+    [Fact]
+    public void ScriptStatChangesRefreshTheHealthLimit()
+    {
+        var bat = SessionTests.NewRun().teamMembers[0];
+        new Expression("ChangeStatAll('toughness', 1)").EvalObj(SessionRuntime.instance.ExpressionContext);
+        Assert.Equal((30, 40), (bat.health, bat.maxHealth));
+        var context = SessionRuntime.instance.ExpressionContext.Copy();
+        context.SetVar("pc", bat);
+        new Expression("ChangeCharStat(pc, 'toughness', -2)").EvalObj(context);
+        Assert.Equal((20, 20), (bat.health, bat.maxHealth));
+    }
+
+    [Fact]
+    public void ChoiceWindowSlidesInToItsSetPlace()
+    {
+        TestGame.Start();
+        new GameObject("input focus").AddComponent<InputFocusManager>();
+        var go = new GameObject("choice");
+        var menu = go.AddComponent<SimpleMenu>();
+        menu.window = new GameObject("window", typeof(RectTransform));
+        var slide = go.AddComponent<NorviVan.UI.MenuOverlaySlideSetup>();
+        (slide.slideFrom, slide.slideTo) = (new Vector2(0, -500), new Vector2(100, 20));
+        menu.OpenWithOverride(slide.OpenAnimation); // as ChoiceEventDisplay opens
+        for (int i = 0; i < 30; i++) FrameLoop.Step();
+        Assert.Equal(new Vector2(100, 20), ((RectTransform)menu.window.transform).anchoredPosition);
+        Object.Destroy(go);
     }
 
     [Fact]
